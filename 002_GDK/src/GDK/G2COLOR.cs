@@ -20,7 +20,7 @@ namespace GDK
             /// <summary>
             /// Alpha defaults to 255, so a colour built from three values is opaque.
             /// </summary>
-            public G2RGB_COLOR(byte red, byte green, byte blue, byte alpha = 255)
+            public G2RGB_COLOR(byte red, byte green, byte blue, byte alpha = 255) : this()
             {
                 this._red = red;
                 this._green = green;
@@ -31,7 +31,7 @@ namespace GDK
             /// <summary>
             /// Copies only the four channel bytes, not _base.
             /// </summary>
-            public G2RGB_COLOR(ref G2RGB_COLOR r)
+            public G2RGB_COLOR(ref G2RGB_COLOR r) : this()
             {
                 _red = r._red;
                 _green = r._green;

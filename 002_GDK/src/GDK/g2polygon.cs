@@ -52,7 +52,7 @@ namespace GDK
         /// </summary>
         public void to(ref G2SHAPE.G2POLYGON l, ref to_buf buf)
         {
-            l._base = new G2SHAPE.BASE(G2SHAPE.BASE.Type.POLYGON);
+            l._base = new G2SHAPE.BASE((sbyte)G2SHAPE.TYPE.POLYGON);
             l._len = buf.points_len = (uint)(_points == null ? 0 : _points.Count);
 
             if (l._len > 0)

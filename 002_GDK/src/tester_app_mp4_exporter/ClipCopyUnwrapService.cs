@@ -482,7 +482,7 @@ namespace tester_app_mp4_exporter
                     // plus a plausible fps is counted and dropped whole.
                     if (useMetaFilter && classByte == 0x0A && recordOffset >= 0)
                     {
-                        if (MatchesPerFrameMetaTag(inputBytes, recordOffset))
+                        if (MatchesPerFrameMetaTag(inputBytes, recordOffset + 1))
                         {
                             result.SkippedMetaTagCount++;
                             continue;

@@ -111,8 +111,15 @@ namespace tester_app_mp4_exporter
                 Console.WriteLine(service.Run(options));
                 return service.Success ? 0 : 1;
             }
-            // Export is the fallback for every Mode not handled above. InspectClipCopy has no
-            // branch of its own, so it lands here too.
+
+            // Local file only, like unwrap. The inspection writes the text; the header parse
+            // decides the exit code, as in the V2 service's inspect stage.
+            if (options.Mode == ProbeMode.InspectClipCopy)
+            {
+                Console.WriteLine(new G2FDbInspectionService().Run(options.InputPath, options.ReportPath));
+                return new G2FDbHeaderParser().Parse(options.InputPath).Valid ? 0 : 1;
+            }
+            // Export is the fallback for every Mode not handled above.
             Mp4ExportService exportService = new Mp4ExportService(new GdkSearchFrameSource(), new PrototypeMp4WorkPackageWriter());
             ExportResult result = exportService.Run(options.ToRequest());
             Console.WriteLine(result.ToDisplayString());

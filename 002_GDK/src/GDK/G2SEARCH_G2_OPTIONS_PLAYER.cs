@@ -6,7 +6,7 @@ namespace GDK
 	/// Seven one-byte bools come first; padding puts _fast_skip_interval at offset 8.
 	/// </summary>
 	[StructLayout( LayoutKind.Sequential )]
-	public struct G2PLAY_OPTIONS_PLAYER
+	public struct G2SEARCH_G2_OPTIONS_PLAYER
 	{
 		[MarshalAs( UnmanagedType.U1 )]
 		public bool _load_event_on_player;

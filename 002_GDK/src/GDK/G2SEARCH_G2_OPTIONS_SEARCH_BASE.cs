@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace GDK
 {
 	[StructLayout( LayoutKind.Sequential )]
-	public struct G2PLAY_OPTIONS_SEARCH_BASE
+	public struct G2SEARCH_G2_OPTIONS_SEARCH_BASE
 	{
 		/// <summary>
 		/// One-byte bool, then padding, so sole_player_count sits at offset 4.

@@ -1,8 +1,8 @@
 namespace GDK
 {
-	public struct G2PLAY_CLIPCOPY_STATUS
+	public struct G2CLIPCOPY_JOB
 	{
-		public enum STATUS
+		public enum TYPE
 		{
 			READY = 0,
 			/// <summary>

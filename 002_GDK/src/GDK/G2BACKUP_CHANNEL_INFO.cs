@@ -1,0 +1,9 @@
+using System.Runtime.InteropServices;
+
+namespace GDK
+{
+	[StructLayout( LayoutKind.Sequential )]
+	public struct G2BACKUP_CHANNEL_INFO
+	{
+	}
+}

@@ -1,0 +1,10 @@
+namespace GDK
+{
+	public struct G2CLIPCOPY_ERROR
+	{
+		public enum TYPE
+		{
+			UNKNOWN = 0
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using System.Runtime.InteropServices;
+
+namespace GDK
+{
+	[StructLayout( LayoutKind.Sequential )]
+	public struct G2FAILOVER_SCOPE_INFO
+	{
+	}
+}

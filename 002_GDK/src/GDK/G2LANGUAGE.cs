@@ -1,0 +1,10 @@
+namespace GDK
+{
+	public struct G2LANGUAGE
+	{
+		public enum ID
+		{
+			ENGLISH = 0
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace GDK
+{
+	public struct G2NAT_INFO
+	{
+		public enum TYPE
+		{
+			UNKNOWN = 0
+		}
+	}
+}

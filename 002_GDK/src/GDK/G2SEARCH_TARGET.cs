@@ -1,0 +1,10 @@
+namespace GDK
+{
+	public struct G2SEARCH_TARGET
+	{
+		public enum TYPE
+		{
+			UNKNOWN = 0
+		}
+	}
+}

@@ -1,0 +1,19 @@
+using System.Runtime.InteropServices;
+
+namespace GDK
+{
+	/// <summary>
+	/// Fixed buffer of 256 UTF-16 characters, the last one the terminator.
+	/// </summary>
+	[StructLayout( LayoutKind.Sequential, CharSet = CharSet.Unicode )]
+	public struct G2STRING_256
+	{
+		[MarshalAs( UnmanagedType.ByValTStr, SizeConst = 256 )]
+		public string _string;
+
+		public static explicit operator string(G2STRING_256 s)
+		{
+			return s._string ?? "";
+		}
+	}
+}

@@ -1,0 +1,49 @@
+using System.Collections.Generic;
+
+namespace GDK
+{
+	/// <summary>
+	/// Managed set of zero-based channel (camera) numbers.
+	/// </summary>
+	public class g2channel_set
+	{
+		private List<int> _channels = new List<int>();
+
+		public g2channel_set(params int[] channels)
+		{
+			foreach (int channel in channels)
+				set(channel);
+		}
+
+		public g2channel_set(ref G2CHANNEL_SET set)
+			: this(set.to())
+		{
+		}
+
+		/// <summary>
+		/// Adds channel unless it is in the set already.
+		/// </summary>
+		public void set(int channel)
+		{
+			if (!_channels.Contains(channel))
+				_channels.Add(channel);
+		}
+
+		public int[] to()
+		{
+			return _channels.ToArray();
+		}
+
+		/// <summary>
+		/// Bit n set for channel n; channels outside 0..31 are left out.
+		/// </summary>
+		public uint to_uint32()
+		{
+			uint bits = 0;
+			foreach (int channel in _channels)
+				if (channel >= 0 && channel < 32)
+					bits |= 1u << channel;
+			return bits;
+		}
+	}
+}
