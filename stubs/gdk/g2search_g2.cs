@@ -540,10 +540,12 @@ namespace GDK
 			info.version_hw._string = clip_container_writer.hardware_version;
 			info.version_sw._string = clip_container_writer.firmware_version;
 			info.version_build._string = clip_container_writer.build_version;
+			info.type = (int)G2_PRODUCT_INFO.TYPE.NVR;
 			info.is_NVR = true;
 			info.is_search_version_G2 = true;
 			info.is_port_unity = true;
 			get_remote_search_caps(channel, out info.remote_search);
+			get_remote_clipcopy_caps(channel, out info.remote_clip_copy);
 			return true;
 		}
 
@@ -565,6 +567,7 @@ namespace GDK
 				return false;
 			}
 			caps.version = (int)G2_PRODUCT_INFO_CAPS.REMOTE_SEARCH.VERSION.G2;
+			caps.tick_type = (int)G2_PRODUCT_INFO_CAPS.REMOTE_SEARCH.TICK_TYPE.MILLISECOND;
 			caps.stream_count = camera_count();
 			caps.base_channel = 0;
 			return true;
@@ -605,7 +608,11 @@ namespace GDK
 			{
 				return false;
 			}
-			info.set_port(G2SERVER_NETWORK_INFO.PORT_TYPE.SEARCH_PORT, (ushort)s.port);
+			// port unity: every service on the port that was connected to
+			for (int i = 0; i < (int)G2SERVER_NETWORK_INFO.PORT_TYPE.MAX_PORT_INDEX; i++)
+			{
+				info.set_port((G2SERVER_NETWORK_INFO.PORT_TYPE)i, s.port);
+			}
 			return true;
 		}
 

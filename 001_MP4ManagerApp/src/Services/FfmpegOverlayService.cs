@@ -24,6 +24,18 @@ namespace MP4Manager.App.Services
             return "ffmpeg";
         }
 
+        /// <summary>
+        /// Prefers ffprobe.exe in the same bundled "ffmpeg" folder; otherwise the bare name is
+        /// resolved through PATH.
+        /// </summary>
+        public static string ResolveFfprobeExecutable()
+        {
+            var dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? ".";
+            var bundled = Path.Combine(dir, "ffmpeg", "ffprobe.exe");
+            if (File.Exists(bundled)) return bundled;
+            return "ffprobe";
+        }
+
         /// <summary>Absolute path to bundled font (drawtext works more reliably than fontconfig names).</summary>
         public static string ResolveBundledFontPath()
         {

@@ -246,7 +246,7 @@ namespace MP4Manager.App.Services
         /// </summary>
         private void HandleRecurrence(ExportTask completedTask)
         {
-            if (completedTask.Recurrence == ExportTaskRecurrence.None) return;
+            if (completedTask.Recurrence == ExportTaskRecurrence.Once) return;
 
             if (!DateTime.TryParseExact(completedTask.FromTime, "yyyy-MM-ddTHH:mm:ss",
                 CultureInfo.InvariantCulture, DateTimeStyles.None, out var from))

@@ -550,7 +550,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         var tasks = TaskStorageService.Load();
         ScheduledTasks = new ObservableCollection<ExportTask>(
-            tasks.Where(t => t.Status == ExportTaskStatus.Pending || t.Status == ExportTaskStatus.Running)
+            tasks.Where(t => t.Status == ExportTaskStatus.Scheduled || t.Status == ExportTaskStatus.Running)
                  .OrderBy(t => t.ScheduledStartUtc));
     }
 
@@ -668,7 +668,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     private void DoCancelTask(ExportTask task)
     {
         // Only pending tasks can be cancelled. A running or finished task is left alone.
-        if (task == null || task.Status != ExportTaskStatus.Pending)
+        if (task == null || task.Status != ExportTaskStatus.Scheduled)
             return;
 
         task.Status = ExportTaskStatus.Cancelled;

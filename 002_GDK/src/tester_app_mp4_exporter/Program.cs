@@ -17,8 +17,18 @@ namespace tester_app_mp4_exporter
         private static int Main(string[] args)
         {
             // Environment.Exit ends the process even when a service has left foreground threads or
-            // native callbacks alive, which a plain return could leave hanging.
-            int exitCode = Execute(args);
+            // native callbacks alive, which a plain return could leave hanging. A service that
+            // throws (a refused login, a timeout) is a failed run, so it ends in 1 with its reason.
+            int exitCode;
+            try
+            {
+                exitCode = Execute(args);
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                exitCode = 1;
+            }
             Environment.Exit(exitCode);
             return exitCode;
         }
@@ -132,7 +142,7 @@ namespace tester_app_mp4_exporter
         private static void PrintUsage()
         {
             Console.WriteLine("tester_app_mp4_exporter");
-            Console.WriteLine("  --mode <export|route-probe|legacy-probe|clipcopy-probe|unwrap-clipcopy|clipcopy-to-mp4> default: export");
+            Console.WriteLine("  --mode <export|route-probe|legacy-probe|clipcopy-probe|unwrap-clipcopy|clipcopy-to-mp4|clipcopy-to-mp4-v2|clipcopy-to-jpeg-v2|inspect-clipcopy> default: export");
             Console.WriteLine("  --host <ip-or-hostname>");
             Console.WriteLine("  --port <search-port>              default: 8016");
             Console.WriteLine("  --user <username>");
