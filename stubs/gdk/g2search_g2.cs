@@ -4,9 +4,10 @@
 // inside the call that asked for it.
 //
 // Callback order, per listener:
-//   connect_ras           -> on_g2search_g2_connected, or on_g2search_g2_disconnected(reason)
-//   request_spot_list     -> on_g2search_g2_receive_spot_list (first key frame at or after the
-//                            time, per camera; empty when none)
+//   connect_ras           -> on_g2search_g2_connected, or on_g2search_g2_disconnected(reason),
+//                            50 ms after the call returned
+//   request_spot_list     -> on_g2search_g2_receive_spot_list (first frame at or after the time,
+//                            per camera; empty when none)
 //   request_scope_list 2  -> on_g2search_g2_receive_scope_list(scopes, 2)
 //   request_move_to_spot  -> on_..._notify_command_begin(MOVE_TO_SPOT), on_..._notify_command_end(MOVE_TO_SPOT)
 //                            (on_..._notify_frame_not_found when nothing is recorded there)
@@ -15,7 +16,8 @@
 //                            on_..._notify_out_of_scope(END_OF_SCOPE) at the end of the recording
 //                            or of the player scope; request_stop ends the frames
 //   disconnect            -> on_g2search_g2_disconnected(NORMAL) (and the saver's, if invoked)
-// Saver (set_invoke_saver):
+// Saver:
+//   set_invoke_saver      -> on_..._saver_connected
 //   request_scope_list 1  -> on_..._saver_receive_scope_list(scopes, 1), or
 //                            on_..._saver_receive_no_recorded_data when nothing is recorded
 //   request_clipcopy_measure_size measures at once (the clip is written by clip_container_writer)
@@ -112,7 +114,7 @@ namespace GDK
 						_sessions.Remove(channel);
 					}
 				}
-				if (l == null)
+				if (l == null || (refused == null && !s.connected))
 				{
 					return;
 				}
@@ -124,7 +126,7 @@ namespace GDK
 				{
 					l.on_g2search_g2_disconnected(_handle, channel, refused.Value);
 				}
-			});
+			}, 50);
 			return channel;
 		}
 
@@ -270,10 +272,6 @@ namespace GDK
 					}
 					int i = r.start >= t ? 0 : r.index_of(t);
 					if (r.time_of(i) < t)
-					{
-						i++;
-					}
-					while (i < r.frames.Count && !r.is_key(i))
 					{
 						i++;
 					}
@@ -512,6 +510,7 @@ namespace GDK
 				return false;
 			}
 			s.saver = saver;
+			post_saver(channel, v => v.on_g2search_g2_saver_connected(_handle, channel));
 			return true;
 		}
 

@@ -31,18 +31,20 @@ namespace GDK
 		{
 			get
 			{
-				if (_frames == null)
+				lock (this)
 				{
-					List<byte[]> list = recorder.cut_access_units(File.ReadAllBytes(path), hevc);
-					bool[] keys = new bool[list.Count];
-					for (int i = 0; i < list.Count; i++)
+					if (_frames == null)
 					{
-						keys[i] = recorder.has_key_nal(list[i], hevc);
+						List<byte[]> list = recorder.cut_access_units(File.ReadAllBytes(path), hevc);
+						_keys = new bool[list.Count];
+						for (int i = 0; i < list.Count; i++)
+						{
+							_keys[i] = recorder.has_key_nal(list[i], hevc);
+						}
+						_frames = list;
 					}
-					_keys = keys;
-					_frames = list;
+					return _frames;
 				}
-				return _frames;
 			}
 		}
 		public DateTime end
@@ -61,8 +63,7 @@ namespace GDK
 		}
 		public bool is_key(int index)
 		{
-			List<byte[]> f = frames;
-			return _keys[index];
+			return frames != null && _keys[index];
 		}
 		// picture size, asked of ffprobe once
 		public int width
@@ -75,19 +76,22 @@ namespace GDK
 		}
 		void probe_size()
 		{
-			if (_width >= 0)
+			lock (this)
 			{
-				return;
-			}
-			_width = 0;
-			_height = 0;
-			byte[] text = recorder.run("ffprobe", "-v error -select_streams v:0 -show_entries stream=width,height -of csv=p=0 \"" + path + "\"", null);
-			string[] parts = (text == null ? "" : System.Text.Encoding.ASCII.GetString(text)).Trim().Split(',');
-			int w, h;
-			if (parts.Length >= 2 && int.TryParse(parts[0], out w) && int.TryParse(parts[1], out h))
-			{
-				_width = w;
-				_height = h;
+				if (_width >= 0)
+				{
+					return;
+				}
+				_width = 0;
+				_height = 0;
+				byte[] text = recorder.run("ffprobe", "-v error -select_streams v:0 -show_entries stream=width,height -of csv=p=0 \"" + path + "\"", null);
+				string[] parts = (text == null ? "" : System.Text.Encoding.ASCII.GetString(text)).Trim().Split(',');
+				int w, h;
+				if (parts.Length >= 2 && int.TryParse(parts[0], out w) && int.TryParse(parts[1], out h))
+				{
+					_width = w;
+					_height = h;
+				}
 			}
 		}
 	}
@@ -97,6 +101,7 @@ namespace GDK
 		static readonly object _lock = new object();
 		static readonly Queue<Action> _queue = new Queue<Action>();
 		static Thread _thread;
+		static readonly List<Timer> _timers = new List<Timer>();
 		static readonly Dictionary<string, recorder_recording> _cache = new Dictionary<string, recorder_recording>();
 		static readonly Regex _name = new Regex(@"^(\d+)_(\d{8}T\d{6})_(\d+)\.(hevc|h264)$", RegexOptions.IgnoreCase);
 
@@ -325,6 +330,27 @@ namespace GDK
 				}
 				Monitor.Pulse(_lock);
 			}
+		}
+
+		// runs callback on the dispatcher thread once delay_ms have passed (a connection's
+		// handshake), so it never races the caller taking the return value of the call
+		public static void post(Action callback, int delay_ms)
+		{
+			Timer timer = null;
+			timer = new Timer(state =>
+			{
+				post(callback);
+				lock (_timers)
+				{
+					_timers.Remove(timer);
+				}
+				timer.Dispose();
+			});
+			lock (_timers)
+			{
+				_timers.Add(timer);
+			}
+			timer.Change(delay_ms, Timeout.Infinite);
 		}
 
 		static void dispatch()

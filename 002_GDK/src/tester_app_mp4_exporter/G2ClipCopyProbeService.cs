@@ -489,7 +489,7 @@ namespace tester_app_mp4_exporter
 			// whose format reads FAT.
 			sliceSize = uint.MaxValue;
 
-			var root = Path.GetPathRoot(directory);
+			var root = Path.GetPathRoot(Path.GetFullPath(directory));
 			// DriveInfo cannot take UNC roots, so paths starting with two backslashes get their
 			// free space from the device library instead.
 			if (directory.StartsWith("\\\\", StringComparison.Ordinal))
