@@ -4,9 +4,8 @@ using System.IO;
 namespace MP4Manager.Tests.App
 {
     /// <summary>
-    /// The app's stores keep their folder under ApplicationData, read once in their static
-    /// constructors; under Mono that folder follows XDG_CONFIG_HOME, so it is pointed at a
-    /// temporary folder before the first store is touched.
+    /// The app's stores fix their folder under ApplicationData in static constructors; under Mono
+    /// that follows XDG_CONFIG_HOME, which is pointed at a temporary folder before first use.
     /// </summary>
     internal static class AppData
     {
@@ -15,8 +14,10 @@ namespace MP4Manager.Tests.App
         private static string Redirect()
         {
             string dir = Path.Combine(Path.GetTempPath(), "mp4manager-appdata-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            // Mono's DPAPI makes its user key on first use without a lock; two first uses at once
+            // can leave data protected with a key that is then replaced.
+            MP4Manager.App.Services.DeviceStorageService.EncryptPassword("key");
             return dir;
         }
     }

@@ -11,8 +11,7 @@ namespace MP4Manager.Tests.App
     [Collection("recorder")]
     public class ExportBridgeTests
     {
-        private const string From = "2026-12-14T10:00:05";
-        private const string To = "2026-12-14T10:00:09";
+        private const string From = "2026-12-14T10:00:05", To = "2026-12-14T10:00:09";
         private readonly Recorder _recorder;
 
         public ExportBridgeTests(Recorder recorder)
@@ -21,7 +20,7 @@ namespace MP4Manager.Tests.App
             Environment.SetEnvironmentVariable("G2_RECORDER_DIR", recorder.Dir);
         }
 
-        private string ExportMp4(string dir)
+        private static string ExportMp4(string dir)
         {
             string mp4 = Path.Combine(dir, "clip.mp4");
             GdkExportBridge.RunExport("127.0.0.1", "8016", "admin", "1234", 0, From, To, mp4, out string message, out bool success);
@@ -52,9 +51,7 @@ namespace MP4Manager.Tests.App
         [Fact]
         public void Export_to_jpeg_writes_numbered_frames_and_jpeg_txt()
         {
-            string dir = _recorder.NewWorkDir();
-            string jpegDir = Path.Combine(dir, "frames");
-            Directory.CreateDirectory(jpegDir);
+            string dir = _recorder.NewWorkDir(), jpegDir = Directory.CreateDirectory(Path.Combine(dir, "frames")).FullName;
 
             GdkExportBridge.RunExport("127.0.0.1", "8016", "admin", "1234", 0, From, To, Path.Combine(dir, "export.mp4"),
                 ExportOutputFormat.JpegSequence, jpegDir, JpegQualityPreset.Medium, "dev-1", DateTime.UtcNow, "test",
@@ -67,11 +64,8 @@ namespace MP4Manager.Tests.App
         [Fact]
         public void Unwrap_turns_the_exported_clip_file_into_mp4_and_jpeg()
         {
-            string dir = _recorder.NewWorkDir();
-            string ccf = Path.ChangeExtension(ExportMp4(dir), ".ccf");
-            string mp4 = Path.Combine(dir, "local.mp4");
-            string jpegDir = Path.Combine(dir, "local-frames");
-            Directory.CreateDirectory(jpegDir);
+            string dir = _recorder.NewWorkDir(), jpegDir = Directory.CreateDirectory(Path.Combine(dir, "frames")).FullName;
+            string ccf = Path.ChangeExtension(ExportMp4(dir), ".ccf"), mp4 = Path.Combine(dir, "local.mp4");
 
             GdkExportBridge.RunUnwrap(ccf, mp4, Path.ChangeExtension(mp4, ".unwrap.txt"), out bool success, out string message);
             Assert.True(success, message);
@@ -87,14 +81,12 @@ namespace MP4Manager.Tests.App
         public void Command_line_runs_only_the_v2_modes_and_rejects_bad_arguments()
         {
             string mp4 = Path.Combine(_recorder.NewWorkDir(), "cli.mp4");
-            string login = "--host 127.0.0.1 --user admin --password 1234 --camera 0 --from " + From + " --to " + To;
+            string login = "--host 127.0.0.1 --user admin --password 1234 --camera 0 --from " + From + " --to " + To + " --output " + mp4;
 
-            Assert.True(GdkExportBridge.TryRunClipCopyV2Cli((login + " --mode clipcopy-to-mp4-v2 --output " + mp4).Split(' '), out int exitCode));
+            Assert.True(GdkExportBridge.TryRunClipCopyV2Cli((login + " --mode clipcopy-to-mp4-v2").Split(' '), out int exitCode));
             Assert.Equal(0, exitCode);
             Assert.InRange(Tools.CountFrames(mp4), 100, 125);
-
-            Assert.False(GdkExportBridge.TryRunClipCopyV2Cli((login + " --mode export --output " + mp4).Split(' '), out _));
-
+            Assert.False(GdkExportBridge.TryRunClipCopyV2Cli((login + " --mode export").Split(' '), out _));
             Assert.True(GdkExportBridge.TryRunClipCopyV2Cli(new[] { "--mode", "clipcopy-to-jpeg-v2", "--camera", "x" }, out exitCode));
             Assert.Equal(2, exitCode);
         }

@@ -515,7 +515,7 @@ namespace tester_app_mp4_exporter
 			var entryAssembly = Assembly.GetEntryAssembly();
 			// The running executable is offered as the player file. If it is missing, an empty
 			// path and size 0 are passed.
-			var exePath = entryAssembly.Location;
+			var exePath = entryAssembly?.Location;
 			if (File.Exists(exePath))
 			{
 				var info = new FileInfo(exePath);
