@@ -20,7 +20,7 @@ namespace MP4Manager.Tests.App
         {
             var devices = Enumerable.Range(0, 33).Select(i => new DeviceProfile
             {
-                Name = "NVR " + i, Host = "10.0.0." + i, User = "admin",
+                Name = "NVR " + i, Host = "nvr" + i + ".example", User = "admin",
                 EncryptedPassword = DeviceStorageService.EncryptPassword("secret" + i)
             }).ToList();
 
@@ -29,10 +29,10 @@ namespace MP4Manager.Tests.App
 
             Assert.Equal(32, loaded.Count);
             Assert.Equal(devices[31].Id, loaded[31].Id);
-            Assert.Equal("10.0.0.31", loaded[31].Host);
+            Assert.Equal("nvr31.example", loaded[31].Host);
             Assert.Equal("secret31", DeviceStorageService.DecryptPassword(loaded[31].EncryptedPassword));
             string stored = Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(AppData.Dir, "TALDETEC MP4 Manager", "devices.dat")));
-            Assert.DoesNotContain("10.0.0.31", stored);
+            Assert.DoesNotContain("nvr31.example", stored);
             Assert.Equal("", DeviceStorageService.DecryptPassword("not a protected value"));
         }
 
