@@ -33,12 +33,9 @@ namespace GDK
 	public class g2search
 	{
 		static int _next_handle;
-		static int _next_channel;
 
-		sealed class session
+		sealed class session : recorder_session<g2search_listener_saver>
 		{
-			public bool connected;
-			public g2search_listener_saver saver;
 			public List<recorder_recording> bank_recordings = new List<recorder_recording>();
 			public List<int> bank_frames = new List<int>();
 			public bool bank_audio;
@@ -54,12 +51,11 @@ namespace GDK
 
 		readonly int _handle = System.Threading.Interlocked.Increment(ref _next_handle);
 		readonly object _lock = new object();
-		readonly Dictionary<int, session> _sessions = new Dictionary<int, session>();
-		g2search_listener _listener;
+		readonly recorder_channels<g2search_listener, g2search_listener_saver, session> _channels = new recorder_channels<g2search_listener, g2search_listener_saver, session>();
 
 		public void set_listener(g2search_listener listener)
 		{
-			_listener = listener;
+			_channels.listener = listener;
 		}
 
 		public bool startup(int reserved)
@@ -69,144 +65,37 @@ namespace GDK
 
 		public void cleanup()
 		{
-			lock (_lock)
-			{
-				_sessions.Clear();
-				_listener = null;
-			}
+			_channels.clear();
 		}
 
 		// Returns the channel at once; the outcome follows as connected or disconnected.
 		public int connect_ras(ref G2NETWORK_INFO info, out G2CONNECT_RES res)
 		{
 			res = new G2CONNECT_RES();
-			int channel = System.Threading.Interlocked.Increment(ref _next_channel);
-			session s = new session();
-			lock (_lock)
-			{
-				_sessions[channel] = s;
-			}
-			G2DISCONNECT_REASON.TYPE? refused = recorder.check_connect(info._address, info._user_id, info._password);
-			recorder.post(() =>
-			{
-				// the login round trip: the caller has stored the channel by the time it ends
-				System.Threading.Thread.Sleep(50);
-				g2search_listener l;
-				lock (_lock)
-				{
-					l = _listener;
-					if (refused == null)
-					{
-						s.connected = _sessions.ContainsKey(channel);
-					}
-					else
-					{
-						_sessions.Remove(channel);
-					}
-				}
-				if (l == null)
-				{
-					return;
-				}
-				if (refused == null)
-				{
-					l.on_g2search_connected(_handle, channel);
-				}
-				else
-				{
-					l.on_g2search_disconnected(_handle, channel, refused.Value);
-				}
-			});
-			return channel;
+			return _channels.connect(new session(), info, (l, channel) => l.on_g2search_connected(_handle, channel),
+				(l, channel, reason) => l.on_g2search_disconnected(_handle, channel, reason));
 		}
 
 		public bool is_disconnectable(int channel)
 		{
-			lock (_lock)
-			{
-				return _sessions.ContainsKey(channel);
-			}
+			return _channels.is_open(channel);
 		}
 
 		public bool disconnect(int channel)
 		{
-			session s;
-			lock (_lock)
-			{
-				if (!_sessions.TryGetValue(channel, out s))
-				{
-					return false;
-				}
-				_sessions.Remove(channel);
-			}
-			g2search_listener l = _listener;
-			g2search_listener_saver saver = s.saver;
-			recorder.post(() =>
-			{
-				if (saver != null)
-				{
-					saver.on_g2search_saver_disconnected(_handle, channel, G2DISCONNECT_REASON.TYPE.NORMAL);
-				}
-				if (l != null && _listener != null)
-				{
-					l.on_g2search_disconnected(_handle, channel, G2DISCONNECT_REASON.TYPE.NORMAL);
-				}
-			});
-			return true;
+			return _channels.disconnect(channel, v => v.on_g2search_saver_disconnected(_handle, channel, G2DISCONNECT_REASON.TYPE.NORMAL),
+				l => l.on_g2search_disconnected(_handle, channel, G2DISCONNECT_REASON.TYPE.NORMAL));
 		}
 
 		session connected(int channel)
 		{
-			lock (_lock)
-			{
-				session s;
-				return _sessions.TryGetValue(channel, out s) && s.connected ? s : null;
-			}
-		}
-
-		// posts a call to the saver unless the session or the saver has gone meanwhile
-		void post_saver(int channel, Action<g2search_listener_saver> call)
-		{
-			recorder.post(() =>
-			{
-				session s = connected(channel);
-				if (s != null && s.saver != null)
-				{
-					call(s.saver);
-				}
-			});
-		}
-
-		static List<int> cameras_of(uint bits)
-		{
-			List<int> cameras = new List<int>();
-			for (int i = 0; i < 32; i++)
-			{
-				if ((bits & (1u << i)) != 0)
-				{
-					cameras.Add(i);
-				}
-			}
-			return cameras;
+			return _channels.connected(channel);
 		}
 
 		// the recordings of the cameras that overlap from..to, by camera and start
 		static List<recorder_recording> recordings_in(List<int> cameras, DateTime from, DateTime to)
 		{
 			return recorder.recordings().FindAll(r => cameras.Contains(r.camera) && r.start < to && r.end > from);
-		}
-
-		static G2SPOT spot_at(DateTime t)
-		{
-			G2SPOT spot = new G2SPOT();
-			spot._time = (G2TIME)t;
-			spot._tick = (uint)t.Millisecond;
-			return spot;
-		}
-
-		static DateTime time_of(G2SPOT spot)
-		{
-			return ((DateTime)spot._time).AddMilliseconds(spot._tick);
 		}
 
 		public bool set_invoke_saver(int channel, g2search_listener_saver saver)
@@ -222,16 +111,7 @@ namespace GDK
 
 		public bool set_revoke_saver(int channel)
 		{
-			lock (_lock)
-			{
-				session s;
-				if (!_sessions.TryGetValue(channel, out s))
-				{
-					return false;
-				}
-				s.saver = null;
-				return true;
-			}
+			return _channels.revoke_saver(channel);
 		}
 
 		public bool get_product_info(int channel, out G2_PRODUCT_INFO info)
@@ -254,14 +134,7 @@ namespace GDK
 
 		public bool get_authority(int channel, out G2RAS_AUTHORITY authority)
 		{
-			authority = new G2RAS_AUTHORITY();
-			if (connected(channel) == null)
-			{
-				return false;
-			}
-			authority.set_authority(G2RAS_AUTHORITY.TYPE.AUTHORITY_SEARCH);
-			authority.set_authority(G2RAS_AUTHORITY.TYPE.AUTHORITY_CLIP_COPY);
-			return true;
+			return _channels.get_authority(channel, out authority);
 		}
 
 		// The requests name their cameras themselves.
@@ -305,7 +178,7 @@ namespace GDK
 			List<recorder_recording> recordings = new List<recorder_recording>();
 			List<int> frames = new List<int>();
 			ulong bytes = 0;
-			foreach (recorder_recording r in recordings_in(cameras_of(cameras), from, to))
+			foreach (recorder_recording r in recordings_in(recorder.cameras_of(cameras), from, to))
 			{
 				for (int i = r.start >= from ? 0 : r.index_of(from); i < r.frames.Count && r.time_of(i) < to; i++)
 				{
@@ -326,7 +199,7 @@ namespace GDK
 			int count = frames.Count;
 			G2TIME start = count > 0 ? (G2TIME)recordings[0].time_of(frames[0]) : new G2TIME();
 			int start_msec = count > 0 ? recordings[0].time_of(frames[0]).Millisecond : 0;
-			post_saver(channel, v => v.on_g2search_saver_receive_bank_space(_handle, channel, count, 0, start, start_msec, bytes, 0));
+			_channels.post_saver(channel, v => v.on_g2search_saver_receive_bank_space(_handle, channel, count, 0, start, start_msec, bytes, 0));
 			return true;
 		}
 
@@ -349,7 +222,7 @@ namespace GDK
 					continue;
 				}
 				sent++;
-				post_saver(channel, v => g2search_g2.deliver(r, index, (ref G2FRAME f) =>
+				_channels.post_saver(channel, v => recorder.deliver(r, index, (ref G2FRAME f) =>
 				{
 					IntPtr data = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(G2FRAME)));
 					try
@@ -365,11 +238,11 @@ namespace GDK
 			}
 			if (sent == 0)
 			{
-				post_saver(channel, v => v.on_g2search_saver_receive_bank_no_image(_handle, channel));
+				_channels.post_saver(channel, v => v.on_g2search_saver_receive_bank_no_image(_handle, channel));
 			}
 			if (s.bank_audio)
 			{
-				post_saver(channel, v => v.on_g2search_saver_receive_bank_no_audio(_handle, channel));
+				_channels.post_saver(channel, v => v.on_g2search_saver_receive_bank_no_audio(_handle, channel));
 			}
 			return true;
 		}
@@ -396,13 +269,13 @@ namespace GDK
 			{
 				return false;
 			}
-			List<int> list = cameras_of(cameras);
+			List<int> list = recorder.cameras_of(cameras);
 			List<G2SCOPE> scopes = new List<G2SCOPE>();
 			foreach (recorder_recording r in recordings_in(list, from, to))
 			{
 				G2SCOPE scope = new G2SCOPE();
-				scope._begin = spot_at(r.start > from ? r.start : from);
-				scope._end = spot_at(r.end < to ? r.end : to);
+				scope._begin = recorder.spot_of(r.start > from ? r.start : from);
+				scope._end = recorder.spot_of(r.end < to ? r.end : to);
 				scopes.Add(scope);
 			}
 			lock (_lock)
@@ -413,7 +286,7 @@ namespace GDK
 				s.clip = null;
 			}
 			G2SCOPE[] array = scopes.ToArray();
-			post_saver(channel, v => v.on_g2search_saver_receive_clipcopy_scope(_handle, channel, array));
+			_channels.post_saver(channel, v => v.on_g2search_saver_receive_clipcopy_scope(_handle, channel, array));
 			return true;
 		}
 
@@ -433,26 +306,15 @@ namespace GDK
 			{
 				return false;
 			}
-			DateTime from = time_of(scope._begin);
-			DateTime to = time_of(scope._end);
+			DateTime from = recorder.time_of(scope._begin);
+			DateTime to = recorder.time_of(scope._end);
 			recorder_recording r = recordings_in(s.clip_cameras, from, to).Find(x => x.start <= from && from < x.end);
 			if (r == null)
 			{
 				return false;
 			}
-			int first = r.index_of(from);
-			while (first > 0 && !r.is_key(first))
-			{
-				first--;
-			}
-			List<byte[]> units = new List<byte[]>();
-			int last = first;
-			for (int i = first; i < r.frames.Count && r.time_of(i) < to; i++)
-			{
-				units.Add(r.frames[i]);
-				last = i;
-			}
-			byte[] clip = clip_container_writer.write(units, r.hevc, r.fps, r.time_of(first), r.camera);
+			int first, last;
+			byte[] clip = r.clip(from, to, out first, out last);
 			if ((ulong)clip.Length > limit)
 			{
 				return false;
@@ -465,7 +327,7 @@ namespace GDK
 				s.clip_begin = (G2TIME)r.time_of(first);
 				s.clip_end = (G2TIME)r.time_of(last + 1);
 			}
-			post_saver(channel, v => v.on_g2search_saver_receive_clipcopy_measure_size(_handle, channel));
+			_channels.post_saver(channel, v => v.on_g2search_saver_receive_clipcopy_measure_size(_handle, channel));
 			return true;
 		}
 
@@ -482,7 +344,7 @@ namespace GDK
 			G2TIME end = s.clip_end;
 			G2CLIPCOPY_SIZE_INFO info = new G2CLIPCOPY_SIZE_INFO();
 			info.set(new ulong[] { size });
-			post_saver(channel, v => v.on_g2search_saver_receive_clipcopy_size(_handle, channel, status, size, begin, end, ref info));
+			_channels.post_saver(channel, v => v.on_g2search_saver_receive_clipcopy_size(_handle, channel, status, size, begin, end, ref info));
 			return true;
 		}
 
@@ -490,7 +352,6 @@ namespace GDK
 		public bool request_clipcopy(int channel, bool start)
 		{
 			session s = connected(channel);
-			const int chunk = 64 * 1024;
 			byte[] clip;
 			int at;
 			lock (_lock)
@@ -505,24 +366,10 @@ namespace GDK
 				{
 					return false;
 				}
-				s.clip_offset = Math.Min(clip.Length, at + chunk);
+				s.clip_offset = Math.Min(clip.Length, at + recorder.chunk_size);
 			}
-			int size = Math.Min(chunk, clip.Length - at);
-			int progress = (int)((long)(at + size) * 100 / clip.Length);
-			bool completed = at + size == clip.Length;
-			post_saver(channel, v =>
-			{
-				IntPtr data = Marshal.AllocHGlobal(size);
-				try
-				{
-					Marshal.Copy(clip, at, data, size);
-					v.on_g2search_saver_receive_clipcopy_data(_handle, channel, at, size, data, progress, completed);
-				}
-				finally
-				{
-					Marshal.FreeHGlobal(data);
-				}
-			});
+			_channels.post_saver(channel, v => recorder.chunk(clip, at, (data, size, progress) =>
+				v.on_g2search_saver_receive_clipcopy_data(_handle, channel, at, size, data, progress, at + size == clip.Length)));
 			return true;
 		}
 	}

@@ -27,14 +27,12 @@
 //                            clipcopy_data chunks, section_end(0,1), job_started/finished(FINALIZE,0,1)
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 
 namespace GDK
 {
 	public partial class g2search_g2
 	{
 		static int _next_handle;
-		static int _next_channel;
 
 		sealed class cursor
 		{
@@ -43,11 +41,9 @@ namespace GDK
 			public int frame;
 		}
 
-		sealed class session
+		sealed class session : recorder_session<g2search_g2_listener_saver>
 		{
-			public bool connected;
 			public int port;
-			public g2search_g2_listener_saver saver;
 			public List<int> cameras = new List<int>();
 			public bool has_scope;
 			public DateTime scope_end;
@@ -61,12 +57,11 @@ namespace GDK
 
 		readonly int _handle = System.Threading.Interlocked.Increment(ref _next_handle);
 		readonly object _lock = new object();
-		readonly Dictionary<int, session> _sessions = new Dictionary<int, session>();
-		g2search_g2_listener _listener;
+		readonly recorder_channels<g2search_g2_listener, g2search_g2_listener_saver, session> _channels = new recorder_channels<g2search_g2_listener, g2search_g2_listener_saver, session>();
 
 		public void set_listener(g2search_g2_listener listener)
 		{
-			_listener = listener;
+			_channels.listener = listener;
 		}
 
 		public bool startup(int reserved)
@@ -76,142 +71,33 @@ namespace GDK
 
 		public void cleanup()
 		{
-			lock (_lock)
-			{
-				foreach (session s in _sessions.Values)
-				{
-					s.playing = false;
-				}
-				_sessions.Clear();
-				_listener = null;
-			}
+			_channels.clear();
 		}
 
 		// Returns the channel at once; the outcome follows as connected or disconnected.
 		public int connect_ras(ref G2NETWORK_INFO info, bool port_unity, out G2CONNECT_RES res)
 		{
 			res = new G2CONNECT_RES();
-			int channel = System.Threading.Interlocked.Increment(ref _next_channel);
 			session s = new session();
 			s.port = info._ports == null ? 0 : info._ports[(int)G2NETWORK_INFO.PORT_TYPE.SEARCH_PORT];
-			lock (_lock)
-			{
-				_sessions[channel] = s;
-			}
-			G2DISCONNECT_REASON.TYPE? refused = recorder.check_connect(info._address, info._user_id, info._password);
-			recorder.post(() =>
-			{
-				g2search_g2_listener l;
-				lock (_lock)
-				{
-					l = _listener;
-					if (refused == null)
-					{
-						s.connected = _sessions.ContainsKey(channel);
-					}
-					else
-					{
-						_sessions.Remove(channel);
-					}
-				}
-				if (l == null || (refused == null && !s.connected))
-				{
-					return;
-				}
-				if (refused == null)
-				{
-					l.on_g2search_g2_connected(_handle, channel);
-				}
-				else
-				{
-					l.on_g2search_g2_disconnected(_handle, channel, refused.Value);
-				}
-			}, 50);
-			return channel;
+			return _channels.connect(s, info, (l, channel) => l.on_g2search_g2_connected(_handle, channel),
+				(l, channel, reason) => l.on_g2search_g2_disconnected(_handle, channel, reason));
 		}
 
 		public bool is_disconnectable(int channel)
 		{
-			lock (_lock)
-			{
-				return _sessions.ContainsKey(channel);
-			}
+			return _channels.is_open(channel);
 		}
 
 		public bool disconnect(int channel)
 		{
-			session s;
-			lock (_lock)
-			{
-				if (!_sessions.TryGetValue(channel, out s))
-				{
-					return false;
-				}
-				_sessions.Remove(channel);
-				s.playing = false;
-			}
-			g2search_g2_listener l = _listener;
-			g2search_g2_listener_saver saver = s.saver;
-			recorder.post(() =>
-			{
-				if (saver != null)
-				{
-					saver.on_g2search_g2_saver_disconnected(_handle, channel, G2DISCONNECT_REASON.TYPE.NORMAL);
-				}
-				if (l != null && _listener != null)
-				{
-					l.on_g2search_g2_disconnected(_handle, channel, G2DISCONNECT_REASON.TYPE.NORMAL);
-				}
-			});
-			return true;
+			return _channels.disconnect(channel, v => v.on_g2search_g2_saver_disconnected(_handle, channel, G2DISCONNECT_REASON.TYPE.NORMAL),
+				l => l.on_g2search_g2_disconnected(_handle, channel, G2DISCONNECT_REASON.TYPE.NORMAL));
 		}
 
 		session connected(int channel)
 		{
-			lock (_lock)
-			{
-				session s;
-				return _sessions.TryGetValue(channel, out s) && s.connected ? s : null;
-			}
-		}
-
-		// posts a call to the listener unless the session has gone meanwhile
-		void post(int channel, Action<g2search_g2_listener> call)
-		{
-			recorder.post(() =>
-			{
-				g2search_g2_listener l = _listener;
-				if (l != null && connected(channel) != null)
-				{
-					call(l);
-				}
-			});
-		}
-
-		void post_saver(int channel, Action<g2search_g2_listener_saver> call)
-		{
-			recorder.post(() =>
-			{
-				session s = connected(channel);
-				if (s != null && s.saver != null)
-				{
-					call(s.saver);
-				}
-			});
-		}
-
-		static List<int> cameras_of(g2channel_set channels)
-		{
-			List<int> cameras = new List<int>();
-			uint bits = channels.to_uint32();
-			for (int i = 0; i < 32; i++)
-			{
-				if ((bits & (1u << i)) != 0)
-				{
-					cameras.Add(i);
-				}
-			}
-			return cameras;
+			return _channels.connected(channel);
 		}
 
 		static List<recorder_recording> recordings_of(int camera)
@@ -232,26 +118,8 @@ namespace GDK
 			{
 				return false;
 			}
-			s.cameras = cameras_of(channels);
+			s.cameras = recorder.cameras_of(channels.to_uint32());
 			return true;
-		}
-
-		static G2SPOT spot_of(DateTime t)
-		{
-			G2SPOT spot = new G2SPOT();
-			spot._time = (G2TIME)t;
-			spot._tick = (uint)t.Millisecond;
-			return spot;
-		}
-
-		static G2SPOT spot_of(recorder_recording r, int index)
-		{
-			return spot_of(r.time_of(index));
-		}
-
-		static DateTime time_of(G2SPOT spot)
-		{
-			return ((DateTime)spot._time).AddMilliseconds(spot._tick);
 		}
 
 		public bool request_spot_list(int channel, G2TIME time, g2channel_set channels, bool reserved)
@@ -262,7 +130,7 @@ namespace GDK
 			}
 			DateTime t = (DateTime)time;
 			List<G2SPOT> spots = new List<G2SPOT>();
-			foreach (int camera in cameras_of(channels))
+			foreach (int camera in recorder.cameras_of(channels.to_uint32()))
 			{
 				foreach (recorder_recording r in recordings_of(camera))
 				{
@@ -277,13 +145,13 @@ namespace GDK
 					}
 					if (i < r.frames.Count)
 					{
-						spots.Add(spot_of(r, i));
+						spots.Add(recorder.spot_of(r.time_of(i)));
 						break;
 					}
 				}
 			}
 			G2SPOT[] list = spots.ToArray();
-			post(channel, l => l.on_g2search_g2_receive_spot_list(_handle, channel, list));
+			_channels.post(channel, l => l.on_g2search_g2_receive_spot_list(_handle, channel, list));
 			return true;
 		}
 
@@ -298,7 +166,7 @@ namespace GDK
 			DateTime from = (DateTime)begin;
 			DateTime to = (DateTime)end;
 			List<G2SCOPE> scopes = new List<G2SCOPE>();
-			foreach (int camera in cameras_of(channels))
+			foreach (int camera in recorder.cameras_of(channels.to_uint32()))
 			{
 				foreach (recorder_recording r in recordings_of(camera))
 				{
@@ -307,8 +175,8 @@ namespace GDK
 						continue;
 					}
 					G2SCOPE scope = new G2SCOPE();
-					scope._begin = spot_of(r, r.start >= from ? 0 : r.index_of(from));
-					scope._end = spot_of(r.end < to ? r.end : to);
+					scope._begin = recorder.spot_of(r.time_of(r.start >= from ? 0 : r.index_of(from)));
+					scope._end = recorder.spot_of(r.end < to ? r.end : to);
 					scopes.Add(scope);
 				}
 			}
@@ -317,16 +185,16 @@ namespace GDK
 			{
 				if (list.Length == 0)
 				{
-					post_saver(channel, v => v.on_g2search_g2_saver_receive_no_recorded_data(_handle, channel));
+					_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_no_recorded_data(_handle, channel));
 				}
 				else
 				{
-					post_saver(channel, v => v.on_g2search_g2_saver_receive_scope_list(_handle, channel, list, type));
+					_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_scope_list(_handle, channel, list, type));
 				}
 			}
 			else
 			{
-				post(channel, l => l.on_g2search_g2_receive_scope_list(_handle, channel, list, type));
+				_channels.post(channel, l => l.on_g2search_g2_receive_scope_list(_handle, channel, list, type));
 			}
 			return true;
 		}
@@ -339,7 +207,7 @@ namespace GDK
 			{
 				return false;
 			}
-			DateTime t = time_of(spot);
+			DateTime t = recorder.time_of(spot);
 			List<cursor> cursors = new List<cursor>();
 			foreach (int camera in s.cameras)
 			{
@@ -370,11 +238,11 @@ namespace GDK
 			}
 			if (cursors.Count == 0)
 			{
-				post(channel, l => l.on_g2search_g2_receive_notify_frame_not_found(_handle, channel, spot, precision));
+				_channels.post(channel, l => l.on_g2search_g2_receive_notify_frame_not_found(_handle, channel, spot, precision));
 				return true;
 			}
-			post(channel, l => l.on_g2search_g2_receive_notify_command_begin(_handle, channel, G2PLAYER.COMMAND_AND_SPEED.MOVE_TO_SPOT));
-			post(channel, l => l.on_g2search_g2_receive_notify_command_end(_handle, channel, G2PLAYER.COMMAND_AND_SPEED.MOVE_TO_SPOT));
+			_channels.post(channel, l => l.on_g2search_g2_receive_notify_command_begin(_handle, channel, G2PLAYER.COMMAND_AND_SPEED.MOVE_TO_SPOT));
+			_channels.post(channel, l => l.on_g2search_g2_receive_notify_command_end(_handle, channel, G2PLAYER.COMMAND_AND_SPEED.MOVE_TO_SPOT));
 			return true;
 		}
 
@@ -391,7 +259,7 @@ namespace GDK
 				return false;
 			}
 			s.has_scope = true;
-			s.scope_end = time_of(scope._end);
+			s.scope_end = recorder.time_of(scope._end);
 			return true;
 		}
 
@@ -409,7 +277,7 @@ namespace GDK
 				generation = ++s.play_generation;
 			}
 			G2PLAYER.COMMAND_AND_SPEED speed = command.speed;
-			post(channel, l => l.on_g2search_g2_receive_notify_play_speed_changed(_handle, channel, speed));
+			_channels.post(channel, l => l.on_g2search_g2_receive_notify_play_speed_changed(_handle, channel, speed));
 			recorder.post(() => play_step(channel, s, generation));
 			return true;
 		}
@@ -432,7 +300,7 @@ namespace GDK
 		// Hands over one frame (the earliest among the cameras), then posts the next step.
 		void play_step(int channel, session s, int generation)
 		{
-			g2search_g2_listener l = _listener;
+			g2search_g2_listener l = _channels.listener;
 			cursor next = null;
 			lock (_lock)
 			{
@@ -470,36 +338,8 @@ namespace GDK
 				next.recording++;
 				next.frame = 0;
 			}
-			deliver(r, index, (ref G2FRAME f) => l.on_g2search_g2_receive_frame_data(_handle, channel, ref f));
+recorder.			deliver(r, index, (ref G2FRAME f) => l.on_g2search_g2_receive_frame_data(_handle, channel, ref f));
 			recorder.post(() => play_step(channel, s, generation));
-		}
-
-		internal delegate void frame_callback(ref G2FRAME frame);
-
-		// G2FRAME of frame index of the recording, its payload in native memory for the call
-		internal static void deliver(recorder_recording r, int index, frame_callback call)
-		{
-			byte[] payload = r.frames[index];
-			IntPtr data = Marshal.AllocHGlobal(payload.Length);
-			try
-			{
-				Marshal.Copy(payload, 0, data, payload.Length);
-				G2FRAME frame = new G2FRAME();
-				frame._channel = r.camera;
-				frame._type = (int)(r.is_key(index) ? G2FRAME.TYPE.I_FRAME : G2FRAME.TYPE.P_FRAME);
-				frame._decoder = (int)(r.hevc ? G2DECODER_CODEC.TYPE.HEVC : G2DECODER_CODEC.TYPE.H264);
-				frame._local_time = (G2TIME)r.time_of(index);
-				frame._spot = spot_of(r, index);
-				frame._width = (ushort)r.width;
-				frame._height = (ushort)r.height;
-				frame._data = data;
-				frame._index._data_size = (uint)payload.Length;
-				call(ref frame);
-			}
-			finally
-			{
-				Marshal.FreeHGlobal(data);
-			}
 		}
 
 		public bool set_invoke_saver(int channel, g2search_g2_listener_saver saver)
@@ -510,22 +350,13 @@ namespace GDK
 				return false;
 			}
 			s.saver = saver;
-			post_saver(channel, v => v.on_g2search_g2_saver_connected(_handle, channel));
+			_channels.post_saver(channel, v => v.on_g2search_g2_saver_connected(_handle, channel));
 			return true;
 		}
 
 		public bool set_revoke_saver(int channel)
 		{
-			lock (_lock)
-			{
-				session s;
-				if (!_sessions.TryGetValue(channel, out s))
-				{
-					return false;
-				}
-				s.saver = null;
-				return true;
-			}
+			return _channels.revoke_saver(channel);
 		}
 
 		public bool get_product_info(int channel, out G2_PRODUCT_INFO info)
@@ -589,14 +420,7 @@ namespace GDK
 
 		public bool get_authority(int channel, out G2RAS_AUTHORITY authority)
 		{
-			authority = new G2RAS_AUTHORITY();
-			if (connected(channel) == null)
-			{
-				return false;
-			}
-			authority.set_authority(G2RAS_AUTHORITY.TYPE.AUTHORITY_SEARCH);
-			authority.set_authority(G2RAS_AUTHORITY.TYPE.AUTHORITY_CLIP_COPY);
-			return true;
+			return _channels.get_authority(channel, out authority);
 		}
 
 		public bool get_server_network_info(int channel, out G2SERVER_NETWORK_INFO info)
@@ -639,24 +463,15 @@ namespace GDK
 			{
 				return false;
 			}
-			DateTime from = time_of(scope._begin);
-			DateTime to = time_of(scope._end);
+			DateTime from = recorder.time_of(scope._begin);
+			DateTime to = recorder.time_of(scope._end);
 			recorder_recording r = recordings_of(cameras[0]).Find(x => x.start <= from && from < x.end);
 			if (r == null)
 			{
 				return false;
 			}
-			int first = r.index_of(from);
-			while (first > 0 && !r.is_key(first))
-			{
-				first--;
-			}
-			List<byte[]> units = new List<byte[]>();
-			for (int i = first; i < r.frames.Count && r.time_of(i) < to; i++)
-			{
-				units.Add(r.frames[i]);
-			}
-			byte[] clip = clip_container_writer.write(units, r.hevc, r.fps, r.time_of(first), r.camera);
+			int first, last;
+			byte[] clip = r.clip(from, to, out first, out last);
 			if ((ulong)clip.Length > free_space)
 			{
 				return false;
@@ -680,7 +495,7 @@ namespace GDK
 				return false;
 			}
 			G2CLIPCOPY_SIZE_INFO info = s.clip_size_info;
-			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_size(_handle, channel, G2CLIPCOPY_STATUS.TYPE.FULL_COPIABLE, ref info, 100));
+			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_size(_handle, channel, G2CLIPCOPY_STATUS.TYPE.FULL_COPIABLE, ref info, 100));
 			return true;
 		}
 
@@ -715,32 +530,18 @@ namespace GDK
 				s.clip_copying = true;
 				clip = s.clip;
 			}
-			const int chunk = 64 * 1024;
-			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_section_begin(_handle, channel, 0, 1));
-			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_started(_handle, channel, G2CLIPCOPY_JOB.TYPE.FORMAT_STORAGE, 0, 1));
-			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_finished(_handle, channel, G2CLIPCOPY_JOB.TYPE.FORMAT_STORAGE, 0, 1));
-			for (int offset = 0; offset < clip.Length; offset += chunk)
+			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_section_begin(_handle, channel, 0, 1));
+			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_started(_handle, channel, G2CLIPCOPY_JOB.TYPE.FORMAT_STORAGE, 0, 1));
+			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_finished(_handle, channel, G2CLIPCOPY_JOB.TYPE.FORMAT_STORAGE, 0, 1));
+			for (int offset = 0; offset < clip.Length; offset += recorder.chunk_size)
 			{
 				int at = offset;
-				int size = Math.Min(chunk, clip.Length - at);
-				uint progress = (uint)((long)(at + size) * 100 / clip.Length);
-				post_saver(channel, v =>
-				{
-					IntPtr data = Marshal.AllocHGlobal(size);
-					try
-					{
-						Marshal.Copy(clip, at, data, size);
-						v.on_g2search_g2_saver_receive_clipcopy_data(_handle, channel, (ulong)at, (uint)size, data, progress);
-					}
-					finally
-					{
-						Marshal.FreeHGlobal(data);
-					}
-				});
+				_channels.post_saver(channel, v => recorder.chunk(clip, at, (data, size, progress) =>
+					v.on_g2search_g2_saver_receive_clipcopy_data(_handle, channel, (ulong)at, (uint)size, data, (uint)progress)));
 			}
-			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_section_end(_handle, channel, 0, 1));
-			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_started(_handle, channel, G2CLIPCOPY_JOB.TYPE.FINALIZE, 0, 1));
-			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_finished(_handle, channel, G2CLIPCOPY_JOB.TYPE.FINALIZE, 0, 1));
+			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_section_end(_handle, channel, 0, 1));
+			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_started(_handle, channel, G2CLIPCOPY_JOB.TYPE.FINALIZE, 0, 1));
+			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_finished(_handle, channel, G2CLIPCOPY_JOB.TYPE.FINALIZE, 0, 1));
 			return true;
 		}
 	}

@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -65,6 +66,24 @@ namespace GDK
 		{
 			return frames != null && _keys[index];
 		}
+		// the clip of from..to in the clip container: the frames first (the key frame at or before
+		// from) to last (the last one before to)
+		public byte[] clip(DateTime from, DateTime to, out int first, out int last)
+		{
+			first = index_of(from);
+			while (first > 0 && !is_key(first))
+			{
+				first--;
+			}
+			List<byte[]> units = new List<byte[]>();
+			last = first;
+			for (int i = first; i < frames.Count && time_of(i) < to; i++)
+			{
+				units.Add(frames[i]);
+				last = i;
+			}
+			return clip_container_writer.write(units, hevc, fps, time_of(first), camera);
+		}
 		// picture size, asked of ffprobe once
 		public int width
 		{
@@ -96,8 +115,168 @@ namespace GDK
 		}
 	}
 
+	internal class recorder_session<V> where V : class
+	{
+		public bool connected;
+		public V saver;
+	}
+
+	// The listener and the sessions (by channel) of a search object, g2search or g2search_g2.
+	internal sealed class recorder_channels<L, V, S> where L : class where V : class where S : recorder_session<V>
+	{
+		static int _next_channel;
+		readonly object _lock = new object();
+		readonly Dictionary<int, S> _sessions = new Dictionary<int, S>();
+		public L listener;
+
+		public void clear()
+		{
+			lock (_lock)
+			{
+				_sessions.Clear();
+				listener = null;
+			}
+		}
+
+		// Returns the channel at once; the outcome follows 50 ms later (the login round trip, so the
+		// caller has stored the channel by then) as connected, or refused with the reason.
+		public int connect(S s, G2NETWORK_INFO info, Action<L, int> connected, Action<L, int, G2DISCONNECT_REASON.TYPE> refused)
+		{
+			int channel = Interlocked.Increment(ref _next_channel);
+			lock (_lock)
+			{
+				_sessions[channel] = s;
+			}
+			G2DISCONNECT_REASON.TYPE? reason = recorder.check_connect(info._address, info._user_id, info._password);
+			recorder.post(() =>
+			{
+				L l;
+				lock (_lock)
+				{
+					l = listener;
+					if (reason == null)
+					{
+						s.connected = _sessions.ContainsKey(channel);
+					}
+					else
+					{
+						_sessions.Remove(channel);
+					}
+				}
+				if (l != null && reason != null)
+				{
+					refused(l, channel, reason.Value);
+				}
+				else if (l != null && s.connected)
+				{
+					connected(l, channel);
+				}
+			}, 50);
+			return channel;
+		}
+
+		public bool is_open(int channel)
+		{
+			lock (_lock)
+			{
+				return _sessions.ContainsKey(channel);
+			}
+		}
+
+		// ends the session; its saver, then the listener (while one is set) hear of it
+		public bool disconnect(int channel, Action<V> saver_gone, Action<L> gone)
+		{
+			S s;
+			lock (_lock)
+			{
+				if (!_sessions.TryGetValue(channel, out s))
+				{
+					return false;
+				}
+				_sessions.Remove(channel);
+			}
+			L l = listener;
+			V saver = s.saver;
+			recorder.post(() =>
+			{
+				if (saver != null)
+				{
+					saver_gone(saver);
+				}
+				if (l != null && listener != null)
+				{
+					gone(l);
+				}
+			});
+			return true;
+		}
+
+		public S connected(int channel)
+		{
+			lock (_lock)
+			{
+				S s;
+				return _sessions.TryGetValue(channel, out s) && s.connected ? s : null;
+			}
+		}
+
+		// posts a call to the listener unless the session has gone meanwhile
+		public void post(int channel, Action<L> call)
+		{
+			recorder.post(() =>
+			{
+				L l = listener;
+				if (l != null && connected(channel) != null)
+				{
+					call(l);
+				}
+			});
+		}
+
+		// posts a call to the saver unless the session or the saver has gone meanwhile
+		public void post_saver(int channel, Action<V> call)
+		{
+			recorder.post(() =>
+			{
+				S s = connected(channel);
+				if (s != null && s.saver != null)
+				{
+					call(s.saver);
+				}
+			});
+		}
+
+		public bool revoke_saver(int channel)
+		{
+			lock (_lock)
+			{
+				S s;
+				if (!_sessions.TryGetValue(channel, out s))
+				{
+					return false;
+				}
+				s.saver = null;
+				return true;
+			}
+		}
+
+		// a connected session may search and copy clips
+		public bool get_authority(int channel, out G2RAS_AUTHORITY authority)
+		{
+			authority = new G2RAS_AUTHORITY();
+			if (connected(channel) == null)
+			{
+				return false;
+			}
+			authority.set_authority(G2RAS_AUTHORITY.TYPE.AUTHORITY_SEARCH);
+			authority.set_authority(G2RAS_AUTHORITY.TYPE.AUTHORITY_CLIP_COPY);
+			return true;
+		}
+	}
+
 	internal static class recorder
 	{
+		public const int chunk_size = 64 * 1024;
 		static readonly object _lock = new object();
 		static readonly Queue<Action> _queue = new Queue<Action>();
 		static Thread _thread;
@@ -313,6 +492,77 @@ namespace GDK
 				}
 			}
 			return false;
+		}
+
+		public static List<int> cameras_of(uint bits)
+		{
+			List<int> cameras = new List<int>();
+			for (int i = 0; i < 32; i++)
+			{
+				if ((bits & (1u << i)) != 0)
+				{
+					cameras.Add(i);
+				}
+			}
+			return cameras;
+		}
+
+		public static G2SPOT spot_of(DateTime t)
+		{
+			G2SPOT spot = new G2SPOT();
+			spot._time = (G2TIME)t;
+			spot._tick = (uint)t.Millisecond;
+			return spot;
+		}
+
+		public static DateTime time_of(G2SPOT spot)
+		{
+			return ((DateTime)spot._time).AddMilliseconds(spot._tick);
+		}
+
+		// calls call with bytes[at, at + size) copied to native memory, freed afterwards
+		static void native(byte[] bytes, int at, int size, Action<IntPtr> call)
+		{
+			IntPtr data = Marshal.AllocHGlobal(size);
+			try
+			{
+				Marshal.Copy(bytes, at, data, size);
+				call(data);
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(data);
+			}
+		}
+
+		public delegate void frame_callback(ref G2FRAME frame);
+
+		// G2FRAME of frame index of the recording, its payload in native memory for the call
+		public static void deliver(recorder_recording r, int index, frame_callback call)
+		{
+			byte[] payload = r.frames[index];
+			native(payload, 0, payload.Length, data =>
+			{
+				G2FRAME frame = new G2FRAME();
+				frame._channel = r.camera;
+				frame._type = (int)(r.is_key(index) ? G2FRAME.TYPE.I_FRAME : G2FRAME.TYPE.P_FRAME);
+				frame._decoder = (int)(r.hevc ? G2DECODER_CODEC.TYPE.HEVC : G2DECODER_CODEC.TYPE.H264);
+				frame._local_time = (G2TIME)r.time_of(index);
+				frame._spot = spot_of(r.time_of(index));
+				frame._width = (ushort)r.width;
+				frame._height = (ushort)r.height;
+				frame._data = data;
+				frame._index._data_size = (uint)payload.Length;
+				call(ref frame);
+			});
+		}
+
+		// the clip's chunk at offset at in native memory for the call, with its size and the percent
+		// of the clip copied with it
+		public static void chunk(byte[] clip, int at, Action<IntPtr, int, int> call)
+		{
+			int size = Math.Min(chunk_size, clip.Length - at);
+			native(clip, at, size, data => call(data, size, (int)((long)(at + size) * 100 / clip.Length)));
 		}
 
 		// runs callback on the stand-in's own dispatcher thread (one thread, FIFO), never inline
