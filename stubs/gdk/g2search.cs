@@ -342,8 +342,7 @@ namespace GDK
 			G2CLIPCOPY_STATUS.TYPE status = s.clip_status;
 			G2TIME begin = s.clip_begin;
 			G2TIME end = s.clip_end;
-			G2CLIPCOPY_SIZE_INFO info = new G2CLIPCOPY_SIZE_INFO();
-			info.set(new ulong[] { size });
+			G2CLIPCOPY_SIZE_INFO info = recorder.size_info(s.clip);
 			_channels.post_saver(channel, v => v.on_g2search_saver_receive_clipcopy_size(_handle, channel, status, size, begin, end, ref info));
 			return true;
 		}

@@ -432,9 +432,10 @@ recorder.			deliver(r, index, (ref G2FRAME f) => l.on_g2search_g2_receive_frame_
 				return false;
 			}
 			// port unity: every service on the port that was connected to
-			for (int i = 0; i < (int)G2SERVER_NETWORK_INFO.PORT_TYPE.MAX_PORT_INDEX; i++)
+			info._ports = new ushort[(int)G2SERVER_NETWORK_INFO.PORT_TYPE.MAX_PORT_INDEX];
+			for (int i = 0; i < info._ports.Length; i++)
 			{
-				info.set_port((G2SERVER_NETWORK_INFO.PORT_TYPE)i, s.port);
+				info._ports[i] = (ushort)s.port;
 			}
 			return true;
 		}
@@ -442,16 +443,8 @@ recorder.			deliver(r, index, (ref G2FRAME f) => l.on_g2search_g2_receive_frame_
 		// the cameras that have recordings
 		public bool request_clipcopy_enable_channelset(int channel, out g2channel_set channels)
 		{
-			channels = new g2channel_set();
-			if (connected(channel) == null)
-			{
-				return false;
-			}
-			foreach (recorder_recording r in recorder.recordings())
-			{
-				channels.set(r.camera);
-			}
-			return true;
+			channels = new g2channel_set(recorder.recordings().ConvertAll(r => r.camera).ToArray());
+			return connected(channel) != null;
 		}
 
 		// Measures at once: the clip of the scope (from the key frame at or before its begin to its
@@ -476,8 +469,7 @@ recorder.			deliver(r, index, (ref G2FRAME f) => l.on_g2search_g2_receive_frame_
 			{
 				return false;
 			}
-			G2CLIPCOPY_SIZE_INFO info = new G2CLIPCOPY_SIZE_INFO();
-			info.set(new ulong[] { (ulong)clip.Length });
+			G2CLIPCOPY_SIZE_INFO info = recorder.size_info(clip);
 			lock (_lock)
 			{
 				s.clip = clip;

@@ -268,8 +268,7 @@ namespace GDK
 			{
 				return false;
 			}
-			authority.set_authority(G2RAS_AUTHORITY.TYPE.AUTHORITY_SEARCH);
-			authority.set_authority(G2RAS_AUTHORITY.TYPE.AUTHORITY_CLIP_COPY);
+			authority._authority = (int)(G2RAS_AUTHORITY.TYPE.AUTHORITY_SEARCH | G2RAS_AUTHORITY.TYPE.AUTHORITY_CLIP_COPY);
 			return true;
 		}
 	}
@@ -287,6 +286,16 @@ namespace GDK
 		public static string folder()
 		{
 			return Environment.GetEnvironmentVariable("G2_RECORDER_DIR");
+		}
+
+		// a clip is delivered as one slice
+		public static G2CLIPCOPY_SIZE_INFO size_info(byte[] clip)
+		{
+			G2CLIPCOPY_SIZE_INFO info = new G2CLIPCOPY_SIZE_INFO();
+			info._info = new G2PLAY_CLIPCOPY_SIZE[G2CLIPCOPY_SIZE_INFO.MAX_SLICE];
+			info._info[0]._size = (uint)clip.Length;
+			info._info_len = 1;
+			return info;
 		}
 
 		// null when the connection is accepted; otherwise the reason to report

@@ -15,17 +15,6 @@ namespace GDK
 		public G2PLAY_CLIPCOPY_SIZE[] _info;
 		public uint _info_len;
 
-		/// <summary>
-		/// One entry per size, up to MAX_SLICE; each _size must fit a uint.
-		/// </summary>
-		public void set(ulong[] sizes)
-		{
-			_info = new G2PLAY_CLIPCOPY_SIZE[MAX_SLICE];
-			_info_len = (uint)System.Math.Min(sizes.Length, MAX_SLICE);
-			for (int i = 0; i < _info_len; i++)
-				_info[i]._size = (uint)sizes[i];
-		}
-
 		public bool empty()
 		{
 			return _info == null || _info_len == 0;

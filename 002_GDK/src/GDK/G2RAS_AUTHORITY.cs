@@ -20,11 +20,6 @@ namespace GDK
 
 		public int level { get { return _level; } }
 
-		public void set_authority(TYPE authority)
-		{
-			_authority |= (int)authority;
-		}
-
 		public bool is_authority(TYPE authority)
 		{
 			return (_authority & (int)authority) != 0;

@@ -25,13 +25,6 @@ namespace GDK
 
 		public G2SSL_STATE.TYPE SSL_state { get { return (G2SSL_STATE.TYPE)_ssl_state; } }
 
-		public void set_port(PORT_TYPE type, int port)
-		{
-			if (_ports == null)
-				_ports = new ushort[(int)PORT_TYPE.MAX_PORT_INDEX];
-			_ports[(int)type] = (ushort)port;
-		}
-
 		/// <summary>
 		/// 0 when the port is not known.
 		/// </summary>

@@ -12,21 +12,13 @@ namespace GDK
 		public g2channel_set(params int[] channels)
 		{
 			foreach (int channel in channels)
-				set(channel);
+				if (!_channels.Contains(channel))
+					_channels.Add(channel);
 		}
 
 		public g2channel_set(ref G2CHANNEL_SET set)
 			: this(set.to())
 		{
-		}
-
-		/// <summary>
-		/// Adds channel unless it is in the set already.
-		/// </summary>
-		public void set(int channel)
-		{
-			if (!_channels.Contains(channel))
-				_channels.Add(channel);
 		}
 
 		public int[] to()
