@@ -20,9 +20,10 @@
 //   set_invoke_saver      -> on_..._saver_connected
 //   request_scope_list 1  -> on_..._saver_receive_scope_list(scopes, 1), or
 //                            on_..._saver_receive_no_recorded_data when nothing is recorded
-//   request_clipcopy_measure_size measures at once (the clip is written by clip_container_writer)
-//   request_clipcopy_size -> on_..._saver_receive_clipcopy_size(FULL_COPIABLE, size info, 100)
-//                            while a measured clip waits to be copied; nothing afterwards
+//                            (recorder_search.clip_scope)
+//   request_clipcopy_measure_size measures at once (recorder_search.clip_measure)
+//   request_clipcopy_size -> on_..._saver_receive_clipcopy_size(the measured status, size info,
+//                            100) while a measured clip waits to be copied; nothing afterwards
 //   request_clipcopy_data -> section_begin(0,1), job_started/finished(FORMAT_STORAGE,0,1),
 //                            clipcopy_data chunks, section_end(0,1), job_started/finished(FINALIZE,0,1)
 using System;
@@ -30,10 +31,8 @@ using System.Collections.Generic;
 
 namespace GDK
 {
-	public partial class g2search_g2
+	public partial class g2search_g2 : recorder_search<g2search_g2_listener, g2search_g2_listener_saver>
 	{
-		static int _next_handle;
-
 		sealed class cursor
 		{
 			public List<recorder_recording> recordings;
@@ -50,28 +49,27 @@ namespace GDK
 			public List<cursor> cursors = new List<cursor>();
 			public int play_generation;
 			public bool playing;
-			public byte[] clip;
 			public bool clip_copying;
-			public G2CLIPCOPY_SIZE_INFO clip_size_info;
 		}
 
-		readonly int _handle = System.Threading.Interlocked.Increment(ref _next_handle);
-		readonly object _lock = new object();
-		readonly recorder_channels<g2search_g2_listener, g2search_g2_listener_saver, session> _channels = new recorder_channels<g2search_g2_listener, g2search_g2_listener_saver, session>();
-
-		public void set_listener(g2search_g2_listener listener)
+		internal override void on_connected(g2search_g2_listener listener, int channel)
 		{
-			_channels.listener = listener;
+			listener.on_g2search_g2_connected(_handle, channel);
 		}
 
-		public bool startup(int reserved)
+		internal override void on_disconnected(g2search_g2_listener listener, int channel, G2DISCONNECT_REASON.TYPE reason)
 		{
-			return true;
+			listener.on_g2search_g2_disconnected(_handle, channel, reason);
 		}
 
-		public void cleanup()
+		internal override void on_saver_connected(g2search_g2_listener_saver saver, int channel)
 		{
-			_channels.clear();
+			saver.on_g2search_g2_saver_connected(_handle, channel);
+		}
+
+		internal override void on_saver_disconnected(g2search_g2_listener_saver saver, int channel)
+		{
+			saver.on_g2search_g2_saver_disconnected(_handle, channel, G2DISCONNECT_REASON.TYPE.NORMAL);
 		}
 
 		// Returns the channel at once; the outcome follows as connected or disconnected.
@@ -80,24 +78,12 @@ namespace GDK
 			res = new G2CONNECT_RES();
 			session s = new session();
 			s.port = info._ports == null ? 0 : info._ports[(int)G2NETWORK_INFO.PORT_TYPE.SEARCH_PORT];
-			return _channels.connect(s, info, (l, channel) => l.on_g2search_g2_connected(_handle, channel),
-				(l, channel, reason) => l.on_g2search_g2_disconnected(_handle, channel, reason));
-		}
-
-		public bool is_disconnectable(int channel)
-		{
-			return _channels.is_open(channel);
-		}
-
-		public bool disconnect(int channel)
-		{
-			return _channels.disconnect(channel, v => v.on_g2search_g2_saver_disconnected(_handle, channel, G2DISCONNECT_REASON.TYPE.NORMAL),
-				l => l.on_g2search_g2_disconnected(_handle, channel, G2DISCONNECT_REASON.TYPE.NORMAL));
+			return connect(s, info);
 		}
 
 		session connected(int channel)
 		{
-			return _channels.connected(channel);
+			return (session)session_of(channel);
 		}
 
 		static List<recorder_recording> recordings_of(int camera)
@@ -151,7 +137,7 @@ namespace GDK
 				}
 			}
 			G2SPOT[] list = spots.ToArray();
-			_channels.post(channel, l => l.on_g2search_g2_receive_spot_list(_handle, channel, list));
+			post(channel, l => l.on_g2search_g2_receive_spot_list(_handle, channel, list));
 			return true;
 		}
 
@@ -163,38 +149,22 @@ namespace GDK
 			{
 				return false;
 			}
-			DateTime from = (DateTime)begin;
-			DateTime to = (DateTime)end;
-			List<G2SCOPE> scopes = new List<G2SCOPE>();
-			foreach (int camera in recorder.cameras_of(channels.to_uint32()))
-			{
-				foreach (recorder_recording r in recordings_of(camera))
-				{
-					if (r.end <= from || r.start >= to)
-					{
-						continue;
-					}
-					G2SCOPE scope = new G2SCOPE();
-					scope._begin = recorder.spot_of(r.time_of(r.start >= from ? 0 : r.index_of(from)));
-					scope._end = recorder.spot_of(r.end < to ? r.end : to);
-					scopes.Add(scope);
-				}
-			}
-			G2SCOPE[] list = scopes.ToArray();
+			List<int> cameras = recorder.cameras_of(channels.to_uint32());
+			G2SCOPE[] list = type == 1 ? clip_scope(s, cameras, (DateTime)begin, (DateTime)end) : recorder.scopes(cameras, (DateTime)begin, (DateTime)end);
 			if (type == 1)
 			{
 				if (list.Length == 0)
 				{
-					_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_no_recorded_data(_handle, channel));
+					post_saver(channel, v => v.on_g2search_g2_saver_receive_no_recorded_data(_handle, channel));
 				}
 				else
 				{
-					_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_scope_list(_handle, channel, list, type));
+					post_saver(channel, v => v.on_g2search_g2_saver_receive_scope_list(_handle, channel, list, type));
 				}
 			}
 			else
 			{
-				_channels.post(channel, l => l.on_g2search_g2_receive_scope_list(_handle, channel, list, type));
+				post(channel, l => l.on_g2search_g2_receive_scope_list(_handle, channel, list, type));
 			}
 			return true;
 		}
@@ -221,11 +191,7 @@ namespace GDK
 					cursor c = new cursor();
 					c.recordings = list;
 					c.recording = k;
-					c.frame = list[k].start >= t ? 0 : list[k].index_of(t);
-					while (c.frame > 0 && !list[k].is_key(c.frame))
-					{
-						c.frame--;
-					}
+					c.frame = list[k].key_at_or_before(t);
 					cursors.Add(c);
 					break;
 				}
@@ -238,11 +204,11 @@ namespace GDK
 			}
 			if (cursors.Count == 0)
 			{
-				_channels.post(channel, l => l.on_g2search_g2_receive_notify_frame_not_found(_handle, channel, spot, precision));
+				post(channel, l => l.on_g2search_g2_receive_notify_frame_not_found(_handle, channel, spot, precision));
 				return true;
 			}
-			_channels.post(channel, l => l.on_g2search_g2_receive_notify_command_begin(_handle, channel, G2PLAYER.COMMAND_AND_SPEED.MOVE_TO_SPOT));
-			_channels.post(channel, l => l.on_g2search_g2_receive_notify_command_end(_handle, channel, G2PLAYER.COMMAND_AND_SPEED.MOVE_TO_SPOT));
+			post(channel, l => l.on_g2search_g2_receive_notify_command_begin(_handle, channel, G2PLAYER.COMMAND_AND_SPEED.MOVE_TO_SPOT));
+			post(channel, l => l.on_g2search_g2_receive_notify_command_end(_handle, channel, G2PLAYER.COMMAND_AND_SPEED.MOVE_TO_SPOT));
 			return true;
 		}
 
@@ -277,7 +243,7 @@ namespace GDK
 				generation = ++s.play_generation;
 			}
 			G2PLAYER.COMMAND_AND_SPEED speed = command.speed;
-			_channels.post(channel, l => l.on_g2search_g2_receive_notify_play_speed_changed(_handle, channel, speed));
+			post(channel, l => l.on_g2search_g2_receive_notify_play_speed_changed(_handle, channel, speed));
 			recorder.post(() => play_step(channel, s, generation));
 			return true;
 		}
@@ -300,7 +266,7 @@ namespace GDK
 		// Hands over one frame (the earliest among the cameras), then posts the next step.
 		void play_step(int channel, session s, int generation)
 		{
-			g2search_g2_listener l = _channels.listener;
+			g2search_g2_listener l = _listener;
 			cursor next = null;
 			lock (_lock)
 			{
@@ -338,89 +304,24 @@ namespace GDK
 				next.recording++;
 				next.frame = 0;
 			}
-recorder.			deliver(r, index, (ref G2FRAME f) => l.on_g2search_g2_receive_frame_data(_handle, channel, ref f));
+			recorder.deliver(r, index, (ref G2FRAME f) => l.on_g2search_g2_receive_frame_data(_handle, channel, ref f));
 			recorder.post(() => play_step(channel, s, generation));
-		}
-
-		public bool set_invoke_saver(int channel, g2search_g2_listener_saver saver)
-		{
-			session s = connected(channel);
-			if (s == null)
-			{
-				return false;
-			}
-			s.saver = saver;
-			_channels.post_saver(channel, v => v.on_g2search_g2_saver_connected(_handle, channel));
-			return true;
-		}
-
-		public bool set_revoke_saver(int channel)
-		{
-			return _channels.revoke_saver(channel);
-		}
-
-		public bool get_product_info(int channel, out G2_PRODUCT_INFO info)
-		{
-			info = new G2_PRODUCT_INFO();
-			if (connected(channel) == null)
-			{
-				return false;
-			}
-			info.name._string = clip_container_writer.product_name;
-			info.version_hw._string = clip_container_writer.hardware_version;
-			info.version_sw._string = clip_container_writer.firmware_version;
-			info.version_build._string = clip_container_writer.build_version;
-			info.type = (int)G2_PRODUCT_INFO.TYPE.NVR;
-			info.is_NVR = true;
-			info.is_search_version_G2 = true;
-			info.is_port_unity = true;
-			get_remote_search_caps(channel, out info.remote_search);
-			get_remote_clipcopy_caps(channel, out info.remote_clip_copy);
-			return true;
-		}
-
-		static int camera_count()
-		{
-			int count = 0;
-			foreach (recorder_recording r in recorder.recordings())
-			{
-				count = Math.Max(count, r.camera + 1);
-			}
-			return count;
 		}
 
 		public bool get_remote_search_caps(int channel, out G2_PRODUCT_INFO_CAPS.REMOTE_SEARCH caps)
 		{
-			caps = new G2_PRODUCT_INFO_CAPS.REMOTE_SEARCH();
-			if (connected(channel) == null)
-			{
-				return false;
-			}
-			caps.version = (int)G2_PRODUCT_INFO_CAPS.REMOTE_SEARCH.VERSION.G2;
-			caps.tick_type = (int)G2_PRODUCT_INFO_CAPS.REMOTE_SEARCH.TICK_TYPE.MILLISECOND;
-			caps.stream_count = camera_count();
-			caps.base_channel = 0;
-			return true;
+			G2_PRODUCT_INFO info;
+			bool ok = get_product_info(channel, out info);
+			caps = info.remote_search;
+			return ok;
 		}
 
 		public bool get_remote_clipcopy_caps(int channel, out G2_PRODUCT_INFO_CAPS.REMOTE_CLIP_COPY caps)
 		{
-			caps = new G2_PRODUCT_INFO_CAPS.REMOTE_CLIP_COPY();
-			if (connected(channel) == null)
-			{
-				return false;
-			}
-			caps.version = (int)G2_PRODUCT_INFO_CAPS.REMOTE_CLIP_COPY.VERSION.G2;
-			caps.available_channels = camera_count();
-			caps.player_exclude = true;
-			caps.player_exist = false;
-			caps.partial_clip = true;
-			return true;
-		}
-
-		public bool get_authority(int channel, out G2RAS_AUTHORITY authority)
-		{
-			return _channels.get_authority(channel, out authority);
+			G2_PRODUCT_INFO info;
+			bool ok = get_product_info(channel, out info);
+			caps = info.remote_clip_copy;
+			return ok;
 		}
 
 		public bool get_server_network_info(int channel, out G2SERVER_NETWORK_INFO info)
@@ -447,34 +348,17 @@ recorder.			deliver(r, index, (ref G2FRAME f) => l.on_g2search_g2_receive_frame_
 			return connected(channel) != null;
 		}
 
-		// Measures at once: the clip of the scope (from the key frame at or before its begin to its
-		// end) of the first camera of the list is written now, and copied by request_clipcopy_data.
+		// Measures at once in the cameras of the list; the clip is copied by request_clipcopy_data.
 		public bool request_clipcopy_measure_size(int channel, g2channel_set channels, ref G2SCOPE scope, ulong free_space, int[] cameras, bool include_player, ulong slice_size, bool reserved1, bool reserved2, string player_path, uint player_size)
 		{
 			session s = connected(channel);
-			if (s == null || s.saver == null || cameras == null || cameras.Length == 0)
+			if (s == null || s.saver == null || cameras == null || !clip_measure(s, new List<int>(cameras), scope, free_space))
 			{
 				return false;
 			}
-			DateTime from = recorder.time_of(scope._begin);
-			DateTime to = recorder.time_of(scope._end);
-			recorder_recording r = recordings_of(cameras[0]).Find(x => x.start <= from && from < x.end);
-			if (r == null)
-			{
-				return false;
-			}
-			int first, last;
-			byte[] clip = r.clip(from, to, out first, out last);
-			if ((ulong)clip.Length > free_space)
-			{
-				return false;
-			}
-			G2CLIPCOPY_SIZE_INFO info = recorder.size_info(clip);
 			lock (_lock)
 			{
-				s.clip = clip;
 				s.clip_copying = false;
-				s.clip_size_info = info;
 			}
 			return true;
 		}
@@ -486,8 +370,9 @@ recorder.			deliver(r, index, (ref G2FRAME f) => l.on_g2search_g2_receive_frame_
 			{
 				return false;
 			}
-			G2CLIPCOPY_SIZE_INFO info = s.clip_size_info;
-			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_size(_handle, channel, G2CLIPCOPY_STATUS.TYPE.FULL_COPIABLE, ref info, 100));
+			G2CLIPCOPY_SIZE_INFO info = recorder.size_info(s.clip);
+			G2CLIPCOPY_STATUS.TYPE status = s.clip_status;
+			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_size(_handle, channel, status, ref info, 100));
 			return true;
 		}
 
@@ -504,7 +389,7 @@ recorder.			deliver(r, index, (ref G2FRAME f) => l.on_g2search_g2_receive_frame_
 			{
 				return false;
 			}
-			info = s.clip_size_info;
+			info = recorder.size_info(s.clip);
 			return true;
 		}
 
@@ -522,18 +407,18 @@ recorder.			deliver(r, index, (ref G2FRAME f) => l.on_g2search_g2_receive_frame_
 				s.clip_copying = true;
 				clip = s.clip;
 			}
-			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_section_begin(_handle, channel, 0, 1));
-			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_started(_handle, channel, G2CLIPCOPY_JOB.TYPE.FORMAT_STORAGE, 0, 1));
-			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_finished(_handle, channel, G2CLIPCOPY_JOB.TYPE.FORMAT_STORAGE, 0, 1));
+			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_section_begin(_handle, channel, 0, 1));
+			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_started(_handle, channel, G2CLIPCOPY_JOB.TYPE.FORMAT_STORAGE, 0, 1));
+			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_finished(_handle, channel, G2CLIPCOPY_JOB.TYPE.FORMAT_STORAGE, 0, 1));
 			for (int offset = 0; offset < clip.Length; offset += recorder.chunk_size)
 			{
 				int at = offset;
-				_channels.post_saver(channel, v => recorder.chunk(clip, at, (data, size, progress) =>
+				post_saver(channel, v => recorder.chunk(clip, at, (data, size, progress) =>
 					v.on_g2search_g2_saver_receive_clipcopy_data(_handle, channel, (ulong)at, (uint)size, data, (uint)progress)));
 			}
-			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_section_end(_handle, channel, 0, 1));
-			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_started(_handle, channel, G2CLIPCOPY_JOB.TYPE.FINALIZE, 0, 1));
-			_channels.post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_finished(_handle, channel, G2CLIPCOPY_JOB.TYPE.FINALIZE, 0, 1));
+			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_section_end(_handle, channel, 0, 1));
+			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_started(_handle, channel, G2CLIPCOPY_JOB.TYPE.FINALIZE, 0, 1));
+			post_saver(channel, v => v.on_g2search_g2_saver_receive_clipcopy_job_finished(_handle, channel, G2CLIPCOPY_JOB.TYPE.FINALIZE, 0, 1));
 			return true;
 		}
 	}

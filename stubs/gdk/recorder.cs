@@ -66,15 +66,21 @@ namespace GDK
 		{
 			return frames != null && _keys[index];
 		}
+		// index of the key frame at or before t (the first frame when there is none)
+		public int key_at_or_before(DateTime t)
+		{
+			int i = index_of(t);
+			while (i > 0 && !is_key(i))
+			{
+				i--;
+			}
+			return i;
+		}
 		// the clip of from..to in the clip container: the frames first (the key frame at or before
 		// from) to last (the last one before to)
 		public byte[] clip(DateTime from, DateTime to, out int first, out int last)
 		{
-			first = index_of(from);
-			while (first > 0 && !is_key(first))
-			{
-				first--;
-			}
+			first = key_at_or_before(from);
 			List<byte[]> units = new List<byte[]>();
 			last = first;
 			for (int i = first; i < frames.Count && time_of(i) < to; i++)
@@ -119,28 +125,58 @@ namespace GDK
 	{
 		public bool connected;
 		public V saver;
+		// the clip copy: the cameras and span of the scope request, then the clip measured in it
+		public List<int> clip_cameras = new List<int>();
+		public DateTime clip_from;
+		public DateTime clip_to;
+		public byte[] clip;
+		public G2CLIPCOPY_STATUS.TYPE clip_status;
+		public DateTime clip_begin;
+		public DateTime clip_end;
 	}
 
-	// The listener and the sessions (by channel) of a search object, g2search or g2search_g2.
-	internal sealed class recorder_channels<L, V, S> where L : class where V : class where S : recorder_session<V>
+	// What g2search and g2search_g2 share: the handle, the listener and the sessions by channel,
+	// the calls that are alike in both, and the clip copy's scope and measure. Each class raises
+	// its own callbacks through the on_ members.
+	public abstract class recorder_search<L, V> where L : class where V : class
 	{
+		static int _next_handle;
 		static int _next_channel;
-		readonly object _lock = new object();
-		readonly Dictionary<int, S> _sessions = new Dictionary<int, S>();
-		public L listener;
+		internal readonly int _handle = Interlocked.Increment(ref _next_handle);
+		internal readonly object _lock = new object();
+		internal L _listener;
+		readonly Dictionary<int, recorder_session<V>> _sessions = new Dictionary<int, recorder_session<V>>();
 
-		public void clear()
+		internal abstract void on_connected(L listener, int channel);
+		internal abstract void on_disconnected(L listener, int channel, G2DISCONNECT_REASON.TYPE reason);
+		internal abstract void on_saver_disconnected(V saver, int channel);
+		internal virtual void on_saver_connected(V saver, int channel)
+		{
+		}
+
+		public void set_listener(L listener)
+		{
+			_listener = listener;
+		}
+
+		public bool startup(int reserved)
+		{
+			return true;
+		}
+
+		public void cleanup()
 		{
 			lock (_lock)
 			{
 				_sessions.Clear();
-				listener = null;
+				_listener = null;
 			}
 		}
 
-		// Returns the channel at once; the outcome follows 50 ms later (the login round trip, so the
-		// caller has stored the channel by then) as connected, or refused with the reason.
-		public int connect(S s, G2NETWORK_INFO info, Action<L, int> connected, Action<L, int, G2DISCONNECT_REASON.TYPE> refused)
+		// Returns the channel at once; the outcome follows 50 ms later (the login round trip) as
+		// connected, or refused with the reason. The delay makes it unlikely, not impossible, that
+		// the callback comes before the caller has stored the channel.
+		internal int connect(recorder_session<V> s, G2NETWORK_INFO info)
 		{
 			int channel = Interlocked.Increment(ref _next_channel);
 			lock (_lock)
@@ -153,7 +189,7 @@ namespace GDK
 				L l;
 				lock (_lock)
 				{
-					l = listener;
+					l = _listener;
 					if (reason == null)
 					{
 						s.connected = _sessions.ContainsKey(channel);
@@ -165,17 +201,17 @@ namespace GDK
 				}
 				if (l != null && reason != null)
 				{
-					refused(l, channel, reason.Value);
+					on_disconnected(l, channel, reason.Value);
 				}
 				else if (l != null && s.connected)
 				{
-					connected(l, channel);
+					on_connected(l, channel);
 				}
 			}, 50);
 			return channel;
 		}
 
-		public bool is_open(int channel)
+		public bool is_disconnectable(int channel)
 		{
 			lock (_lock)
 			{
@@ -184,9 +220,9 @@ namespace GDK
 		}
 
 		// ends the session; its saver, then the listener (while one is set) hear of it
-		public bool disconnect(int channel, Action<V> saver_gone, Action<L> gone)
+		public bool disconnect(int channel)
 		{
-			S s;
+			recorder_session<V> s;
 			lock (_lock)
 			{
 				if (!_sessions.TryGetValue(channel, out s))
@@ -195,38 +231,38 @@ namespace GDK
 				}
 				_sessions.Remove(channel);
 			}
-			L l = listener;
+			L l = _listener;
 			V saver = s.saver;
 			recorder.post(() =>
 			{
 				if (saver != null)
 				{
-					saver_gone(saver);
+					on_saver_disconnected(saver, channel);
 				}
-				if (l != null && listener != null)
+				if (l != null && _listener != null)
 				{
-					gone(l);
+					on_disconnected(l, channel, G2DISCONNECT_REASON.TYPE.NORMAL);
 				}
 			});
 			return true;
 		}
 
-		public S connected(int channel)
+		internal recorder_session<V> session_of(int channel)
 		{
 			lock (_lock)
 			{
-				S s;
+				recorder_session<V> s;
 				return _sessions.TryGetValue(channel, out s) && s.connected ? s : null;
 			}
 		}
 
 		// posts a call to the listener unless the session has gone meanwhile
-		public void post(int channel, Action<L> call)
+		internal void post(int channel, Action<L> call)
 		{
 			recorder.post(() =>
 			{
-				L l = listener;
-				if (l != null && connected(channel) != null)
+				L l = _listener;
+				if (l != null && session_of(channel) != null)
 				{
 					call(l);
 				}
@@ -234,11 +270,11 @@ namespace GDK
 		}
 
 		// posts a call to the saver unless the session or the saver has gone meanwhile
-		public void post_saver(int channel, Action<V> call)
+		internal void post_saver(int channel, Action<V> call)
 		{
 			recorder.post(() =>
 			{
-				S s = connected(channel);
+				recorder_session<V> s = session_of(channel);
 				if (s != null && s.saver != null)
 				{
 					call(s.saver);
@@ -246,11 +282,23 @@ namespace GDK
 			});
 		}
 
-		public bool revoke_saver(int channel)
+		public bool set_invoke_saver(int channel, V saver)
+		{
+			recorder_session<V> s = session_of(channel);
+			if (s == null)
+			{
+				return false;
+			}
+			s.saver = saver;
+			post_saver(channel, v => on_saver_connected(v, channel));
+			return true;
+		}
+
+		public bool set_revoke_saver(int channel)
 		{
 			lock (_lock)
 			{
-				S s;
+				recorder_session<V> s;
 				if (!_sessions.TryGetValue(channel, out s))
 				{
 					return false;
@@ -264,11 +312,87 @@ namespace GDK
 		public bool get_authority(int channel, out G2RAS_AUTHORITY authority)
 		{
 			authority = new G2RAS_AUTHORITY();
-			if (connected(channel) == null)
+			if (session_of(channel) == null)
 			{
 				return false;
 			}
 			authority._authority = (int)(G2RAS_AUTHORITY.TYPE.AUTHORITY_SEARCH | G2RAS_AUTHORITY.TYPE.AUTHORITY_CLIP_COPY);
+			return true;
+		}
+
+		// the recorder's identity (the one clip_container_writer writes into every clip) and its
+		// search and clip copy capabilities over the cameras that have recordings
+		public bool get_product_info(int channel, out G2_PRODUCT_INFO info)
+		{
+			info = new G2_PRODUCT_INFO();
+			if (session_of(channel) == null)
+			{
+				return false;
+			}
+			int cameras = 0;
+			foreach (recorder_recording r in recorder.recordings())
+			{
+				cameras = Math.Max(cameras, r.camera + 1);
+			}
+			info.name._string = clip_container_writer.product_name;
+			info.version_hw._string = clip_container_writer.hardware_version;
+			info.version_sw._string = clip_container_writer.firmware_version;
+			info.version_build._string = clip_container_writer.build_version;
+			info.type = (int)G2_PRODUCT_INFO.TYPE.NVR;
+			info.is_NVR = true;
+			info.is_search_version_G2 = true;
+			info.is_port_unity = true;
+			info.remote_search.version = (int)G2_PRODUCT_INFO_CAPS.REMOTE_SEARCH.VERSION.G2;
+			info.remote_search.tick_type = (int)G2_PRODUCT_INFO_CAPS.REMOTE_SEARCH.TICK_TYPE.MILLISECOND;
+			info.remote_search.stream_count = cameras;
+			info.remote_clip_copy.version = (int)G2_PRODUCT_INFO_CAPS.REMOTE_CLIP_COPY.VERSION.G2;
+			info.remote_clip_copy.available_channels = cameras;
+			info.remote_clip_copy.player_exclude = true;
+			info.remote_clip_copy.partial_clip = true;
+			return true;
+		}
+
+		// The scopes of the cameras' recordings within from..to, each cut to the span, which is
+		// kept with the cameras as the clip copy's request.
+		internal G2SCOPE[] clip_scope(recorder_session<V> s, List<int> cameras, DateTime from, DateTime to)
+		{
+			lock (_lock)
+			{
+				s.clip_cameras = cameras;
+				s.clip_from = from;
+				s.clip_to = to;
+				s.clip = null;
+			}
+			return recorder.scopes(cameras, from, to);
+		}
+
+		// Writes the clip of the scope now, from the first recording of the cameras there (a begin
+		// before the recording starts is taken from its start): full copiable when that recording
+		// covers the span of the scope request, else partial. Refused when nothing is recorded
+		// there or the clip is over the limit.
+		internal bool clip_measure(recorder_session<V> s, List<int> cameras, G2SCOPE scope, ulong limit)
+		{
+			DateTime from = recorder.time_of(scope._begin);
+			DateTime to = recorder.time_of(scope._end);
+			List<recorder_recording> list = recorder.recordings(cameras, from, to);
+			if (list.Count == 0)
+			{
+				return false;
+			}
+			recorder_recording r = list[0];
+			int first, last;
+			byte[] clip = r.clip(from, to, out first, out last);
+			if ((ulong)clip.Length > limit)
+			{
+				return false;
+			}
+			lock (_lock)
+			{
+				s.clip = clip;
+				s.clip_status = r.start <= s.clip_from && r.end >= s.clip_to ? G2CLIPCOPY_STATUS.TYPE.FULL_COPIABLE : G2CLIPCOPY_STATUS.TYPE.PARTIAL_COPIABLE;
+				s.clip_begin = r.time_of(first);
+				s.clip_end = r.time_of(last + 1);
+			}
 			return true;
 		}
 	}
@@ -326,50 +450,11 @@ namespace GDK
 			return G2DISCONNECT_REASON.TYPE.LOGIN_FAILED;
 		}
 
+		// only this machine is accepted, as a loopback address
 		static bool is_this_machine(string host)
 		{
-			if (string.IsNullOrEmpty(host))
-			{
-				return false;
-			}
-			string h = host.Trim().TrimStart('[').TrimEnd(']');
 			IPAddress ip;
-			if (IPAddress.TryParse(h, out ip))
-			{
-				if (IPAddress.IsLoopback(ip))
-				{
-					return true;
-				}
-				try
-				{
-					foreach (IPAddress own in Dns.GetHostAddresses(Dns.GetHostName()))
-					{
-						if (own.Equals(ip))
-						{
-							return true;
-						}
-					}
-				}
-				catch (Exception)
-				{
-				}
-				return false;
-			}
-			if (string.Equals(h, "localhost", StringComparison.OrdinalIgnoreCase)
-				|| string.Equals(h, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
-			{
-				return true;
-			}
-			try
-			{
-				string name = Dns.GetHostName();
-				return string.Equals(h, name, StringComparison.OrdinalIgnoreCase)
-					|| string.Equals(h, Dns.GetHostEntry(name).HostName, StringComparison.OrdinalIgnoreCase);
-			}
-			catch (Exception)
-			{
-				return false;
-			}
+			return IPAddress.TryParse((host ?? "").Trim().TrimStart('[').TrimEnd(']'), out ip) && IPAddress.IsLoopback(ip);
 		}
 
 		// every recording in the folder, ordered by camera and start; frames are read on first use
@@ -407,6 +492,24 @@ namespace GDK
 			}
 			list.Sort((a, b) => a.camera != b.camera ? a.camera.CompareTo(b.camera) : a.start.CompareTo(b.start));
 			return list;
+		}
+
+		// the recordings of the cameras that overlap from..to, by camera and start
+		public static List<recorder_recording> recordings(List<int> cameras, DateTime from, DateTime to)
+		{
+			return recordings().FindAll(r => cameras.Contains(r.camera) && r.start < to && r.end > from);
+		}
+
+		// a scope per recording of the cameras within from..to, cut to the span
+		public static G2SCOPE[] scopes(List<int> cameras, DateTime from, DateTime to)
+		{
+			return recordings(cameras, from, to).ConvertAll(r =>
+			{
+				G2SCOPE scope = new G2SCOPE();
+				scope._begin = spot_of(r.start > from ? r.start : from);
+				scope._end = spot_of(r.end < to ? r.end : to);
+				return scope;
+			}).ToArray();
 		}
 
 		// Cuts an Annex-B stream into access units (start codes kept). A unit ends before the
@@ -592,7 +695,8 @@ namespace GDK
 		}
 
 		// runs callback on the dispatcher thread once delay_ms have passed (a connection's
-		// handshake), so it never races the caller taking the return value of the call
+		// handshake); the caller has most likely taken the return value of its call by then, but
+		// nothing waits for it
 		public static void post(Action callback, int delay_ms)
 		{
 			Timer timer = null;
