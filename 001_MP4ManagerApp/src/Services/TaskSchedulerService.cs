@@ -242,7 +242,7 @@ namespace MP4Manager.App.Services
 
         /// <summary>
         /// Queues a copy of the finished task shifted by one day for Daily and seven days for any
-        /// other non-None recurrence. If either time fails to parse, nothing is queued.
+        /// other recurrence but Once. If either time fails to parse, nothing is queued.
         /// </summary>
         private void HandleRecurrence(ExportTask completedTask)
         {

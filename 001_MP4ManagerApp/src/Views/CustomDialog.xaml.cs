@@ -17,9 +17,8 @@ namespace MP4Manager.App.Views
         }
 
         /// <summary>
-        /// Shows the message and returns the button pressed. Closing the dialog another way gives
-        /// the answer a message box would: Cancel when there is a Cancel button, No for Yes/No,
-        /// otherwise OK.
+        /// Shows the message and returns the button pressed, OK or Yes/No. Closing the dialog
+        /// another way gives the answer a message box would: No for Yes/No, otherwise OK.
         /// </summary>
         public static MessageBoxResult Show(string message, string title, MessageBoxButton buttons, MessageBoxImage image)
         {
@@ -37,21 +36,10 @@ namespace MP4Manager.App.Views
 
             switch (buttons)
             {
-                case MessageBoxButton.OKCancel:
-                    dlg._result = MessageBoxResult.Cancel;
-                    dlg.AddButton("OK", MessageBoxResult.OK, true, false);
-                    dlg.AddButton("Cancel", MessageBoxResult.Cancel, false, true);
-                    break;
                 case MessageBoxButton.YesNo:
                     dlg._result = MessageBoxResult.No;
                     dlg.AddButton("Yes", MessageBoxResult.Yes, true, false);
                     dlg.AddButton("No", MessageBoxResult.No, false, true);
-                    break;
-                case MessageBoxButton.YesNoCancel:
-                    dlg._result = MessageBoxResult.Cancel;
-                    dlg.AddButton("Yes", MessageBoxResult.Yes, true, false);
-                    dlg.AddButton("No", MessageBoxResult.No, false, false);
-                    dlg.AddButton("Cancel", MessageBoxResult.Cancel, false, true);
                     break;
                 default:
                     dlg._result = MessageBoxResult.OK;
