@@ -128,7 +128,8 @@ namespace MP4Manager.Tests.Tester
             string[] jpegs = Directory.GetFiles(dir, "frame_*.jpg").OrderBy(f => f).ToArray();
             Assert.InRange(jpegs.Length, 100, 125);
             Assert.EndsWith("frame_00000001.jpg", jpegs[0]);
-            Assert.Contains("Exif", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(jpegs[0]), 0, 64));
+            string head = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(jpegs[0]), 0, 64);
+            Assert.True(head.IndexOf("JFIF") == 6 && head.IndexOf("Exif") > 6, head);
             Assert.Contains("File pattern:        frame_00000001.jpg", File.ReadAllText(Path.Combine(dir, "jpeg.txt")));
         }
 

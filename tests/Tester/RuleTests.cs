@@ -38,6 +38,17 @@ namespace MP4Manager.Tests.Tester
         }
 
         [Fact]
+        public void Parser_leaves_the_time_unset_when_the_header_has_none()
+        {
+            string file = Path.Combine(_recorder.NewWorkDir(), "untimed.ccf");
+            byte[] header = new byte[0x100];
+            System.Text.Encoding.ASCII.GetBytes("G2FDb").CopyTo(header, 0);
+            File.WriteAllBytes(file, header);
+
+            Assert.Equal(System.DateTime.MinValue, new G2FDbHeaderParser().Parse(file).TimestampUtc);
+        }
+
+        [Fact]
         public void Unwrap_falls_back_to_the_raw_stream_when_the_file_is_not_a_container()
         {
             string raw = Directory.GetFiles(_recorder.Dir, "*.hevc")[0];

@@ -16,16 +16,6 @@ namespace GDK
 					_channels.Add(channel);
 		}
 
-		public g2channel_set(ref G2CHANNEL_SET set)
-			: this(set.to())
-		{
-		}
-
-		public int[] to()
-		{
-			return _channels.ToArray();
-		}
-
 		/// <summary>
 		/// Bit n set for channel n; channels outside 0..31 are left out.
 		/// </summary>

@@ -42,7 +42,10 @@ namespace tester_app_mp4_exporter
             info.StorageMagic = ReadText(data, 0x10, 16);
             info.LogicalSize = BitConverter.ToUInt32(data, 0x20);
             info.TimestampUnix = BitConverter.ToUInt32(data, 0x24);
-            info.TimestampUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(info.TimestampUnix);
+            if (info.TimestampUnix != 0)
+            {
+                info.TimestampUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(info.TimestampUnix);
+            }
 
             info.ClipAuxInfoMagicOffset = IndexOf(data, Encoding.ASCII.GetBytes("ClipAuxInfoMagic"), ProductSectionOffset);
             info.PzMagicOffset = IndexOf(data, Encoding.ASCII.GetBytes("This is PZ Magic"), ProductSectionOffset);

@@ -82,19 +82,22 @@ namespace tester_app_mp4_exporter
         }
 
         /// <summary>
-        /// Puts the APP1 segment right after SOI and drops any APP1 Exif segment the file already
-        /// has; everything else is copied unchanged.
+        /// Puts the APP1 segment right after SOI, or after the APP0 segment that JFIF wants right
+        /// after SOI when the file has one, and drops any APP1 Exif segment the file already has;
+        /// everything else is copied unchanged.
         /// </summary>
         private static byte[] InsertExif(byte[] jpeg, byte[] app1)
         {
             if (jpeg.Length < 4 || jpeg[0] != 0xFF || jpeg[1] != 0xD8)
                 throw new InvalidDataException("not a JPEG file (no SOI marker)");
 
+            int offset = 2;
+            if (jpeg.Length >= 6 && jpeg[2] == 0xFF && jpeg[3] == 0xE0)
+                offset += 2 + ((jpeg[4] << 8) | jpeg[5]);
             MemoryStream output = new MemoryStream(jpeg.Length + app1.Length);
-            output.Write(jpeg, 0, 2);
+            output.Write(jpeg, 0, offset);
             output.Write(app1, 0, app1.Length);
 
-            int offset = 2;
             // Walks the marker segments up to SOS; the entropy-coded data after it has no
             // segment lengths and is copied as a whole.
             while (offset + 4 <= jpeg.Length && jpeg[offset] == 0xFF && jpeg[offset + 1] != 0xDA)

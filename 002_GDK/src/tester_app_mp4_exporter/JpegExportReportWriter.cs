@@ -68,7 +68,7 @@ namespace tester_app_mp4_exporter
             AppendLine(sb, "JPEG quality:", request.Quality.ToString() + " (ffmpeg -q:v " + request.Quality.ToFfmpegQv().ToString(CultureInfo.InvariantCulture) + ")");
             AppendLine(sb, "Total size:", request.TotalBytes.ToString(CultureInfo.InvariantCulture) + " bytes");
             // MP4 Manager replaces this one line, with the line break after it, by two lines; the
-            // blank line that follows keeps the next section apart.
+            // blank line that follows becomes the end of the second of them.
             AppendLine(sb, "File pattern:", "frame_00000001.jpg");
             sb.AppendLine();
 

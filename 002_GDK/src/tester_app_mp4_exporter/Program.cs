@@ -17,18 +17,8 @@ namespace tester_app_mp4_exporter
         private static int Main(string[] args)
         {
             // Environment.Exit ends the process even when a service has left foreground threads or
-            // native callbacks alive, which a plain return could leave hanging. A service that
-            // throws (a refused login, a timeout) is a failed run, so it ends in 1 with its reason.
-            int exitCode;
-            try
-            {
-                exitCode = Execute(args);
-            }
-            catch (Exception ex)
-            {
-                Console.Error.WriteLine(ex.Message);
-                exitCode = 1;
-            }
+            // native callbacks alive, which a plain return could leave hanging.
+            int exitCode = Execute(args);
             Environment.Exit(exitCode);
             return exitCode;
         }
