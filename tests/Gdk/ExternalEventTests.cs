@@ -26,6 +26,7 @@ namespace MP4Manager.Tests.Gdk
             var data = new byte[13];
             Marshal.Copy(param._externalElement._additionalData, data, 0, data.Length);
             Assert.Equal("{\"open\":true}", Encoding.UTF8.GetString(data));
+            Assert.Equal(0, ((byte[])handle.Target)[13]);
             Assert.True(handle.IsAllocated);
 
             G2ExternalEventFireParam.releaseParam(ref param, ref handle);

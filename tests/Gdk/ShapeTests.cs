@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using GDK;
 using Xunit;
 
@@ -26,10 +27,18 @@ namespace MP4Manager.Tests.Gdk
             var rectangle = new G2SHAPE.G2LINE(5, 9, 2, 1).make_rectangle();
             Assert.Equal(new G2SHAPE.G2POINT(2, 1), rectangle.left_top);
             Assert.Equal(new G2SHAPE.G2POINT(5, 9), rectangle.bottom_right);
+            Assert.Equal(G2SHAPE.TYPE.RECTANGLE, rectangle._base._type);
 
             var flat = new G2SHAPE.G2LINE(0, 3, 7, 3).make_rectangle();
             Assert.Equal(0, flat.bottom_right.x);
             Assert.Equal(0, flat.bottom_right.y);
+        }
+
+        [Fact]
+        public void Rectangles_with_equal_corners_hash_alike_whatever_their_tag()
+        {
+            var keys = new HashSet<G2SHAPE.G2RECTANGLE> { new G2SHAPE.G2RECTANGLE() };
+            Assert.Contains(new G2SHAPE.G2RECTANGLE(0, 0, 0, 0), keys);
         }
 
         [Fact]

@@ -76,14 +76,14 @@ namespace GDK
 
             public override bool Equals(object obj)
             {
-                // obj must be a G2RGB_COLOR. The cast throws InvalidCastException for other types
-                // and NullReferenceException for null.
-                return Equals((G2RGB_COLOR)obj);
+                // null and objects of other types are not equal.
+                return obj is G2RGB_COLOR other && Equals(other);
             }
 
             public override int GetHashCode()
             {
-                return base.GetHashCode();
+                // The four channel bytes, as operator == compares them; _base takes no part.
+                return (_red, _green, _blue, _alpha).GetHashCode();
             }
 
             public byte red

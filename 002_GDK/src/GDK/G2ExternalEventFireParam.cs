@@ -30,7 +30,7 @@ namespace GDK
 
         /// <summary>
         /// Non-empty strings become BSTRs and empty ones become IntPtr.Zero. gch pins the UTF-8
-        /// bytes of _additionalData. Pass both the result and gch to releaseParam after the native
+        /// bytes of _additionalData, ended by a zero byte. Pass both the result and gch to releaseParam after the native
         /// call.
         /// </summary>
         public G2EXTERNAL_EVENT_FIRE_PARAM toParam(out GCHandle gch)
@@ -76,8 +76,8 @@ namespace GDK
                 param._externalElement._additionalData = IntPtr.Zero;
             }
             else {
-                // GetBytes adds no trailing zero byte.
-                byte[] buff = UTF8Encoding.UTF8.GetBytes(_externalElement._additionalData);
+                // The native side gets no length, so a trailing zero byte ends the data.
+                byte[] buff = UTF8Encoding.UTF8.GetBytes(_externalElement._additionalData + "\0");
                 // Pinned so the garbage collector cannot move the bytes while native code holds
                 // the address. It stays pinned until releaseParam.
                 gch = GCHandle.Alloc(buff, GCHandleType.Pinned);

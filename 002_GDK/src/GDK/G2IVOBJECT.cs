@@ -10,11 +10,12 @@ namespace GDK
 	{
 		/// <summary>
 		/// Compares every field except the reference itself. Events are compared as sets: equal
-		/// count, and each left event found on the right. Both sides must be non-null and have
-		/// non-null lists, or a NullReferenceException is thrown.
+		/// count, and each left event found on the right. Two nulls are equal and a null never
+		/// equals an object; the lists of both objects must be non-null.
 		/// </summary>
 		public static bool operator ==(g2ivobject lhs, g2ivobject rhs) 
 		{ 
+            if (lhs is null || rhs is null) return lhs is null && rhs is null;
             return lhs._id==rhs._id&&
                    lhs._tracking_id==rhs._tracking_id&&
                    lhs._type==rhs._type&&
@@ -127,16 +128,11 @@ namespace GDK
             }
 
 			/// <summary>
-			/// Equality is by value, but GetHashCode is inherited, so equal values are not
-			/// guaranteed equal hash codes. Do not use these values as dictionary or set keys.
+			/// Equality is by value, and so is the hash code.
 			/// </summary>
 			public bool Equals(color_info_type other) { return this == other; }
-		    /// <summary>
-		    /// The cast throws when obj is of another type, and for this struct when obj is null,
-		    /// instead of returning false.
-		    /// </summary>
-		    public override bool Equals(Object obj) { return Equals((color_info_type)obj); }
-		    public override int GetHashCode() { return base.GetHashCode(); }
+		    public override bool Equals(Object obj) { return obj is color_info_type other && Equals(other); }
+		    public override int GetHashCode() { return (_color, _rgb_color, _probability).GetHashCode(); }
 			public static bool operator ==(color_info_type lhs, color_info_type rhs) { 
 				return (lhs._color==rhs._color)&&(lhs._rgb_color==rhs._rgb_color)&&(lhs._probability==rhs._probability); 
 			}
@@ -185,7 +181,7 @@ namespace GDK
             }
 
             public bool Equals(face_info_type other) { return this == other; }
-            public override bool Equals(Object obj) { return Equals((face_info_type)obj); }
+            public override bool Equals(Object obj) { return obj is face_info_type other && Equals(other); }
             public override int GetHashCode() { return base.GetHashCode(); }
             public static bool operator ==(face_info_type lhs, face_info_type rhs) { 
 				return (lhs._mask_on == rhs._mask_on);
@@ -220,6 +216,7 @@ namespace GDK
                 _bounding_box = r._bounding_box;
                 _bounding_box_color = r._bounding_box_color;
                 _rgb_colors = r._rgb_colors;
+                _status = r._status;
                 _events = r._events;
                 _colors = r._colors;
                 _color_probabilities = r._color_probabilities;
@@ -246,11 +243,10 @@ namespace GDK
 			// A list set to null through its property stays null and its native data is skipped.
 			if (_rgb_colors != null)
             {
-                // A zero pointer or zero length leaves the current list unchanged instead of
-                // emptying it, so old values survive an empty native array.
+                // Emptied first, so an empty native array (zero pointer or length) leaves it empty.
+                _rgb_colors.Clear();
                 if (r._rgb_colors_ptr != IntPtr.Zero && r._rgb_colors_len > 0)
                 {
-					_rgb_colors.Clear();
 					Int32 rgb_color_size = Marshal.SizeOf(typeof(G2COLOR.G2RGB_COLOR));
                     for (Int64 i = 0; i < r._rgb_colors_len; i++)
                     { 
@@ -264,9 +260,9 @@ namespace GDK
 			_status = r._status;
 			if (_events!=null)
 			{
+				_events.Clear();
 				if (r._events_ptr != IntPtr.Zero && r._events_len > 0)
 				{
-					_events.Clear();
 					Int32 event_size = Marshal.SizeOf(typeof(int));
                     for (Int64 i = 0; i < r._events_len; i++)
                     {
@@ -277,9 +273,9 @@ namespace GDK
 			}
 			if (_colors!=null)
 			{
+				_colors.Clear();
 				if (r._colors_ptr != IntPtr.Zero && r._colors_len > 0)
 				{
-					_colors.Clear();
 					Int32 color_size = Marshal.SizeOf(typeof(UInt16));
                     for (Int64 i = 0; i < r._colors_len; i++)
                     {
@@ -290,9 +286,9 @@ namespace GDK
 			}
 			if (_color_probabilities!=null)
 			{
+				_color_probabilities.Clear();
 				if (r._color_probabilities_ptr != IntPtr.Zero && r._color_probabilities_len > 0)
 				{
-					_color_probabilities.Clear();
 					Int32 probability_size = Marshal.SizeOf(typeof(float));
                     for (Int64 i = 0; i < r._color_probabilities_len; i++)
                     {
@@ -376,6 +372,7 @@ namespace GDK
                 get
                 {
 					List<G2COLOR.G2RGB_COLOR> result = null;
+                    if (rgb_colors_ptr == IntPtr.Zero) return result;
                     var handle = GCHandle.FromIntPtr(rgb_colors_ptr);
                     if (handle.IsAllocated)
                     {
@@ -404,6 +401,7 @@ namespace GDK
                 get
                 {
 					HashSet<int> result = null;
+                    if (events_ptr == IntPtr.Zero) return result;
                     var handle = GCHandle.FromIntPtr(events_ptr);
                     if (handle.IsAllocated)
                     {
@@ -428,6 +426,7 @@ namespace GDK
                 get
                 {
 					List<UInt16> result = null;
+                    if (colors_ptr == IntPtr.Zero) return result;
                     var handle = GCHandle.FromIntPtr(colors_ptr);
                     if (handle.IsAllocated)
                     {
@@ -452,6 +451,7 @@ namespace GDK
                 get
                 {
 					List<float> result = null;
+                    if (color_probabilities_ptr == IntPtr.Zero) return result;
                     var handle = GCHandle.FromIntPtr(color_probabilities_ptr);
                     if (handle.IsAllocated)
                     {
@@ -558,9 +558,7 @@ namespace GDK
 			}
             if (_colors != null && _colors.Count > 0)
             {
-                // This test reads l, not buf as the two blocks above do, so whether the colours
-                // are copied depends on what the caller left in l._colors_ptr.
-                if (l._colors_ptr == IntPtr.Zero)
+                if (buf.colors_ptr == IntPtr.Zero)
                 {
 					uint color_len = (uint)_colors.Count;
 					Int32 color_size = Marshal.SizeOf(typeof(UInt16));
@@ -588,7 +586,7 @@ namespace GDK
 			}
             if (_color_probabilities != null && _color_probabilities.Count > 0)
             {
-                if (l._color_probabilities_ptr == IntPtr.Zero)
+                if (buf.color_probabilities_ptr == IntPtr.Zero)
                 {
 					uint color_probabilities_len = (uint)_color_probabilities.Count;
 					Int32 color_probabilities_size = Marshal.SizeOf(typeof(float));
@@ -665,11 +663,11 @@ namespace GDK
 
 		public bool Equals(g2ivobject other) { return this == other; }
 		/// <summary>
-		/// The cast throws when obj is not a g2ivobject. A null obj reaches operator == and throws
-		/// there, because that operator dereferences both sides.
+		/// null and objects of other types are not equal. The hash code takes the ids and type,
+		/// which equal objects share.
 		/// </summary>
-		public override bool Equals(Object obj) { return Equals((g2ivobject)obj); }
-		public override int GetHashCode() { return base.GetHashCode(); }
+		public override bool Equals(Object obj) { return Equals(obj as g2ivobject); }
+		public override int GetHashCode() { return (_id, _tracking_id, _type).GetHashCode(); }
 		#endregion
 
 		#region properties
@@ -762,7 +760,7 @@ namespace GDK
         protected List<UInt16> _colors = new List<UInt16>();
 
         protected List<float> _color_probabilities = new List<float>();
-        protected face_info_type _face_info = new face_info_type();
+        protected face_info_type _face_info = face_info_type.create();
         #endregion
     };
 }

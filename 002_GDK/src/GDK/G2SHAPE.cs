@@ -182,9 +182,8 @@ namespace GDK
 
             public override Boolean Equals(Object obj)
             {
-                // The cast unboxes obj as G2POINT, so a null argument or an object of another type
-                // throws.
-                return Equals((G2POINT)obj);
+                // A null argument or an object of another type is not equal.
+                return obj is G2POINT other && Equals(other);
             }
 
             public override Int32 GetHashCode()
@@ -315,7 +314,7 @@ namespace GDK
 
             public override Boolean Equals(Object obj)
             {
-                return Equals((G2POINTF32)obj);
+                return obj is G2POINTF32 other && Equals(other);
             }
 
             public override Int32 GetHashCode()
@@ -443,12 +442,12 @@ namespace GDK
             /// <returns>사각형</returns>
             public G2RECTANGLE make_rectangle()
             {
-                // The rectangle comes back with every field zero, including its base tag, unless
-                // the line spans both axes.
-                G2RECTANGLE result = new G2RECTANGLE();
+                // The rectangle carries the RECTANGLE tag, with zero corners unless the line spans
+                // both axes.
+                G2RECTANGLE result = new G2RECTANGLE(0, 0, 0, 0);
 
-                // A horizontal, vertical or zero-length line fails this test, so the all-zero
-                // rectangle is returned.
+                // A horizontal, vertical or zero-length line fails this test, so the rectangle
+                // keeps its zero corners.
                 if ((_start.x != _end.x) && (_start.y != _end.y))
                 {
                     // Min and Max order the corners, so the direction of the line does not matter.
@@ -458,8 +457,7 @@ namespace GDK
                     Int32 top = Math.Min(_start.y, _end.y);
                     Int32 bottom = Math.Max(_start.y, _end.y);
 
-                    // set replaces only the two corners, so the base tag stays whatever the result
-                    // was built with.
+                    // set replaces only the two corners, so the base tag stays RECTANGLE.
                     result.set(new G2POINT(left, top), new G2POINT(right, bottom));
                 }
 
@@ -486,7 +484,7 @@ namespace GDK
 
             public override Boolean Equals(Object obj)
             {
-                return Equals((G2LINE)obj);
+                return obj is G2LINE other && Equals(other);
             }
 
             public override Int32 GetHashCode()
@@ -638,7 +636,7 @@ namespace GDK
 
             public override Boolean Equals(Object obj)
             {
-                return Equals((G2LINEF32)obj);
+                return obj is G2LINEF32 other && Equals(other);
             }
 
             public override Int32 GetHashCode()
@@ -759,12 +757,13 @@ namespace GDK
 
             public override Boolean Equals(Object obj)
             {
-                return Equals((G2RECTANGLE)obj);
+                return obj is G2RECTANGLE other && Equals(other);
             }
 
             public override Int32 GetHashCode()
             {
-                return base.GetHashCode();
+                // The corners' coordinates, as operator == compares them; the base tags take no part.
+                return (_left_top._x, _left_top._y, _bottom_right._x, _bottom_right._y).GetHashCode();
             }
             #endregion
 
@@ -888,7 +887,7 @@ namespace GDK
 
             public override Boolean Equals(Object obj)
             {
-                return Equals((G2RECTANGLEF32)obj);
+                return obj is G2RECTANGLEF32 other && Equals(other);
             }
 
             public override Int32 GetHashCode()

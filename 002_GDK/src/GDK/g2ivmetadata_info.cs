@@ -90,7 +90,8 @@ namespace GDK
                 {
                     List<g2ivobject> ret = null;
                     // objects_ptr holds a GCHandle value, so the data address comes from
-                    // AddrOfPinnedObject.
+                    // AddrOfPinnedObject. Nothing pinned gives null.
+                    if (objects_ptr == IntPtr.Zero) return ret;
                     GCHandle handle = GCHandle.FromIntPtr(objects_ptr);
                     if(handle.IsAllocated)
                     {
@@ -226,12 +227,13 @@ namespace GDK
 
         public override bool Equals(object obj)
         {
-            return Equals((g2ivmetadata_info)obj);
+            return Equals(obj as g2ivmetadata_info);
         }
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Fields that operator == compares, so equal infos hash alike.
+            return (_channel, _frame_key, _objects?.Count ?? 0).GetHashCode();
         }
 
         //! properties

@@ -52,6 +52,8 @@ namespace GDK
         /// </summary>
         public void to(ref G2SHAPE.G2POLYGON l, ref to_buf buf)
         {
+            // Releases the pin of an earlier call with the same buf before it is filled again.
+            buf.free();
             l._base = new G2SHAPE.BASE((sbyte)G2SHAPE.TYPE.POLYGON);
             l._len = buf.points_len = (uint)(_points == null ? 0 : _points.Count);
 
@@ -147,6 +149,14 @@ namespace GDK
             area = double_area / 2;
             area *= 6;
 
+            if (area == 0)
+            {
+                // No area (no points, or all on one line): the mean of the points instead.
+                sum_x = sum_y = 0.0f;
+                foreach (var point in _points) { sum_x += point.x; sum_y += point.y; }
+                area = Math.Max(num_of_points, 1);
+            }
+
             {
                 var d = 1.0f / area;
                 sum_x *= d;
@@ -165,12 +175,18 @@ namespace GDK
 
         public override bool Equals(Object obj)
         {
-            return Equals((g2polygon)obj);
+            return Equals(obj as g2polygon);
         }
 
+        /// <summary>
+        /// Built from the points in order, so polygons that compare equal hash alike.
+        /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            int hash = _points.Count;
+            foreach (var point in _points)
+                hash = hash * 31 + (point.x, point.y).GetHashCode();
+            return hash;
         }
 
         public G2SHAPE.G2POINT centroid { get { return this.centroid_point(); } }
@@ -181,6 +197,8 @@ namespace GDK
         /// </summary>
         public static bool operator ==(g2polygon lhs, g2polygon rhs)
         {
+            // Two nulls are equal, and a null never equals a polygon.
+            if (lhs is null || rhs is null) return lhs is null && rhs is null;
             bool re = (lhs._points.Count == rhs._points.Count);
             if (re)
             {
