@@ -360,8 +360,8 @@ namespace MP4Manager.App.Services
 
         /// <summary>
         /// Re-encodes videoPath in place. Returns true when there is nothing to do, including a
-        /// missing input; false only when ffmpeg or the file swap fails. The out parameters carry
-        /// the diagnostics.
+        /// missing input; false only when the timecode format, ffmpeg or the file swap fails. The
+        /// out parameters carry the diagnostics.
         /// </summary>
         public static bool TryApplyOverlays(
             string ffmpegExecutable,
@@ -426,8 +426,18 @@ namespace MP4Manager.App.Services
             int smpteFps = outFps > 0 ? (int)Math.Round(outFps) : 25;
             if (smpteFps < 1) smpteFps = 25;
 
-            var chain = BuildDrawtextFilterChain(settings, wantDrawText, wantTimecodeText,
-                watermarkPosition, timecodePosition, nvrName, cameraName, startTime, smpteFps);
+            string chain;
+            try
+            {
+                chain = BuildDrawtextFilterChain(settings, wantDrawText, wantTimecodeText,
+                    watermarkPosition, timecodePosition, nvrName, cameraName, startTime, smpteFps);
+            }
+            catch (FormatException ex)
+            {
+                ffmpegArgsLogged = "(not constructed — invalid timecode format: " + ex.Message + ")";
+                log?.Invoke("[overlay] " + ffmpegArgsLogged);
+                return false;
+            }
             if (!imgWantsBuild && string.IsNullOrEmpty(chain))
             {
                 ffmpegArgsLogged = "(not constructed — empty drawtext chain and no image watermark)";
@@ -522,6 +532,13 @@ namespace MP4Manager.App.Services
                     if (proc.ExitCode != 0)
                     {
                         log?.Invoke("[overlay] ffmpeg failed (exit " + proc.ExitCode + "): " + err);
+                        // The partly written output is removed so no temp file is left beside the
+                        // video.
+                        try
+                        {
+                            if (File.Exists(outputPath)) File.Delete(outputPath);
+                        }
+                        catch { /* ignore */ }
                         return false;
                     }
                 }
