@@ -173,6 +173,11 @@ namespace MP4Manager.App
         {
             Dispatcher.Invoke(() =>
             {
+                // Opening the window stops a running auto-exit countdown, so the app does not
+                // exit under the user; a refused PIN starts the check again.
+                bool wasCountingDown = _autoExitTimer != null;
+                _autoExitTimer?.Stop();
+                _autoExitTimer = null;
                 // The PIN is asked again only when the window is missing, hidden or minimized;
                 // bringing a visible window forward needs no PIN.
                 bool needsPin = Services.PinCodeService.IsPinEnabled() && (MainWindow == null || !MainWindow.IsVisible || MainWindow.WindowState == WindowState.Minimized);
@@ -185,6 +190,8 @@ namespace MP4Manager.App
                 {
                     if (isHidden)
                         ShutdownMode = ShutdownMode.OnLastWindowClose;
+                    if (wasCountingDown)
+                        CheckAutoExit();
                     return;
                 }
                 if (MainWindow == null)
