@@ -674,11 +674,12 @@ public sealed class MainViewModel : INotifyPropertyChanged
         task.Status = ExportTaskStatus.Cancelled;
         var tasks = TaskStorageService.Load();
         var idx = tasks.FindIndex(t => t.Id == task.Id);
-        if (idx >= 0)
+        if (idx >= 0 && tasks[idx].Status == ExportTaskStatus.Scheduled)
         {
-            // The whole passed-in object replaces the stored entry matched by Id. If the task is
-            // no longer stored, nothing is written.
-            tasks[idx] = task;
+            // Only the stored entry matched by Id is marked cancelled, and only while it is still
+            // Scheduled, so a task the scheduler has started meanwhile is left alone. If the task
+            // is no longer stored, nothing is written.
+            tasks[idx].Status = ExportTaskStatus.Cancelled;
             TaskStorageService.Save(tasks);
         }
         LoadScheduledTasks();
@@ -901,11 +902,15 @@ public sealed class MainViewModel : INotifyPropertyChanged
         var camera = _selectedCamera != null ? _selectedCamera.ChannelIndex : 0;
         var usePassword = _usePasswordProtection;
         var exportPassword = _exportPassword ?? "";
+        // The device ID and name are copied with the connection, so they stay the device's whose
+        // host and credentials are exported. When no device is selected, "" is sent as the ID.
+        var deviceId = _selectedDevice?.Id ?? "";
+        var deviceName = _deviceName;
 
         var thread = new Thread(() => ExportWorker(
             host, port, user, password, camera, fromTime, toTime,
             exportFormat, gdkOutputPath, jpegJobFolder, jpegQuality, jpegSessionTempRoot,
-            usePassword, exportPassword));
+            usePassword, exportPassword, deviceId, deviceName));
         thread.IsBackground = true;
         // The worker thread is set to STA before Start, since SetApartmentState has no effect once
         // the thread is running. The unwrap workers below do not set it.
@@ -927,7 +932,9 @@ public sealed class MainViewModel : INotifyPropertyChanged
         JpegQualityPreset jpegQuality,
         string jpegSessionTempRoot,
         bool usePassword,
-        string exportPassword)
+        string exportPassword,
+        string deviceId,
+        string deviceName)
     {
         var outputPath = gdkOutputPath;
         Timer phaseTimer = null;
@@ -974,9 +981,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
                         timecodeStart = fromLocalTc;
                     }
 
-                    // The device name field is read from the worker thread, so edits made during
-                    // the export can change the label. When the field is blank, the host is used.
-                    var nvrLabel = string.IsNullOrWhiteSpace(_deviceName) ? host : _deviceName;
+                    // When the device name was blank, the host is used.
+                    var nvrLabel = string.IsNullOrWhiteSpace(deviceName) ? host : deviceName;
                     var camDisplay = "Camera " + (camera + 1);
                     if (Cameras != null && camera >= 0 && camera < Cameras.Count)
                         camDisplay = Cameras[camera].DisplayName;
@@ -984,11 +990,6 @@ public sealed class MainViewModel : INotifyPropertyChanged
                     var jpegOverlayChain = BuildJpegOverlayChain(timecodeStart, nvrLabel, camDisplay,
                         out var jpegFilterComplexGraph, out var jpegMapLabel, out var jpegOverlayImagePath,
                         out var jpegOverlayImageLoop);
-
-                    // The selected device is read live, not captured in DoExport, so the ID can
-                    // differ from the host and credentials that were passed in. When no device is
-                    // selected, "" is sent.
-                    var deviceId = _selectedDevice?.Id ?? "";
 
                     GdkExportBridge.RunExport(
                         host,
@@ -1128,7 +1129,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                     DateTimeStyles.AssumeLocal, out var fromLocalTs))
                     mp4Ts = fromLocalTs;
 
-                var nvrNameMp4 = string.IsNullOrWhiteSpace(_deviceName) ? host : _deviceName;
+                var nvrNameMp4 = string.IsNullOrWhiteSpace(deviceName) ? host : deviceName;
                 var camDisplayMp4 = "Camera " + (camera + 1);
                 if (Cameras != null && camera >= 0 && camera < Cameras.Count)
                     camDisplayMp4 = Cameras[camera].DisplayName;
@@ -1256,13 +1257,16 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 };
                 notifyIcon.ShowBalloonTip(5000);
                 // The tray icon is hidden and disposed 6 s later, 1 s after the 5 s balloon
-                // timeout, so the notification can stay on screen before the icon goes. The timer
-                // is not referenced anywhere, but the callback does not depend on it.
-                new Timer(_ =>
+                // timeout, so the notification can stay on screen before the icon goes. The
+                // callback disposes its own timer, and that reference keeps the timer from being
+                // collected before it fires.
+                Timer hideTimer = null;
+                hideTimer = new Timer(_ =>
                 {
                     // This callback runs on a thread-pool thread, not the UI thread, and any
                     // failure is ignored.
                     try { notifyIcon.Visible = false; notifyIcon.Dispose(); } catch { }
+                    hideTimer.Dispose();
                 }, null, 6000, Timeout.Infinite);
             }
             catch { }
@@ -1592,11 +1596,11 @@ public sealed class MainViewModel : INotifyPropertyChanged
         if (!DateTime.TryParseExact(_toDateText.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var toDate))
             return "To date must be a valid date (yyyy-MM-dd).";
 
-        // The time of day uses culture-dependent TimeSpan.TryParse, so "1.02:00:00" is accepted
-        // and adds a whole day to the date.
-        if (!TimeSpan.TryParse(_fromTimeOfDay, out var fromTod))
+        // The time of day must be exactly HH:mm:ss, so a bare number such as "7" is refused
+        // rather than read as days.
+        if (!TimeSpan.TryParseExact(_fromTimeOfDay, @"hh\:mm\:ss", CultureInfo.InvariantCulture, out var fromTod))
             return "From time must be HH:mm:ss";
-        if (!TimeSpan.TryParse(_toTimeOfDay, out var toTod))
+        if (!TimeSpan.TryParseExact(_toTimeOfDay, @"hh\:mm\:ss", CultureInfo.InvariantCulture, out var toTod))
             return "To time must be HH:mm:ss";
 
         var fromDt = fromDate.Date + fromTod;
