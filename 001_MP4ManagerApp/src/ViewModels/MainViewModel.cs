@@ -1071,11 +1071,10 @@ public sealed class MainViewModel : INotifyPropertyChanged
                                         if (lineEnd > idx)
                                         {
                                             var updated = "File pattern:        frames.zip (AES-256 encrypted, contains *.jpg)" + Environment.NewLine
-                                                + "ZIP encryption:      applied / toegepast (AES-256 via 7-Zip)";
+                                                + "ZIP encryption:      applied / toegepast (AES-256 via 7-Zip)" + Environment.NewLine;
                                             // Only the single pattern line is replaced, by two
-                                            // lines. The '\n' that ended the old line is dropped,
-                                            // so the second new line is followed directly by the
-                                            // rest of the file.
+                                            // lines, each ended by a new line, so the rest of the
+                                            // file follows on its own lines.
                                             jpegTxt = jpegTxt.Substring(0, idx) + updated + jpegTxt.Substring(lineEnd + 1);
                                             // The file is written as UTF-8 without a BOM, so the
                                             // rewrite adds no byte-order mark to the start of the

@@ -67,8 +67,8 @@ namespace tester_app_mp4_exporter
             AppendLine(sb, "Duration:", seconds.ToString("0.###", CultureInfo.InvariantCulture) + " s");
             AppendLine(sb, "JPEG quality:", request.Quality.ToString() + " (ffmpeg -q:v " + request.Quality.ToFfmpegQv().ToString(CultureInfo.InvariantCulture) + ")");
             AppendLine(sb, "Total size:", request.TotalBytes.ToString(CultureInfo.InvariantCulture) + " bytes");
-            // MP4 Manager replaces this one line, with the line break after it, by two lines; the
-            // blank line that follows becomes the end of the second of them.
+            // MP4 Manager replaces this one line by two lines, each with its line break; the blank
+            // line that follows stays.
             AppendLine(sb, "File pattern:", "frame_00000001.jpg");
             sb.AppendLine();
 
