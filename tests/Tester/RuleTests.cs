@@ -49,6 +49,33 @@ namespace MP4Manager.Tests.Tester
         }
 
         [Fact]
+        public void Parser_reads_the_aux_header_words_after_the_magic_text()
+        {
+            byte[] data = new byte[64];
+            System.Text.Encoding.ASCII.GetBytes("ClipAuxInfoMagic").CopyTo(data, 0);
+            System.BitConverter.GetBytes(7u).CopyTo(data, 20);
+            System.BitConverter.GetBytes(9u).CopyTo(data, 24);
+
+            G2MetadataSectionInfo aux = new G2MetadataSectionParser().ParseAuxSection(data, -1, 0);
+
+            Assert.Equal(7u, aux.HeaderValueA);
+            Assert.Equal(9u, aux.HeaderValueB);
+        }
+
+        [Fact]
+        public void Unwrap_fails_with_its_reason_on_a_file_ending_in_a_bare_start_code()
+        {
+            string dir = _recorder.NewWorkDir();
+            string file = Path.Combine(dir, "tail.bin");
+            File.WriteAllBytes(file, new byte[] { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77, 0x88, 0x00, 0x00, 0x00, 0x01 });
+
+            ClipCopyUnwrapResult result = new ClipCopyUnwrapService().Run(file, Path.Combine(dir, "tail.mp4"), null, null, "ffmpeg", Mp4VideoMode.Auto);
+
+            Assert.False(result.Success);
+            Assert.Contains("Could not locate", result.Message);
+        }
+
+        [Fact]
         public void Unwrap_falls_back_to_the_raw_stream_when_the_file_is_not_a_container()
         {
             string raw = Directory.GetFiles(_recorder.Dir, "*.hevc")[0];

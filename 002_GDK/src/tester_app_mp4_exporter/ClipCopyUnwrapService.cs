@@ -110,7 +110,7 @@ namespace tester_app_mp4_exporter
             string metadataTitle = useFormalPath ? ChooseMetadataTitle(containerInfo) : null;
             // Container time is emitted as ISO-8601 with a Z suffix for ffmpeg creation_time, and
             // only when the formal parse supplied a non-default value.
-            string metadataTimestamp = useFormalPath && containerInfo.TimestampUtc != default(DateTime) ? containerInfo.TimestampUtc.ToString("yyyy-MM-ddTHH:mm:ssZ") : null;
+            string metadataTimestamp = useFormalPath && containerInfo.TimestampUtc != default(DateTime) ? containerInfo.TimestampUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) : null;
 
             result.Success = CreateMp4(result.HevcOutputPath, outputMp4Path, ffmpegPath, videoMode, fpsHint, metadataTitle, metadataTimestamp, ffmpegDemuxFormat, result, out string ffmpegStdErr);
             result.Message = result.Success
@@ -331,12 +331,12 @@ namespace tester_app_mp4_exporter
         {
             DateTime utc;
             // Time source priority: a non-default requested clip start, then the container
-            // timestamp, then the current time. A non-UTC requested value is converted with
-            // ToUniversalTime; Unspecified kind is treated as local.
+            // timestamp, then the current time. A Local requested value is converted with
+            // ToUniversalTime; Unspecified kind is taken as UTC, as in the export report.
             if (request.ClipStartUtc.HasValue && request.ClipStartUtc.Value != default(DateTime))
             {
                 DateTime raw = request.ClipStartUtc.Value;
-                utc = raw.Kind == DateTimeKind.Utc ? raw : raw.ToUniversalTime();
+                utc = raw.Kind == DateTimeKind.Local ? raw.ToUniversalTime() : DateTime.SpecifyKind(raw, DateTimeKind.Utc);
             }
             else if (containerInfo != null && containerInfo.TimestampUtc != default(DateTime))
             {
@@ -1135,7 +1135,9 @@ namespace tester_app_mp4_exporter
             int searchOffset = startOffset;
             while (searchOffset <= inputBytes.Length - 5)
             {
-                int found = FindPattern(inputBytes, FourByteStartCode, searchOffset, inputBytes.Length);
+                // The search stops a byte short of the end, so a start code found always has its
+                // NAL header byte after it.
+                int found = FindPattern(inputBytes, FourByteStartCode, searchOffset, inputBytes.Length - 1);
                 if (found < 0)
                     return -1;
 

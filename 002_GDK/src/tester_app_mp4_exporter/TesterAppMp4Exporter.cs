@@ -90,12 +90,12 @@ namespace tester_app_mp4_exporter
             section.EndOffset = Math.Min(data.Length, section.StartOffset + 576);
             section.Magic = clipAuxMagicOffset >= 0 ? "ClipAuxInfoMagic" : "This is PZ Magic";
 
-            // The two header words sit at +4 and +8 from the magic, so 12 bytes must be available
-            // before reading them.
-            if (section.HeaderOffset >= 0 && section.HeaderOffset + 12 <= data.Length)
+            // The two header words sit at +4 and +8 after the 16-byte magic text, so 28 bytes must
+            // be available from the magic before reading them.
+            if (section.HeaderOffset >= 0 && section.HeaderOffset + 28 <= data.Length)
             {
-                section.HeaderValueA = ReadUInt32LE(data, section.HeaderOffset + 4);
-                section.HeaderValueB = ReadUInt32LE(data, section.HeaderOffset + 8);
+                section.HeaderValueA = ReadUInt32LE(data, section.HeaderOffset + 16 + 4);
+                section.HeaderValueB = ReadUInt32LE(data, section.HeaderOffset + 16 + 8);
             }
 
             int scanStart = section.StartOffset;
