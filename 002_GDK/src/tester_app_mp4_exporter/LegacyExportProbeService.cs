@@ -540,12 +540,14 @@ namespace tester_app_mp4_exporter
 
             if (!_miniBank.SpaceAccepted)
             {
+                _search.request_mini_bank_end(_channel);
                 return;
             }
 
             // Capped at 20 seconds so a device that never answers cannot use up the whole
-            // configured timeout, for example 60 becomes 20.
-            WaitFor(_miniBankSignal, TimeSpan.FromSeconds(Math.Min(_options.TimeoutSeconds, 20)), "Timed out while waiting for mini_bank_space.");
+            // configured timeout, for example 60 becomes 20. A null message makes a timeout end
+            // the wait quietly, so the session is still ended below; the report shows no space.
+            WaitFor(_miniBankSignal, TimeSpan.FromSeconds(Math.Min(_options.TimeoutSeconds, 20)), null);
             if (_failure != null)
             {
                 throw _failure;
