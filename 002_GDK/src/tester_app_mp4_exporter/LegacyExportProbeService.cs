@@ -166,8 +166,9 @@ namespace tester_app_mp4_exporter
 
         public void on_g2search_saver_connected(int handle, int channel)
         {
-            // A connection for any other channel is not ours and is dropped immediately.
-            if (channel != _channel)
+            // A connection for any other channel is not ours and is dropped immediately. Before
+            // connect_ras has returned the channel is not known yet, and the connection is ours.
+            if (_channel >= 0 && channel != _channel)
             {
                 _search.disconnect(channel);
                 return;

@@ -106,7 +106,9 @@ namespace tester_app_mp4_exporter
         public void on_g2search_g2_connected(int handle, int channel)
         {
             // Connections on any channel other than the one this probe opened are closed at once.
-            if (channel != _channel)
+            // Before connect_ras has returned the channel is not known yet, and the connection is
+            // the probe's own.
+            if (_channel >= 0 && channel != _channel)
             {
                 _search.disconnect(channel);
                 return;

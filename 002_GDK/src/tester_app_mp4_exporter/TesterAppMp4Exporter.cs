@@ -563,8 +563,9 @@ namespace tester_app_mp4_exporter
         public void on_g2search_g2_connected(int handle, int channel)
         {
             // Connections on any other channel are dropped. Only the channel returned by
-            // connect_ras is served.
-            if (channel != _channel)
+            // connect_ras is served; before that call has returned the channel is not known yet,
+            // and the connection is this source's own.
+            if (_channel >= 0 && channel != _channel)
             {
                 _search.disconnect(channel);
                 return;
