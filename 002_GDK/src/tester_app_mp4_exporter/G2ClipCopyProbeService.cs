@@ -310,7 +310,9 @@ namespace tester_app_mp4_exporter
 		{
 			if (channel != _channel)
 				return;
-			if (_clipcopyDownloadComplete)
+			// A size reply that comes once the data transfer has begun (the finished measure job
+			// and the timer poll both ask again) is not acted on: the open output file marks that.
+			if (_clipcopyDownloadComplete || _file != null)
 				return;
 
 			_lastActivityUtc = DateTime.UtcNow;
