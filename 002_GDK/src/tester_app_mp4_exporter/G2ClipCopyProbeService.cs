@@ -35,6 +35,8 @@ namespace tester_app_mp4_exporter
 		/// </summary>
 		public string Run(ExportCliOptions options)
 		{
+			// Releases the search session, timer, file and handles of an earlier run.
+			Dispose();
 			_options = options;
 			_buffer = new byte[64 * 1024];
 			_failure = null;
@@ -277,7 +279,7 @@ namespace tester_app_mp4_exporter
 				ulong sliceSize;
 				// The free space and slice size found here set the limits the device uses when it
 				// sizes and splits the clip.
-				GetStorageBudget(Path.GetDirectoryName(_options.OutputPath), out freeSpace, out sliceSize);
+				GetStorageBudget(Path.GetDirectoryName(Path.GetFullPath(_options.OutputPath)), out freeSpace, out sliceSize);
 				string playerPath;
 				uint playerSize;
 				ResolvePlayerPath(out playerPath, out playerSize);

@@ -471,6 +471,8 @@ namespace tester_app_mp4_exporter
         /// </summary>
         public ExportSessionSummary Export(ExportRequest request, IMediaExporter exporter, IVideoDecodeProbe decodeProbe)
         {
+            // Disconnects and releases the search session of an earlier call.
+            Dispose();
             _request = request;
             _exporter = exporter;
             _decodeProbe = decodeProbe;
