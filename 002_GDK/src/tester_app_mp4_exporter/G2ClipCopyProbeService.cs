@@ -35,6 +35,8 @@ namespace tester_app_mp4_exporter
 		/// </summary>
 		public string Run(ExportCliOptions options)
 		{
+			// Releases the search session, timer, file and handles of an earlier run.
+			Dispose();
 			_options = options;
 			_buffer = new byte[64 * 1024];
 			_failure = null;
@@ -166,8 +168,9 @@ namespace tester_app_mp4_exporter
 		public void on_g2search_g2_connected(int handle, int channel)
 		{
 			// A connection on any channel other than the one this probe opened is dropped straight
-			// away.
-			if (channel != _channel)
+			// away. Before connect_ras has returned the channel is not known yet, and the
+			// connection is the probe's own.
+			if (_channel >= 0 && channel != _channel)
 			{
 				_search.disconnect(channel);
 				return;
@@ -276,7 +279,7 @@ namespace tester_app_mp4_exporter
 				ulong sliceSize;
 				// The free space and slice size found here set the limits the device uses when it
 				// sizes and splits the clip.
-				GetStorageBudget(Path.GetDirectoryName(_options.OutputPath), out freeSpace, out sliceSize);
+				GetStorageBudget(Path.GetDirectoryName(Path.GetFullPath(_options.OutputPath)), out freeSpace, out sliceSize);
 				string playerPath;
 				uint playerSize;
 				ResolvePlayerPath(out playerPath, out playerSize);
@@ -309,7 +312,9 @@ namespace tester_app_mp4_exporter
 		{
 			if (channel != _channel)
 				return;
-			if (_clipcopyDownloadComplete)
+			// A size reply that comes once the data transfer has begun (the finished measure job
+			// and the timer poll both ask again) is not acted on: the open output file marks that.
+			if (_clipcopyDownloadComplete || _file != null)
 				return;
 
 			_lastActivityUtc = DateTime.UtcNow;
