@@ -42,6 +42,7 @@ namespace tester_app_mp4_exporter
 			_failure = null;
 			_clipcopyDownloadComplete = false;
 			_stopRequested = false;
+			_channel = -1;
 			_scopeResolved = false;
 			_writtenBytes = 0;
 			_expectedBytes = 0;

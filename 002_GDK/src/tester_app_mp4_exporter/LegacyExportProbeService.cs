@@ -44,6 +44,7 @@ namespace tester_app_mp4_exporter
             _stopRequested = false;
             _clipcopyScopeResolved = false;
             _failure = null;
+            _channel = -1;
             // Starts at 64 KB and grows on demand in the data callback, so it ends up sized to the
             // largest chunk seen.
             _copyBuffer = new byte[64 * 1024];

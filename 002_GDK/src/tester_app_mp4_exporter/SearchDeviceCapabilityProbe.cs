@@ -28,6 +28,7 @@ namespace tester_app_mp4_exporter
         {
             _failure = null;
             _stopRequested = false;
+            _channel = -1;
             // Releases any event left by an earlier Probe call on this instance before a new one
             // is made.
             _connected?.Dispose();

@@ -480,6 +480,7 @@ namespace tester_app_mp4_exporter
             _summary.Request = request;
             _failure = null;
             _stopRequested = false;
+            _channel = -1;
             _finished = false;
             _playbackStarted = false;
             _fallbackToScopeListRequested = false;
