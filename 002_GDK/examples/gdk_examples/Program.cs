@@ -57,7 +57,7 @@ namespace gdk_examples
             nativeStatus._motion[0] = 1;
             nativeStatus._motion[2] = g2monitoring_device_status.NOT_VALUE;
             var status = new g2monitoring_device_status(ref nativeStatus);
-            Console.WriteLine($"monitoring is_authority 0x4: {status.is_authority((G2RAS_AUTHORITY.TYPE)0x4)}, 0x2: {status.is_authority((G2RAS_AUTHORITY.TYPE)0x2)}");
+            Console.WriteLine($"monitoring is_authority 0x4: {status.is_authority(G2RAS_AUTHORITY.TYPE.AUTHORITY_SETUP_EXPORT)}, 0x2: {status.is_authority(G2RAS_AUTHORITY.TYPE.AUTHORITY_CLIP_COPY)}");
             Console.WriteLine($"monitoring is_panic_recording (mode 0x31): {status.is_panic_recording()}");
             Console.WriteLine($"monitoring length_of_status(motion): {g2monitoring_device_status.length_of_status(status._motion.ToArray())}");
 

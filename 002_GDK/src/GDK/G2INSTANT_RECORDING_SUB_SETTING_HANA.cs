@@ -16,7 +16,7 @@ namespace GDK
 
         public RECORD_PROFILE record_profile {
             get {
-                return (RECORD_PROFILE)(int)_record_profile;
+                return (RECORD_PROFILE)_record_profile;
             }
         }
 

@@ -31,7 +31,7 @@ namespace GDK
 			/// exclude it.
 			/// </summary>
 			public const int FACE = 256;
-			public const int ANY_TYPE = 65535;
+			public const int ANY_TYPE = ANY_VALUE;
 		}
 
 		public struct COLOR
@@ -47,7 +47,7 @@ namespace GDK
 			public const int BROWN = 8;
 			public const int MAX_COLOR = 9;
 			public const int SUPPORTED_MAX_COLOR = 20;
-			public const int ANY_COLOR = 65535;
+			public const int ANY_COLOR = ANY_VALUE;
 		}
 
 		public struct DIRECTION
@@ -63,7 +63,7 @@ namespace GDK
 			public const int NORTH_WEST = 8;
 			public const int MAX_DIRECTION = 9;
 			public const int SUPPORTED_MAX_DIRECTION = 9;
-			public const int ANY_DIRECTION = 65535;
+			public const int ANY_DIRECTION = ANY_VALUE;
 		}
 
 		public struct STATUS

@@ -43,15 +43,15 @@ namespace GDK
 			}
 
 			public long _record;
-			[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+			[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 			public byte[] _cameras;
-			[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+			[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 			public byte[] _cameras_record;
-			[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+			[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 			public byte[] _sensors;
-			[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+			[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 			public byte[] _textins;
-			[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+			[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 			public byte[] _fans;
 			public STORAGE_TYPE _storage;
 		}
@@ -69,59 +69,59 @@ namespace GDK
 		public G2MAC_ADDRESS _mac;
 		public RECORD_TYPE _record;
 		public HEALTH_TYPE _health;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _motion;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _alarm_in;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _alarm_out;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _alarm_in_network;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _text_in;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _object;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _video_blind;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _video_analysis;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _audio_detect;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _trip_zone;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _tamper;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _face_detect;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _auto_tracking;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _network_alarm_in;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _instant_record;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _pir;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _va_intrusion;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _va_loitering;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _va_line_crossing;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _va_crowd_detection;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _va_abandoned_object_detection;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _va_removed_object_detection;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _va_violence_detection;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _va_fall_detection;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _alarm_box_loss;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _intercom_call;
-		[MarshalAs( UnmanagedType.ByValArray, SizeConst = 64 )]
+		[MarshalAs( UnmanagedType.ByValArray, SizeConst = (int)g2monitoring_device_status.CONST.NUM_UNITS_MAX )]
 		public byte[] _tampering_switch;
 	}
 }

@@ -13,7 +13,7 @@ namespace GDK
         public uint _result;
 
         public G2INSTANT_RECORDING_RESULT.TYPE result {
-            get { return (G2INSTANT_RECORDING_RESULT.TYPE)(int)_result; }
+            get { return (G2INSTANT_RECORDING_RESULT.TYPE)_result; }
         }
     };
 }

@@ -101,7 +101,7 @@ namespace GDK
     {
       Marshal.FreeHGlobal(req._method._ptr);
       Marshal.FreeHGlobal(req._uri._ptr);
-      for (int i = 0, c = 0; i < (long)req._headers._len; ++i)
+      for (int i = 0, c = 0; i < req._headers._len; ++i)
       {
         var ptr = req._headers._ptr + c;
         G2REST_API_HEADERS.HEADER header = (G2REST_API_HEADERS.HEADER)Marshal.PtrToStructure(ptr, G2REST_API_HEADERS.HEADER.Type);

@@ -62,7 +62,7 @@ namespace GDK
     {
       _status = resp._status.str;
       _headers = new Dictionary<string, string>();
-      for(int i = 0; i < (long)resp._headers._len; ++i)
+      for(int i = 0; i < resp._headers._len; ++i)
       {
         var ptr = resp._headers._ptr + G2REST_API_HEADERS.HEADER.Size * i;
         var elem = (G2REST_API_HEADERS.HEADER)Marshal.PtrToStructure(ptr, G2REST_API_HEADERS.HEADER.Type);

@@ -27,9 +27,9 @@ namespace GDK
     public G2TIME _time;
     public int _msec;
     public uint _cameras;
-    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)LOG_INFO.MAX_CAMERA)]
     public ushort[] _pre_dwell;
-    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)LOG_INFO.MAX_CAMERA)]
     public ushort[] _pst_dwell;
     public G2STRING_64 _label;
     public G2EVENT_INFO.TYPE_LEVEL1 event_level1

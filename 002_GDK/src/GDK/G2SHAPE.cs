@@ -668,7 +668,7 @@ namespace GDK
             #region 연산자 재정의
             public static Boolean operator ==(G2LINEF32 lhs, G2LINEF32 rhs)
             {
-                return (object)lhs == (object)rhs || lhs._start == rhs._start && lhs._end == rhs._end;
+                return lhs._start == rhs._start && lhs._end == rhs._end;
             }
 
             public static Boolean operator !=(G2LINEF32 lhs, G2LINEF32 rhs)

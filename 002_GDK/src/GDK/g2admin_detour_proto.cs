@@ -73,7 +73,7 @@ namespace GDK
         // constructor / destructor
         private g2admin_detour_proto()
         {
-            _param = new IntPtr(0);
+            _param = IntPtr.Zero;
             // Each delegate is kept in a field so the garbage collector cannot reclaim it while
             // the native library still holds its function pointer. The singleton keeps these
             // fields alive for the life of the process.
@@ -156,7 +156,7 @@ namespace GDK
             // handle.
             return g2_admin_detour_proto_options_dispatcher_iocp_use(_handle, use, threads);
         }
-        public bool options_prefetch_deoptions_session_timeout(UInt32 timeout)
+        public bool options_session_timeout(UInt32 timeout)
         {
             return g2_admin_detour_proto_options_session_timeout(_handle, timeout);
         }
@@ -219,7 +219,7 @@ namespace GDK
         int on_connected(int handle, UInt32 wparam, int lparam, IntPtr uparam)
         {
             // unmarshalling
-            int channel = ((int)(wparam));
+            int channel = (int)wparam;
 
             // convert
             _listener.on_g2admin_detour_proto_connected(
@@ -232,7 +232,7 @@ namespace GDK
         int on_disconnected(int handle, UInt32 wparam, int lparam, IntPtr uparam)
         {
             // unmarshalling
-            int channel = ((int)(wparam));
+            int channel = (int)wparam;
             // Here lparam carries a native pointer in a 32-bit int. This only works because the
             // x86 library uses 32-bit addresses.
             G2ADMIN_DETOUR_PROTO_PARAM_DISCONNECT param = (G2ADMIN_DETOUR_PROTO_PARAM_DISCONNECT)
@@ -249,10 +249,10 @@ namespace GDK
         int on_receive_alive_check(int handle, UInt32 wparam, int lparam, IntPtr uparam)
         {
             // unmarshalling
-            int channel = ((int)(wparam));
+            int channel = (int)wparam;
             // For alive checks, lparam is the check value sent with request_alive_check, not a
             // pointer.
-            int check = ((int)(lparam));
+            int check = lparam;
 
             // convert
             _listener.on_g2admin_detour_proto_receive_response_alive_check(
@@ -264,7 +264,7 @@ namespace GDK
         int on_receive_rest_api(int handle, UInt32 wparam, int lparam, IntPtr uparam)
         {
             // unmarshalling
-            int channel = ((int)(wparam));
+            int channel = (int)wparam;
             // The response is copied out of native memory during the callback. The pointer is only
             // read here and is not kept after the method returns.
             G2REST_API_RESPONSE_V1 res_v1 = (G2REST_API_RESPONSE_V1)

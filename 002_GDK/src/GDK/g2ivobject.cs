@@ -252,7 +252,7 @@ namespace GDK
                     { 
 						// Element i is at base + i * size. The offset is cast to int, so an offset
 						// beyond int range would wrap.
-						G2COLOR.G2RGB_COLOR color = (G2COLOR.G2RGB_COLOR)Marshal.PtrToStructure((IntPtr)r._rgb_colors_ptr + (int)(i*rgb_color_size), typeof(G2COLOR.G2RGB_COLOR));
+						G2COLOR.G2RGB_COLOR color = (G2COLOR.G2RGB_COLOR)Marshal.PtrToStructure(r._rgb_colors_ptr + (int)(i*rgb_color_size), typeof(G2COLOR.G2RGB_COLOR));
 						_rgb_colors.Add(color); 
 					}
 				}
@@ -266,7 +266,7 @@ namespace GDK
 					Int32 event_size = Marshal.SizeOf(typeof(int));
                     for (Int64 i = 0; i < r._events_len; i++)
                     {
-						int event_val = Marshal.ReadInt32((IntPtr)r._events_ptr + (int)(i * event_size));
+						int event_val = Marshal.ReadInt32(r._events_ptr + (int)(i * event_size));
 						_events.Add(event_val);
 					}
 				}
@@ -279,7 +279,7 @@ namespace GDK
 					Int32 color_size = Marshal.SizeOf(typeof(UInt16));
                     for (Int64 i = 0; i < r._colors_len; i++)
                     {
-						UInt16 color = (UInt16)Marshal.PtrToStructure((IntPtr)r._colors_ptr + (int)(i * color_size), typeof(UInt16));
+						UInt16 color = (UInt16)Marshal.PtrToStructure(r._colors_ptr + (int)(i * color_size), typeof(UInt16));
 						_colors.Add(color);
 					}
 				}
@@ -292,7 +292,7 @@ namespace GDK
 					Int32 probability_size = Marshal.SizeOf(typeof(float));
                     for (Int64 i = 0; i < r._color_probabilities_len; i++)
                     {
-						float probability = (float)Marshal.PtrToStructure((IntPtr)r._color_probabilities_ptr + (int)(i * probability_size), typeof(float));
+						float probability = (float)Marshal.PtrToStructure(r._color_probabilities_ptr + (int)(i * probability_size), typeof(float));
 						_color_probabilities.Add(probability);
 					}
 				}
@@ -507,7 +507,7 @@ namespace GDK
 
 						for (Int64 i = 0; i < rgb_colors_len; i++)
 						{
-							Marshal.StructureToPtr(_rgb_colors[(int)i], (IntPtr)rgb_colors_array + (int)(i*rgb_colors_size), false);
+							Marshal.StructureToPtr(_rgb_colors[(int)i], rgb_colors_array + (int)(i*rgb_colors_size), false);
 						}
 					     
 						l._rgb_colors_ptr = rgb_colors_array;
@@ -569,7 +569,7 @@ namespace GDK
 
 						for (Int64 i = 0; i < color_len; i++)
 						{
-							Marshal.StructureToPtr(_colors[(int)i], (IntPtr)color_array + (int)(i*color_size), false);
+							Marshal.StructureToPtr(_colors[(int)i], color_array + (int)(i*color_size), false);
 						}
 					     
 						l._colors_ptr = color_array;
@@ -597,7 +597,7 @@ namespace GDK
 
 						for (Int64 i = 0; i < color_probabilities_len; i++)
 						{
-							Marshal.StructureToPtr(_color_probabilities[(int)i], (IntPtr)color_probabilities_array + (int)(i*color_probabilities_size), false);
+							Marshal.StructureToPtr(_color_probabilities[(int)i], color_probabilities_array + (int)(i*color_probabilities_size), false);
 						}
 					     
 						l._color_probabilities_ptr = color_probabilities_array;

@@ -136,14 +136,14 @@ namespace GDK
             public uint _mode;                    // record status. actually exported as enum G2MONITORING_DEVICE_STATUS::RECORD_MODE 
             public G2TIME _begin;                //  latest recording start time.
             public G2TIME _end;                  //  latest recording end time.
-            public FNsOnType _on;
+            public OnStatus _on;
 
             public RecordStatus(ref G2MONITORING_DEVICE_STATUS.RECORD_TYPE r)
             {
                 _mode = r._mode;
                 _begin = r._begin;
                 _end = r._end;
-                _on = new FNsOnType(ref r._on);
+                _on = new OnStatus(ref r._on);
             }
 
             /// <summary>
@@ -152,8 +152,8 @@ namespace GDK
             /// </summary>
             public RecordStatus()
             {
-                _mode = 0;
-                _on = new FNsOnType();
+                _mode = (uint)RECORD_MODE.NONE;
+                _on = new OnStatus();
                 _on.reset();
             }
 
@@ -163,42 +163,42 @@ namespace GDK
             /// </summary>
             public bool on_record
             {
-                get { return _on._record == 1; }
+                get { return _on._record == (byte)ONOFF.ON; }
             }
 
             public bool on_panic
             {
-                get { return _on._panic == 1; }
+                get { return _on._panic == (byte)ONOFF.ON; }
             }
 
             public bool on_archive
             {
-                get { return _on._archive == 1; }
+                get { return _on._archive == (byte)ONOFF.ON; }
             }
 
             public bool on_clip
             {
-                get { return _on._clip == 1; }
+                get { return _on._clip == (byte)ONOFF.ON; }
             }
 
             public bool on_play
             {
-                get { return _on._play == 1; }
+                get { return _on._play == (byte)ONOFF.ON; }
             }
 
-            public class FNsOnType
+            public class OnStatus
             {
                 public byte _record;             // on-recording status.
-                public byte _panic;              // on-paniccording status.
+                public byte _panic;              // on-panic-recording status.
                 public byte _archive;            // on-archiving status.
                 public byte _clip;               // on-clipcopy status.
                 public byte _play;               // is some playback in progress.
 
-                public FNsOnType()
+                public OnStatus()
                 {
                 }
 
-                public FNsOnType(ref G2MONITORING_DEVICE_STATUS.RECORD_TYPE.ON_TYPE on)
+                public OnStatus(ref G2MONITORING_DEVICE_STATUS.RECORD_TYPE.ON_TYPE on)
                 {
                     _record = on._record;
                     _panic = on._panic;
@@ -434,8 +434,7 @@ namespace GDK
 
                 public Smart()
                 {
-                    // -1 is STATUS_UNSUPPORTED.
-                    _status = -1;
+                    _status = (sbyte)STATUS.STATUS_UNSUPPORTED;
                 }
             }
 
@@ -463,10 +462,8 @@ namespace GDK
 
                 public TemperatureInfo()
                 {
-                    // -2 is STATUS_DISABLED. The unit defaults to UNIT_CELSIUS with a reading of
-                    // 0.
-                    _status = -2;
-                    _unit = 0;
+                    _status = (sbyte)STATUS.STATUS_DISABLED;
+                    _unit = (sbyte)TemperatureUnit.UNIT_CELSIUS;
                     _temperature = 0.0f;
                 }
             }
@@ -491,8 +488,8 @@ namespace GDK
             public DiskStatus()
             {
                 _id = -1;
-                _type = 0;
-                _status = -1;
+                _type = (sbyte)DISK_TYPE.DISK_TYPE_UNKNOWN;
+                _status = (sbyte)STATUS.STATUS_UNSUPPORTED;
                 _usage = (sbyte)HDD_USAGE.HDD_USAGE_NONE;
                 _raid_level = (sbyte)RAID_LEVEL.RAID_LEVEL_NONE;
                 _raid_status = (sbyte)RAID_STATUS.RAID_STATUS_NORMAL;
@@ -529,7 +526,7 @@ namespace GDK
                 {
                     // The address is computed in 64-bit as _bunch + i × struct size. For example,
                     // with a 40-byte struct, item 2 starts 80 bytes in.
-                    G2MONITORING_DEVICE_STORAGE_STATUS item = (G2MONITORING_DEVICE_STORAGE_STATUS)Marshal.PtrToStructure((IntPtr)(((IntPtr)health._storage._bunch).ToInt64() + i * Marshal.SizeOf(typeof(G2MONITORING_DEVICE_STORAGE_STATUS))), typeof(G2MONITORING_DEVICE_STORAGE_STATUS));
+                    G2MONITORING_DEVICE_STORAGE_STATUS item = (G2MONITORING_DEVICE_STORAGE_STATUS)Marshal.PtrToStructure((IntPtr)(health._storage._bunch.ToInt64() + i * Marshal.SizeOf(typeof(G2MONITORING_DEVICE_STORAGE_STATUS))), typeof(G2MONITORING_DEVICE_STORAGE_STATUS));
                     _storage.Add(new DiskStatus(ref item));
                 }
             }

@@ -112,10 +112,10 @@ namespace GDK
         }
         public void remove_last_point()
         {
-            var points_index = _points.Count;
-            if (points_index > 0)
+            var count = _points.Count;
+            if (count > 0)
             {
-                _points.RemoveAt(points_index - 1);
+                _points.RemoveAt(count - 1);
             }
         }
 

@@ -113,10 +113,10 @@ namespace GDK
         }
         public void remove_last_point()
         {
-            var points_index = _points.Count;
-            if (points_index > 0)
+            var count = _points.Count;
+            if (count > 0)
             {
-                _points.RemoveAt(points_index - 1);
+                _points.RemoveAt(count - 1);
             }
         }
 
@@ -141,7 +141,7 @@ namespace GDK
                 G2SHAPE.G2POINTF32 vertex = _points[i];
                 G2SHAPE.G2POINTF32 next_vertex = _points[next_vertex_index];
 
-                xy_temp = (float)(vertex.x * next_vertex.y - next_vertex.x * vertex.y);
+                xy_temp = vertex.x * next_vertex.y - next_vertex.x * vertex.y;
 
                 double_area += xy_temp;
                 sum_x += ((vertex.x + next_vertex.x) * xy_temp);
