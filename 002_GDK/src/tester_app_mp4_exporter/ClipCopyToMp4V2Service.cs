@@ -15,20 +15,19 @@ namespace tester_app_mp4_exporter
 
         public string Run(ExportCliOptions options)
         {
-            // Despite its name, this holds the full MP4 output path; the report paths and the
-            // container path are derived from it.
-            string aggregateReportPath = Path.GetFullPath(options.OutputPath);
+            // The report paths and the container path are derived from the full MP4 output path.
+            string mp4OutputPath = Path.GetFullPath(options.OutputPath);
 
             // Without a report path, the aggregate report becomes "clip.v2.txt" beside "clip.mp4";
             // the stage reports then become "clip.v2.clipcopy.txt" and so on.
             string reportPath = string.IsNullOrWhiteSpace(options.ReportPath)
-                ? Path.ChangeExtension(aggregateReportPath, ".v2.txt")
+                ? Path.ChangeExtension(mp4OutputPath, ".v2.txt")
                 : Path.GetFullPath(options.ReportPath);
 
             string clipcopyReportPath = ChangeReportSuffix(reportPath, ".clipcopy.txt");
             string inspectReportPath = ChangeReportSuffix(reportPath, ".inspect.txt");
             string unwrapReportPath = ChangeReportSuffix(reportPath, ".unwrap.txt");
-            string ccfPath = Path.ChangeExtension(aggregateReportPath, ".ccf");
+            string ccfPath = Path.ChangeExtension(mp4OutputPath, ".ccf");
 
             // Each stage gets its own copy so changing its mode, input or report path leaves the
             // caller's options and the other stages untouched.
@@ -45,7 +44,7 @@ namespace tester_app_mp4_exporter
             ExportCliOptions unwrapOptions = CloneOptions(options);
             unwrapOptions.Mode = ProbeMode.UnwrapClipCopy;
             unwrapOptions.InputPath = ccfPath;
-            unwrapOptions.OutputPath = aggregateReportPath;
+            unwrapOptions.OutputPath = mp4OutputPath;
             unwrapOptions.ReportPath = unwrapReportPath;
 
             StringBuilder report = new StringBuilder();
@@ -57,8 +56,8 @@ namespace tester_app_mp4_exporter
             report.AppendLine("Unwrap report: " + unwrapReportPath);
             report.AppendLine();
 
-            // Unlike the first service, a download failure here is not retried and an exception is
-            // not caught; it propagates to the caller.
+            // Unlike ClipCopyToMp4Service, a download failure here is not retried and an exception
+            // is not caught; it propagates to the caller.
             using (G2ClipCopyProbeService downloadService = new G2ClipCopyProbeService())
             {
                 string clipcopyReport = downloadService.Run(clipcopyOptions);
@@ -118,22 +117,22 @@ namespace tester_app_mp4_exporter
             var unwrapService = new ClipCopyUnwrapService();
             if (options.OutputFormat == ExportOutputFormat.JpegSequence)
             {
-                string chainVf = options.JpegVideoFilter;
-                bool chainUse = options.JpegUseFilterComplex;
-                string chainMap = options.JpegMapLabel;
+                string videoFilter = options.JpegVideoFilter;
+                bool useFilterComplex = options.JpegUseFilterComplex;
+                string mapLabel = options.JpegMapLabel;
                 string overlayChain = options.JpegOverlayDrawtextChain;
-                string overlayPng = null;
-                float overlayLoop = 0f;
+                string overlayImagePath = null;
+                float overlayImageLoopFramerate = 0f;
                 // A full overlay graph overrides the simple filter settings: it forces
                 // filter-complex mode, uses the overlay's map label and drops the drawtext chain.
                 if (!string.IsNullOrEmpty(options.JpegOverlayFilterComplexGraph))
                 {
-                    chainVf = options.JpegOverlayFilterComplexGraph;
-                    chainUse = true;
-                    chainMap = options.JpegOverlayMapLabel;
+                    videoFilter = options.JpegOverlayFilterComplexGraph;
+                    useFilterComplex = true;
+                    mapLabel = options.JpegOverlayMapLabel;
                     overlayChain = null;
-                    overlayPng = options.JpegOverlayImagePath;
-                    overlayLoop = options.JpegOverlayImageLoopFramerate;
+                    overlayImagePath = options.JpegOverlayImagePath;
+                    overlayImageLoopFramerate = options.JpegOverlayImageLoopFramerate;
                 }
 
                 ClipCopyUnwrapService.JpegExportRequest jpegRequest = new ClipCopyUnwrapService.JpegExportRequest
@@ -145,11 +144,11 @@ namespace tester_app_mp4_exporter
                     FfmpegPath = options.FfmpegPath,
                     FfprobePath = options.FfprobePath,
                     Quality = options.JpegQuality,
-                    VideoFilter = chainVf,
-                    UseFilterComplex = chainUse,
-                    MapLabel = chainMap,
-                    OverlayImagePath = overlayPng,
-                    OverlayImageLoopFramerate = overlayLoop,
+                    VideoFilter = videoFilter,
+                    UseFilterComplex = useFilterComplex,
+                    MapLabel = mapLabel,
+                    OverlayImagePath = overlayImagePath,
+                    OverlayImageLoopFramerate = overlayImageLoopFramerate,
                     DeviceId = options.OverlayDeviceId ?? string.Empty,
                     ClipStartUtc = options.ClipStartUtcForMetadata,
                     AppVersionLabel = options.ApplicationVersionLabel,
@@ -165,7 +164,7 @@ namespace tester_app_mp4_exporter
             {
                 unwrapResult = unwrapService.Run(
                     ccfPath,
-                    aggregateReportPath,
+                    mp4OutputPath,
                     options.HevcOutputPath,
                     unwrapReportPath,
                     options.FfmpegPath,
@@ -209,7 +208,7 @@ namespace tester_app_mp4_exporter
                     && Directory.Exists(options.JpegOutputDirectory)
                     && unwrapResult.ActualJpegFileCount > 0;
             else
-                unpackArtifactsOk = File.Exists(aggregateReportPath) && new FileInfo(aggregateReportPath).Length > 0L;
+                unpackArtifactsOk = File.Exists(mp4OutputPath) && new FileInfo(mp4OutputPath).Length > 0L;
 
             Success = unwrapResult.Success && unpackArtifactsOk;
             report.AppendLine("  success: " + Success);
@@ -224,7 +223,7 @@ namespace tester_app_mp4_exporter
             else if (!Success && !unwrapResult.Success)
                 report.AppendLine("  failure-note: unwrap reported failure");
             // Written even in JPEG mode, where this MP4 path is not what gets validated.
-            report.AppendLine("  mp4-path: " + aggregateReportPath);
+            report.AppendLine("  mp4-path: " + mp4OutputPath);
             report.AppendLine("  hevc-path: " + unwrapResult.HevcOutputPath);
             report.AppendLine("  message: " + Safe(unwrapResult.Message));
             report.AppendLine();

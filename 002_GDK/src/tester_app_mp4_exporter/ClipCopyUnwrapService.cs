@@ -279,7 +279,7 @@ namespace tester_app_mp4_exporter
                 }
             }
 
-            // Export report JSON + frame count validation
+            // jpeg.txt export report, with the result of the frame count validation
             if (result.ActualJpegFileCount > 0)
             {
                 try
@@ -361,7 +361,7 @@ namespace tester_app_mp4_exporter
             string pathForHevcDefaultExtension,
             ClipCopyUnwrapResult result)
         {
-            // ── Step 1: G2FDb-guided parse ──
+            // G2FDb-guided parse
             G2FDbHeaderParser parser = new G2FDbHeaderParser();
             G2FDbContainerInfo containerInfo = parser.Parse(inputPath);
             // The formal path needs a valid parse, a positive video start, an end beyond that
@@ -474,13 +474,13 @@ namespace tester_app_mp4_exporter
                     if (recordOffset + 6 > inputBytes.Length)
                         continue;
 
-                    byte classByte = inputBytes[recordOffset + 4];
-                    byte classExByte = inputBytes[recordOffset + 5];
+                    byte firstNalByte = inputBytes[recordOffset + 4];
+                    byte secondNalByte = inputBytes[recordOffset + 5];
 
                     // Bytes +4 and +5 of a record are the first two bytes after the 4-byte start
                     // code. A record whose header byte is 0x0A and matches the full meta prefix
                     // plus a plausible fps is counted and dropped whole.
-                    if (useMetaFilter && classByte == 0x0A && recordOffset >= 0)
+                    if (useMetaFilter && firstNalByte == 0x0A && recordOffset >= 0)
                     {
                         if (MatchesPerFrameMetaTag(inputBytes, recordOffset + 1))
                         {
@@ -489,7 +489,7 @@ namespace tester_app_mp4_exporter
                         }
                     }
 
-                    if (!IsAllowedVideoRecord(classByte, classExByte, detectedCodec))
+                    if (!IsAllowedVideoRecord(firstNalByte, secondNalByte, detectedCodec))
                         continue;
 
                     // A record runs to the next start code, or to extractionEnd for the last
@@ -664,21 +664,19 @@ namespace tester_app_mp4_exporter
             // Frame count comes from ffmpeg's final progress line. If it cannot be parsed, ffprobe
             // counts the frames read from the elementary stream, and its message is appended to
             // the stderr text.
-            int? ffmpegLineCount = JpegFfmpegFrameCounter.TryParseFinalFrameCount(ffmpegStdErr);
-            result.FfmpegFrameLineParsed = ffmpegLineCount.HasValue;
-            if (!ffmpegLineCount.HasValue)
+            int? reportedFrameCount = JpegFfmpegFrameCounter.TryParseFinalFrameCount(ffmpegStdErr);
+            result.FfmpegFrameLineParsed = reportedFrameCount.HasValue;
+            if (!reportedFrameCount.HasValue)
             {
                 string ffprobeMsg;
-                int? probeN = JpegFfmpegFrameCounter.TryReadNbReadFramesViaFfprobe(ffprobePath, inputElementaryPath, out ffprobeMsg);
+                reportedFrameCount = JpegFfmpegFrameCounter.TryReadNbReadFramesViaFfprobe(ffprobePath, inputElementaryPath, out ffprobeMsg);
                 if (!string.IsNullOrWhiteSpace(ffprobeMsg))
                 {
                     ffmpegStdErr = string.IsNullOrWhiteSpace(ffmpegStdErr) ? ffprobeMsg : ffmpegStdErr + Environment.NewLine + ffprobeMsg;
                 }
-
-                ffmpegLineCount = probeN;
             }
 
-            result.FfmpegReportedFrameCount = ffmpegLineCount;
+            result.FfmpegReportedFrameCount = reportedFrameCount;
 
             int actualFileCount = JpegFfmpegFrameCounter.CountJpegFiles(jpegOutputDirectory);
             result.ActualJpegFileCount = actualFileCount;
@@ -689,16 +687,16 @@ namespace tester_app_mp4_exporter
             // Allowed gap between JPEG files and reported frames. It is 0 with no image watermark,
             // 2 with one, and with a watermark on a variable-rate stream max(10, 5%) of the file
             // count, e.g. 400 files -> 20.
-            int rawDelta;
+            int allowedDifference;
             if (hasImageWatermark && variableRateContainer)
-                rawDelta = Math.Max(10, (int)Math.Ceiling(actualFileCount * 0.05));
+                allowedDifference = Math.Max(10, (int)Math.Ceiling(actualFileCount * 0.05));
             else if (hasImageWatermark)
-                rawDelta = 2;
+                allowedDifference = 2;
             else
-                rawDelta = 0;
+                allowedDifference = 0;
 
             string validationMessage;
-            bool validationOk = JpegFfmpegFrameCounter.ValidateFrameCount(actualFileCount, ffmpegLineCount, rawDelta, out validationMessage);
+            bool validationOk = JpegFfmpegFrameCounter.ValidateFrameCount(actualFileCount, reportedFrameCount, allowedDifference, out validationMessage);
             result.JpegValidationPassed = validationOk;
             if (!validationOk)
             {
@@ -953,8 +951,8 @@ namespace tester_app_mp4_exporter
                 return true;
 
             result.AppliedVideoMode = Mp4VideoMode.Reencode;
-            string reencodeArgs2 = BuildReencodeArguments(inputElementaryPath, outputMp4Path, fpsHint, metadataTitle, metadataTimestamp, ffmpegDemuxFormat);
-            bool reencodeOk = RunFfmpeg(ffmpegPath, reencodeArgs2, outputMp4Path, result, out string reencodeStdErr);
+            string secondPassArgs = BuildReencodeArguments(inputElementaryPath, outputMp4Path, fpsHint, metadataTitle, metadataTimestamp, ffmpegDemuxFormat);
+            bool reencodeOk = RunFfmpeg(ffmpegPath, secondPassArgs, outputMp4Path, result, out string reencodeStdErr);
             ffmpegStdErr = string.IsNullOrWhiteSpace(ffmpegStdErr) ? reencodeStdErr : ffmpegStdErr + Environment.NewLine + reencodeStdErr;
             // The re-encode is validated the same way, so Auto can fail even when ffmpeg exited 0.
             return reencodeOk && ValidateOutput(ffmpegPath, outputMp4Path);

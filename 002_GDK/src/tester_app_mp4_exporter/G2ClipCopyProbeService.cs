@@ -54,8 +54,8 @@ namespace tester_app_mp4_exporter
 			_channels = new g2channel_set(options.Camera);
 			// Fresh handles are needed, because Fail sets both events and a handle left signalled
 			// by an earlier run would end the waits at once.
-			ResetEvent(ref _connected);
-			ResetEvent(ref _completed);
+			RecreateEvent(ref _connected);
+			RecreateEvent(ref _completed);
 
 			_search = new g2search_g2();
 			_search.set_listener(this);
@@ -98,14 +98,14 @@ namespace tester_app_mp4_exporter
 			var rollback = new G2ROLLBACK_INFO(options.Camera);
 			if (!_search.set_camera_list_interest(_channel, _channels))
 				throw new InvalidOperationException("Failed to set clipcopy probe camera interest.");
-			bool allChecked;
-			if (!_search.set_camera_list(_channel, _channels, rollback, false, out allChecked))
+			bool configChanged;
+			if (!_search.set_camera_list(_channel, _channels, rollback, false, out configChanged))
 				throw new InvalidOperationException("Failed to set clipcopy probe camera list.");
 
 			SetStage("requesting-clipcopy-scope");
-			// The trailing 1 selects the clip copy scope type. The reply comes through
-			// on_g2search_g2_saver_receive_scope_list, not the plain scope callback.
-			if (!_search.request_scope_list(_channel, (G2TIME)options.From, (G2TIME)options.To, _channels, 1))
+			// The reply comes through on_g2search_g2_saver_receive_scope_list, not the plain scope
+			// callback.
+			if (!_search.request_scope_list(_channel, (G2TIME)options.From, (G2TIME)options.To, _channels, (int)G2PLAY_SCOPE_TYPE.TYPE.CLIP_COPY))
 				throw new InvalidOperationException("request_scope_list(CLIP_COPY) was rejected.");
 
 			WaitFor(_completed, TimeSpan.FromSeconds(options.TimeoutSeconds), "Timed out while waiting for search_g2 clipcopy probe.");
@@ -491,7 +491,7 @@ namespace tester_app_mp4_exporter
 				throw new InvalidOperationException("Output directory is missing.");
 
 			Directory.CreateDirectory(directory);
-			// uint.MaxValue is the default slice size. It drops to 2147483647 only on a drive
+			// uint.MaxValue is the default slice size. It drops to int.MaxValue only on a drive
 			// whose format reads FAT.
 			sliceSize = uint.MaxValue;
 
@@ -507,7 +507,7 @@ namespace tester_app_mp4_exporter
 			var drive = new DriveInfo(root);
 			freeSpace = (ulong)drive.AvailableFreeSpace;
 			if (string.Equals(drive.DriveFormat, "FAT", StringComparison.OrdinalIgnoreCase))
-				sliceSize = 2147483647u;
+				sliceSize = (uint)int.MaxValue;
 			// Reported free space is capped at 64 GiB. For example, 200 GiB free on disk is passed
 			// on as 64 GiB.
 			freeSpace = (ulong)Math.Min((long)freeSpace, 64L * 1024 * 1024 * 1024);
@@ -645,7 +645,7 @@ namespace tester_app_mp4_exporter
 			return string.IsNullOrEmpty(value) ? "(empty)" : value.Trim();
 		}
 
-		private static void ResetEvent(ref ManualResetEvent waitHandle)
+		private static void RecreateEvent(ref ManualResetEvent waitHandle)
 		{
 			DisposeEvent(ref waitHandle);
 			waitHandle = new ManualResetEvent(false);

@@ -15,7 +15,7 @@ namespace tester_app_mp4_exporter
     {
         private const int ProductSectionOffset = 0x28;
         // The aux section runs 576 bytes from its magic; the video region follows it.
-        private const int AuxSectionSize = 576;
+        internal const int AuxSectionSize = 576;
         private const int MetaTagSize = 16;
         private static readonly byte[] MetaTagPrefix = new byte[] { 0x00, 0x00, 0x01, 0x0A, 0x00, 0x00, 0x00, 0x00, 0x04, 0x00, 0x00, 0x00 };
 

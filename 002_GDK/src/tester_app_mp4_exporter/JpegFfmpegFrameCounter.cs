@@ -101,10 +101,11 @@ namespace tester_app_mp4_exporter
 
         /// <summary>
         /// Fails when no JPEG was written, or when the file count differs from the reported frame
-        /// count by more than rawDelta. Without a reported count only the file count is checked.
+        /// count by more than allowedDifference. Without a reported count only the file count is
+        /// checked.
         /// The message says why it failed; it is null when the check passes.
         /// </summary>
-        public static bool ValidateFrameCount(int actualFileCount, int? ffmpegLineCount, int rawDelta, out string message)
+        public static bool ValidateFrameCount(int actualFileCount, int? reportedFrameCount, int allowedDifference, out string message)
         {
             if (actualFileCount <= 0)
             {
@@ -112,14 +113,14 @@ namespace tester_app_mp4_exporter
                 return false;
             }
 
-            if (ffmpegLineCount.HasValue && Math.Abs(actualFileCount - ffmpegLineCount.Value) > rawDelta)
+            if (reportedFrameCount.HasValue && Math.Abs(actualFileCount - reportedFrameCount.Value) > allowedDifference)
             {
                 message = string.Format(
                     CultureInfo.InvariantCulture,
                     "JPEG frame count validation failed: {0} JPEG files, but {1} frames reported (allowed difference {2}).",
                     actualFileCount,
-                    ffmpegLineCount.Value,
-                    rawDelta);
+                    reportedFrameCount.Value,
+                    allowedDifference);
                 return false;
             }
 

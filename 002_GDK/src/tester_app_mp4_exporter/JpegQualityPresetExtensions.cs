@@ -7,7 +7,7 @@ namespace tester_app_mp4_exporter
     /// </summary>
     public static class JpegQualityPresetExtensions
     {
-        /// <summary>FFmpeg MJPEG <c>-qv</c>: lower is higher quality (1 best, 31 worst).</summary>
+        /// <summary>FFmpeg MJPEG <c>-q:v</c>: lower is higher quality (1 best, 31 worst).</summary>
         public static int ToFfmpegQv(this JpegQualityPreset preset)
         {
             switch (preset)

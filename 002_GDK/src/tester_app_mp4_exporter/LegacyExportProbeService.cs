@@ -54,9 +54,9 @@ namespace tester_app_mp4_exporter
 
             // Events are recreated rather than reset so a second Run never waits on a handle left
             // signaled from the earlier one.
-            ResetEvent(ref _connected);
-            ResetEvent(ref _miniBankSignal);
-            ResetEvent(ref _clipcopySignal);
+            RecreateEvent(ref _connected);
+            RecreateEvent(ref _miniBankSignal);
+            RecreateEvent(ref _clipcopySignal);
 
             _search = new GDK.g2search();
             // The listener must be set before connect_ras, because the connected callback can
@@ -290,8 +290,8 @@ namespace tester_app_mp4_exporter
                 _clipcopy.StructureAccepted = _search.request_clipcopy_structure(_channel, 1, true, true);
             }
 
-            // 2147483647 is int.MaxValue, passed as the size limit to measure against.
-            _clipcopy.MeasureAccepted = _search.request_clipcopy_measure_size(_channel, scope, 2147483647UL, false);
+            // int.MaxValue is passed as the size limit to measure against.
+            _clipcopy.MeasureAccepted = _search.request_clipcopy_measure_size(_channel, scope, (ulong)int.MaxValue, false);
             if (!_clipcopy.MeasureAccepted)
             {
                 _clipcopy.LastError = "request_clipcopy_measure_size was rejected.";
@@ -561,7 +561,7 @@ namespace tester_app_mp4_exporter
             {
                 // Recreated so the wait below sees only fetch replies, not the earlier space
                 // reply.
-                ResetEvent(ref _miniBankSignal);
+                RecreateEvent(ref _miniBankSignal);
                 _miniBank.FetchAccepted = _search.request_mini_bank(_channel, 6, _miniBank.StartTime, _miniBank.StartMsec);
                 if (_miniBank.FetchAccepted)
                 {
@@ -806,7 +806,7 @@ namespace tester_app_mp4_exporter
             Console.WriteLine("[legacy-probe] " + stage);
         }
 
-        private static void ResetEvent(ref ManualResetEvent waitHandle)
+        private static void RecreateEvent(ref ManualResetEvent waitHandle)
         {
             DisposeEvent(ref waitHandle);
             waitHandle = new ManualResetEvent(false);

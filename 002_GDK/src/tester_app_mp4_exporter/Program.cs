@@ -56,8 +56,7 @@ namespace tester_app_mp4_exporter
             {
                 using (LegacyExportProbeService legacyService = new LegacyExportProbeService())
                 {
-                    string legacyResult = legacyService.Run(options);
-                    Console.WriteLine(legacyResult);
+                    Console.WriteLine(legacyService.Run(options));
                     return legacyService.Success ? 0 : 1;
                 }
             }
@@ -66,8 +65,7 @@ namespace tester_app_mp4_exporter
             {
                 using (G2ClipCopyProbeService clipCopyService = new G2ClipCopyProbeService())
                 {
-                    string clipCopyResult = clipCopyService.Run(options);
-                    Console.WriteLine(clipCopyResult);
+                    Console.WriteLine(clipCopyService.Run(options));
                     return clipCopyService.Success ? 0 : 1;
                 }
             }

@@ -86,8 +86,8 @@ namespace tester_app_mp4_exporter
             // present.
             section.HeaderOffset = pzMagicOffset >= 0 ? pzMagicOffset : clipAuxMagicOffset;
             section.StartOffset = section.HeaderOffset >= 0 ? section.HeaderOffset : 0;
-            // The aux section spans at most 576 bytes from its start.
-            section.EndOffset = Math.Min(data.Length, section.StartOffset + 576);
+            // The aux section spans at most AuxSectionSize bytes from its start.
+            section.EndOffset = Math.Min(data.Length, section.StartOffset + G2FDbHeaderParser.AuxSectionSize);
             section.Magic = clipAuxMagicOffset >= 0 ? "ClipAuxInfoMagic" : "This is PZ Magic";
 
             // The two header words sit at +4 and +8 after the 16-byte magic text, so 28 bytes must
@@ -152,7 +152,7 @@ namespace tester_app_mp4_exporter
             }
 
             byte fieldId = data[offset];
-            byte recordType = data[offset + 1];
+            G2MetadataRecordType recordType = (G2MetadataRecordType)data[offset + 1];
             // Field ids outside 1..0x40 are treated as not a record. This is the main filter that
             // keeps the byte-by-byte scan from matching arbitrary data.
             if (fieldId == 0 || fieldId > 0x40)
@@ -161,7 +161,7 @@ namespace tester_app_mp4_exporter
             }
 
             // Type 0x05 is a fixed 12-byte reference: header(2) + A(4) + B(4) + C(2).
-            if (recordType == 0x05)
+            if (recordType == G2MetadataRecordType.Reference)
             {
                 if (offset + 12 > endOffset)
                 {
@@ -182,7 +182,7 @@ namespace tester_app_mp4_exporter
 
             // Type 0x07 is a 14-byte integer: header(2) + A(4) + size(4) + value(4). Only size 4
             // is accepted, so a mismatched size field rejects the candidate.
-            if (recordType == 0x07)
+            if (recordType == G2MetadataRecordType.Integer)
             {
                 if (offset + 14 > endOffset)
                 {
@@ -209,7 +209,7 @@ namespace tester_app_mp4_exporter
 
             // Type 0x0A has the same 14-byte layout as 0x07, with the four value bytes read as a
             // single-precision float.
-            if (recordType == 0x0A)
+            if (recordType == G2MetadataRecordType.Float)
             {
                 if (offset + 14 > endOffset)
                 {
@@ -237,14 +237,13 @@ namespace tester_app_mp4_exporter
             // Type 0x0C is a variable blob: header(2) + A(4) + length(4) + payload. A zero length,
             // a length over 64 KiB, or one running past the end rejects it. For example, a length
             // of 6 gives a record length of 16.
-            if (recordType == 0x0C)
+            if (recordType == G2MetadataRecordType.Blob)
             {
                 if (offset + 10 > endOffset)
                 {
                     return false;
                 }
 
-                uint argA = ReadUInt32LE(data, offset + 2);
                 uint blobLength = ReadUInt32LE(data, offset + 6);
                 // blobLength is a uint, so offset + 10 + blobLength is computed in long and cannot
                 // wrap around before the bound check.
@@ -257,7 +256,7 @@ namespace tester_app_mp4_exporter
                 record.Offset = offset;
                 record.FieldId = fieldId;
                 record.RecordType = G2MetadataRecordType.Blob;
-                record.ArgumentA = argA;
+                record.ArgumentA = ReadUInt32LE(data, offset + 2);
                 record.BlobLength = (int)blobLength;
                 record.PrintableText = TryDecodePrintableText(data, offset + 10, (int)blobLength);
                 record.Length = 10 + (int)blobLength;
@@ -347,7 +346,7 @@ namespace tester_app_mp4_exporter
 
         /// <summary>
         /// Accepts a trimmed length of 3..80 made only of letters, digits and " _-.()/", with at
-        /// least one letter or digit. Despite its name, hasLetter is also set by digits.
+        /// least one letter or digit.
         /// </summary>
         private static bool IsInterestingMetadataText(string value)
         {
@@ -362,13 +361,13 @@ namespace tester_app_mp4_exporter
                 return false;
             }
 
-            bool hasLetter = false;
+            bool hasLetterOrDigit = false;
             for (int i = 0; i < trimmed.Length; i++)
             {
                 char ch = trimmed[i];
                 if (char.IsLetterOrDigit(ch))
                 {
-                    hasLetter = true;
+                    hasLetterOrDigit = true;
                     continue;
                 }
 
@@ -380,7 +379,7 @@ namespace tester_app_mp4_exporter
                 return false;
             }
 
-            return hasLetter;
+            return hasLetterOrDigit;
         }
 
         /// <summary>
@@ -941,8 +940,7 @@ namespace tester_app_mp4_exporter
 
             _fallbackToScopeListRequested = true;
             SetStage("requesting-scope-list-goto");
-            // The last argument, 2, is a request type passed through to the device as is.
-            if (!_search.request_scope_list(channel, (GDK.G2TIME)_request.From, (GDK.G2TIME)_request.To, _channels, 2))
+            if (!_search.request_scope_list(channel, (GDK.G2TIME)_request.From, (GDK.G2TIME)_request.To, _channels, (int)GDK.G2PLAY_SCOPE_TYPE.TYPE.GOTO))
             {
                 Fail("Failed to request recorded scope list.");
             }
