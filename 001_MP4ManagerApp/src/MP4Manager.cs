@@ -181,14 +181,14 @@ namespace MP4Manager.App
                 // The PIN is asked again only when the window is missing, hidden or minimized;
                 // bringing a visible window forward needs no PIN.
                 bool needsPin = Services.PinCodeService.IsPinEnabled() && (MainWindow == null || !MainWindow.IsVisible || MainWindow.WindowState == WindowState.Minimized);
-                bool isHidden = needsPin && MainWindow == null;
+                bool noMainWindow = needsPin && MainWindow == null;
                 // With no main window yet, closing the PIN dialog would count as the last window
                 // closing, so explicit shutdown is held until the check ends.
-                if (isHidden)
+                if (noMainWindow)
                     ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 if (needsPin && !Views.PinEntryDialog.ShowPinCheck())
                 {
-                    if (isHidden)
+                    if (noMainWindow)
                         ShutdownMode = ShutdownMode.OnLastWindowClose;
                     if (wasCountingDown)
                         CheckAutoExit();
@@ -402,7 +402,7 @@ namespace MP4Manager.App.Services
 {
     internal static class DeviceStorageService
     {
-        private const int MaxDevices = 32;
+        internal const int MaxDevices = 32;
         private static readonly string StoragePath;
 
         static DeviceStorageService()

@@ -85,10 +85,10 @@ namespace MP4Manager.App.Services
                     if (probe == null) return fallback;
                     // Stdout is drained before WaitForExit so a full pipe cannot block the child.
                     // Stderr is redirected but not read here.
-                    var o = probe.StandardOutput.ReadToEnd();
+                    var output = probe.StandardOutput.ReadToEnd();
                     probe.WaitForExit();
                     if (probe.ExitCode != 0) return fallback;
-                    var raw = o.Trim();
+                    var raw = output.Trim();
                     if (string.IsNullOrEmpty(raw)) return fallback;
                     // ffprobe normally prints a fraction, e.g. "30000/1001" gives 29.97; a plain
                     // number is also accepted.
@@ -143,12 +143,12 @@ namespace MP4Manager.App.Services
                 var wmEsc = EscapeDrawtextText(settings.WatermarkText.Trim());
                 // Opacity is a percent clamped to 0..1, e.g. 60 gives "0.60"; the font size is
                 // clamped to 8..72.
-                var a = Math.Max(0f, Math.Min(1f, settings.WatermarkOpacity / 100f));
-                var fs = Math.Max(8, Math.Min(72, settings.WatermarkFontSize));
+                var opacity = Math.Max(0f, Math.Min(1f, settings.WatermarkOpacity / 100f));
+                var fontSize = Math.Max(8, Math.Min(72, settings.WatermarkFontSize));
                 sb.Append("drawtext=text='").Append(wmEsc).Append("':fontsize=")
-                    .Append(fs.ToString(CultureInfo.InvariantCulture))
+                    .Append(fontSize.ToString(CultureInfo.InvariantCulture))
                     .Append(":fontcolor=white@")
-                    .Append(a.ToString("F2", CultureInfo.InvariantCulture))
+                    .Append(opacity.ToString("F2", CultureInfo.InvariantCulture))
                     .Append(':').Append(wmPos)
                     .Append(":box=1:boxcolor=black@0.28:boxborderw=4")
                     .Append(fontFlag);
@@ -197,7 +197,7 @@ namespace MP4Manager.App.Services
 
                 if (sb.Length > 0) sb.Append(',');
                 sb.Append("drawtext=text='").Append(tcEscaped).Append("':line_spacing=6")
-                    .Append(":fontsize=").Append(72.ToString(CultureInfo.InvariantCulture))
+                    .Append(":fontsize=72")
                     .Append(":fontcolor=white@0.85:")
                     .Append(tcPos).Append(":box=1:boxcolor=black@0.35:boxborderw=8")
                     .Append(fontFlag);
@@ -367,8 +367,8 @@ namespace MP4Manager.App.Services
             string ffmpegExecutable,
             string videoPath,
             OverlaySettings settings,
-            bool wmOverride,
-            bool tcOverride,
+            bool applyWatermark,
+            bool applyTimecode,
             OverlayPosition watermarkPosition,
             OverlayPosition timecodePosition,
             string nvrName,
@@ -390,8 +390,8 @@ namespace MP4Manager.App.Services
                 return true;
             }
 
-            bool wantWm = wmOverride && settings.WatermarkEnabled;
-            bool wantTc = tcOverride && settings.TimecodeEnabled;
+            bool wantWm = applyWatermark && settings.WatermarkEnabled;
+            bool wantTc = applyTimecode && settings.TimecodeEnabled;
             if (!wantWm && !wantTc)
             {
                 ffmpegArgsLogged = "(not constructed — wantWm/wantTc false after settings gate)";
@@ -417,9 +417,6 @@ namespace MP4Manager.App.Services
                 return true;
             }
 
-            bool wantDrawText = txtWantsBuild;
-            bool wantTimecodeText = wantTc;
-
             double outFps = ProbeVideoRFrameRate(videoPath, ffmpegExecutable, 25.0);
             // The frame count used for ":FF" is the rounded probed rate, e.g. 29.97 gives 30; zero
             // or a failed probe gives 25.
@@ -429,7 +426,7 @@ namespace MP4Manager.App.Services
             string chain;
             try
             {
-                chain = BuildDrawtextFilterChain(settings, wantDrawText, wantTimecodeText,
+                chain = BuildDrawtextFilterChain(settings, txtWantsBuild, wantTc,
                     watermarkPosition, timecodePosition, nvrName, cameraName, startTime, smpteFps);
             }
             catch (FormatException ex)
@@ -451,8 +448,8 @@ namespace MP4Manager.App.Services
             // concurrent runs from colliding.
             var outputPath = Path.Combine(dir, fileName + ".ovtmp" + Guid.NewGuid().ToString("N") + ".mp4");
 
-            string psVideo = QuoteForProcess(videoPath);
-            string psOut = QuoteForProcess(outputPath);
+            string quotedVideo = QuoteForProcess(videoPath);
+            string quotedOutput = QuoteForProcess(outputPath);
 
             string arguments;
             if (imgWantsBuild)
@@ -460,7 +457,7 @@ namespace MP4Manager.App.Services
                 var overlayExpr = GetOverlayExpression(watermarkPosition);
                 float alpha = Math.Max(0.1f, Math.Min(1f, settings.WatermarkOpacity / 100f));
 
-                var psLogo = QuoteForProcess(settings.WatermarkImagePath);
+                var quotedLogo = QuoteForProcess(settings.WatermarkImagePath);
                 var imgSize = settings.WatermarkImageSize;
                 string filterComplex;
                 if (!string.IsNullOrEmpty(chain))
@@ -481,22 +478,22 @@ namespace MP4Manager.App.Services
 
                 arguments =
                     "-y " +
-                    "-i " + psVideo + " " +
-                    "-loop 1 -framerate " + probeHz + " -i " + psLogo + " " +
+                    "-i " + quotedVideo + " " +
+                    "-loop 1 -framerate " + probeHz + " -i " + quotedLogo + " " +
                     "-filter_complex " + QuoteForProcess(filterComplex) + " " +
                     "-map " + QuoteForProcess("[outv]") + " " +
                     "-map 0:a? " +
                     "-c:v libx264 -crf 18 -preset fast -c:a copy " +
-                    psOut;
+                    quotedOutput;
             }
             else
             {
                 arguments =
                     "-y " +
-                    "-i " + psVideo + " " +
+                    "-i " + quotedVideo + " " +
                     "-vf " + QuoteForProcess(chain) + " " +
                     "-c:v libx264 -crf 18 -preset fast -c:a copy " +
-                    psOut;
+                    quotedOutput;
             }
 
             ffmpegArgsLogged = ffmpegExecutable + " " + arguments;

@@ -128,8 +128,6 @@ namespace MP4Manager.App.Services
                 if (success && File.Exists(task.OutputPath))
                 {
                     var overlay = PinCodeService.LoadSettings().Overlay ?? new OverlaySettings();
-                    bool watermarkEnabled = overlay.WatermarkEnabled;
-                    bool timecodeEnabled = overlay.TimecodeEnabled;
                     // Overlay failures are only logged; the task is still marked Completed.
                     if (overlay.WatermarkEnabled || overlay.TimecodeEnabled)
                     {
@@ -154,8 +152,8 @@ namespace MP4Manager.App.Services
                             ffmpegPath,
                             task.OutputPath,
                             overlay,
-                            watermarkEnabled,
-                            timecodeEnabled,
+                            overlay.WatermarkEnabled,
+                            overlay.TimecodeEnabled,
                             overlay.WatermarkImagePosition ?? overlay.Position,
                             overlay.TimecodePosition ?? overlay.Position,
                             nvrName,

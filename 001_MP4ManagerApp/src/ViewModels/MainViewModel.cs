@@ -143,10 +143,10 @@ public sealed class MainViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// 32 is the device limit enforced in DoSaveDevice. Devices is always replaced as a whole
+    /// MaxDevices is the device limit enforced in DoSaveDevice. Devices is always replaced as a whole
     /// collection, so this count refreshes through the Devices setter.
     /// </summary>
-    public string DeviceCountText => (_devices?.Count ?? 0) + "/32";
+    public string DeviceCountText => (_devices?.Count ?? 0) + "/" + DeviceStorageService.MaxDevices;
 
     public DeviceProfile SelectedDevice
     {
@@ -462,7 +462,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         {
             // The 32-device cap applies only to new entries. Updating an existing profile is
             // allowed even when the list is full.
-            if (profiles.Count >= 32)
+            if (profiles.Count >= DeviceStorageService.MaxDevices)
             {
                 CustomDialog.Show("Maximum of 32 devices reached. Delete an existing device first.", "TALDETEC MP4 Manager",
                     System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
@@ -486,12 +486,11 @@ public sealed class MainViewModel : INotifyPropertyChanged
         if (DeviceStorageService.Save(profiles))
         {
             Devices = new ObservableCollection<DeviceProfile>(profiles);
-            var saved = target;
             // Selection is cleared before it is set again, because the setter returns early when
             // the value is unchanged. Setting null first forces the profile to be re-applied and
             // the list selection to refresh.
             SelectedDevice = null;
-            SelectedDevice = saved;
+            SelectedDevice = target;
         }
     }
 
@@ -687,19 +686,19 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     private void ApplyOverlaysIfNeededForMp4(string mp4Path, DateTime? timecodeStart, string nvrLabel, string camLabel)
     {
-        var pin = PinCodeService.LoadSettings();
-        var ov = pin.Overlay ?? new OverlaySettings();
-        AppendLog("[overlay] WatermarkEnabled=" + ov.WatermarkEnabled.ToString() + " TimecodeEnabled=" + ov.TimecodeEnabled.ToString());
+        var settings = PinCodeService.LoadSettings();
+        var overlay = settings.Overlay ?? new OverlaySettings();
+        AppendLog("[overlay] WatermarkEnabled=" + overlay.WatermarkEnabled.ToString() + " TimecodeEnabled=" + overlay.TimecodeEnabled.ToString());
 
-        var wmC = ov.WatermarkEnabled;
-        var tcC = ov.TimecodeEnabled;
+        var watermarkEnabled = overlay.WatermarkEnabled;
+        var timecodeEnabled = overlay.TimecodeEnabled;
         // Each overlay can have its own position. When none is set, the shared position is used.
-        var pwm = ov.WatermarkImagePosition ?? ov.Position;
-        var ptc = ov.TimecodePosition ?? ov.Position;
+        var watermarkPosition = overlay.WatermarkImagePosition ?? overlay.Position;
+        var timecodePosition = overlay.TimecodePosition ?? overlay.Position;
 
-        AppendLog("[overlay] effective wmOverride=" + wmC + " tcOverride=" + tcC);
+        AppendLog("[overlay] effective wmOverride=" + watermarkEnabled + " tcOverride=" + timecodeEnabled);
 
-        if (!wmC && !tcC)
+        if (!watermarkEnabled && !timecodeEnabled)
         {
             AppendLog("[overlay] Skipping overlay: no filters active");
             return;
@@ -710,11 +709,11 @@ public sealed class MainViewModel : INotifyPropertyChanged
         var ok = FfmpegOverlayService.TryApplyOverlays(
             FfmpegOverlayService.ResolveFfmpegExecutable(),
             mp4Path,
-            ov,
-            wmC,
-            tcC,
-            pwm,
-            ptc,
+            overlay,
+            watermarkEnabled,
+            timecodeEnabled,
+            watermarkPosition,
+            timecodePosition,
             nvrLabel,
             camLabel,
             timecodeStart,
@@ -753,35 +752,34 @@ public sealed class MainViewModel : INotifyPropertyChanged
         // graph builders. The two must agree.
         overlayImageLoopFramerate = 25f;
 
-        var pin = PinCodeService.LoadSettings();
-        var ov = pin.Overlay ?? new OverlaySettings();
+        var settings = PinCodeService.LoadSettings();
+        var overlay = settings.Overlay ?? new OverlaySettings();
 
-        var wmC = ov.WatermarkEnabled;
-        var tcC = ov.TimecodeEnabled;
-        var pwm = ov.WatermarkImagePosition ?? ov.Position;
-        var ptc = ov.TimecodePosition ?? ov.Position;
+        var watermarkEnabled = overlay.WatermarkEnabled;
+        var timecodeEnabled = overlay.TimecodeEnabled;
+        var watermarkPosition = overlay.WatermarkImagePosition ?? overlay.Position;
+        var timecodePosition = overlay.TimecodePosition ?? overlay.Position;
 
-        if (!wmC && !tcC)
+        if (!watermarkEnabled && !timecodeEnabled)
             return null;
 
         // An image watermark needs image mode and an existing file. If the file is missing, only
         // the timecode can still apply.
-        var useImage = wmC && ov.WatermarkMode == WatermarkType.Image &&
-                       !string.IsNullOrWhiteSpace(ov.WatermarkImagePath) && File.Exists(ov.WatermarkImagePath);
+        var useImage = watermarkEnabled && overlay.WatermarkMode == WatermarkType.Image &&
+                       !string.IsNullOrWhiteSpace(overlay.WatermarkImagePath) && File.Exists(overlay.WatermarkImagePath);
 
-        var wmText = wmC && ov.WatermarkMode == WatermarkType.Text;
-        var tc = tcC;
+        var wmText = watermarkEnabled && overlay.WatermarkMode == WatermarkType.Text;
 
         if (useImage)
         {
-            var g = FfmpegOverlayService.BuildJpegImageOverlayFilterComplex(ov, wmText, tc, pwm, ptc, nvrLabel, camLabel, timecodeStart, 25);
-            if (!string.IsNullOrEmpty(g))
+            var graph = FfmpegOverlayService.BuildJpegImageOverlayFilterComplex(overlay, wmText, timecodeEnabled, watermarkPosition, timecodePosition, nvrLabel, camLabel, timecodeStart, 25);
+            if (!string.IsNullOrEmpty(graph))
             {
-                filterComplexGraph = g;
+                filterComplexGraph = graph;
                 mapLabel = "[outv]";
-                overlayImagePath = ov.WatermarkImagePath;
+                overlayImagePath = overlay.WatermarkImagePath;
                 overlayImageLoopFramerate = 25f;
-                AppendLog("[overlay-jpeg] filter_complex graph with image watermark: " + g);
+                AppendLog("[overlay-jpeg] filter_complex graph with image watermark: " + graph);
                 return null;
             }
 
@@ -791,10 +789,10 @@ public sealed class MainViewModel : INotifyPropertyChanged
         }
 
         // In image mode with the timecode off, nothing is left to draw here, so null is returned.
-        if (!wmText && !tc)
+        if (!wmText && !timecodeEnabled)
             return null;
 
-        var chain = FfmpegOverlayService.BuildDrawtextFilterChain(ov, wmText, tc, pwm, ptc, nvrLabel, camLabel, timecodeStart, 25);
+        var chain = FfmpegOverlayService.BuildDrawtextFilterChain(overlay, wmText, timecodeEnabled, watermarkPosition, timecodePosition, nvrLabel, camLabel, timecodeStart, 25);
         AppendLog("[overlay-jpeg] drawtext chain: " + (chain ?? "(none)"));
         return chain;
     }
@@ -845,13 +843,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 return;
 
             JpegOutputRootFolder = parentFolder;
-            var suggestedSecondaryName = _selectedCamera != null
+            var cameraFolderName = _selectedCamera != null
                 ? SanitizeForPath(_selectedCamera.DisplayName)
                 : "Camera_1";
             // The local-time stamp in the folder name keeps repeated exports of the same camera
             // from colliding, down to one second.
             var stamp = DateTime.Now.ToString("yyyy-MM-dd_HHmmss", CultureInfo.InvariantCulture);
-            jpegJobFolder = Path.Combine(parentFolder, stamp + "_" + suggestedSecondaryName);
+            jpegJobFolder = Path.Combine(parentFolder, stamp + "_" + cameraFolderName);
             // The job folder is created before the worker starts. If the user then fails
             // validation or cancels later, an empty folder can be left behind.
             Directory.CreateDirectory(jpegJobFolder);
@@ -936,7 +934,6 @@ public sealed class MainViewModel : INotifyPropertyChanged
         string deviceId,
         string deviceName)
     {
-        var outputPath = gdkOutputPath;
         Timer phaseTimer = null;
         var exportSucceeded = false;
         try
@@ -969,15 +966,15 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 Console.SetOut(logCapture);
                 if (exportFormat == ExportOutputFormat.JpegSequence)
                 {
-                    var referenceForCbf = DateTime.UtcNow;
+                    var clipStartUtc = DateTime.UtcNow;
                     DateTime? timecodeStart = null;
                     if (DateTime.TryParseExact(fromTime, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture,
                         DateTimeStyles.AssumeLocal, out var fromLocalTc))
                     {
-                        // The reference time is the requested From time taken as local time and
+                        // The clip start is the requested From time taken as local time and
                         // converted to UTC. If parsing fails it stays at the current UTC time, and
                         // the timecode start stays null.
-                        referenceForCbf = fromLocalTc.ToUniversalTime();
+                        clipStartUtc = fromLocalTc.ToUniversalTime();
                         timecodeStart = fromLocalTc;
                     }
 
@@ -1004,7 +1001,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                         jpegOutputDirectory,
                         jpegQuality,
                         deviceId,
-                        referenceForCbf,
+                        clipStartUtc,
                         GetAppVersionLabel(),
                         jpegOverlayChain,
                         nvrLabel,
@@ -1017,7 +1014,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 }
                 else
                 {
-                    GdkExportBridge.RunExport(host, port, user, password, camera, fromTime, toTime, outputPath, out resultMessage, out success);
+                    GdkExportBridge.RunExport(host, port, user, password, camera, fromTime, toTime, gdkOutputPath, out resultMessage, out success);
                 }
                 // Standard output is put back before the capture writer is disposed, so later
                 // console writes never reach a closed writer. This line is skipped if RunExport
@@ -1118,10 +1115,10 @@ public sealed class MainViewModel : INotifyPropertyChanged
                     });
                 }
             }
-            else if (success && File.Exists(outputPath))
+            else if (success && File.Exists(gdkOutputPath))
             {
                 exportSucceeded = true;
-                var outputPathForUi = outputPath;
+                var outputPathForUi = gdkOutputPath;
 
                 DateTime? mp4Ts = null;
                 if (DateTime.TryParseExact(fromTime, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture,
@@ -1133,18 +1130,18 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 if (Cameras != null && camera >= 0 && camera < Cameras.Count)
                     camDisplayMp4 = Cameras[camera].DisplayName;
 
-                ApplyOverlaysIfNeededForMp4(outputPath, mp4Ts, nvrNameMp4, camDisplayMp4);
+                ApplyOverlaysIfNeededForMp4(gdkOutputPath, mp4Ts, nvrNameMp4, camDisplayMp4);
 
                 if (usePassword && !string.IsNullOrWhiteSpace(exportPassword))
                 {
                     UiThread(() => { ProgressText = "Encrypting..."; });
                     // Overlays are burned in before encryption, so the ZIP holds the overlaid MP4.
-                    var encryptedPath = ZipEncryptionService.CreatePasswordProtectedZip(outputPath, exportPassword, out var encryptErr);
+                    var encryptedPath = ZipEncryptionService.CreatePasswordProtectedZip(gdkOutputPath, exportPassword, out var encryptErr);
                     if (encryptedPath != null && File.Exists(encryptedPath))
                     {
                         // The plain MP4 is deleted only once the encrypted ZIP is confirmed on
                         // disk. If the ZIP step fails, the unprotected MP4 is kept as the result.
-                        try { File.Delete(outputPath); } catch { }
+                        try { File.Delete(gdkOutputPath); } catch { }
                         outputPathForUi = encryptedPath;
                         AppendLog("[password] Created encrypted ZIP: " + encryptedPath);
                     }
@@ -1211,10 +1208,10 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 // (.ccf, .hevc, .h264 and the report text files) are removed only when artifacts
                 // are not kept.
                 if (!keepExportArtifacts)
-                    TryDeleteIntermediateArtifacts(outputPath, deleteMp4: !exportSucceeded);
-                else if (!exportSucceeded && File.Exists(outputPath))
+                    TryDeleteIntermediateArtifacts(gdkOutputPath, deleteMp4: !exportSucceeded);
+                else if (!exportSucceeded && File.Exists(gdkOutputPath))
                 {
-                    try { File.Delete(outputPath); } catch { }
+                    try { File.Delete(gdkOutputPath); } catch { }
                 }
             }
 
@@ -1416,20 +1413,20 @@ public sealed class MainViewModel : INotifyPropertyChanged
             if (exportFormat == ExportOutputFormat.JpegSequence)
             {
                 UiThread(() => { ProgressText = "Creating JPEG sequence..."; });
-                DateTime? referenceForCbf = null;
+                DateTime? timecodeStart = null;
                 try
                 {
                     // A local clip has no requested time range, so the input file's last-write
                     // time (local) serves as the timecode start. When that cannot be read, it
                     // stays null.
                     if (!string.IsNullOrEmpty(inputPath) && File.Exists(inputPath))
-                        referenceForCbf = File.GetLastWriteTime(inputPath);
+                        timecodeStart = File.GetLastWriteTime(inputPath);
                 }
                 catch { }
 
                 var nvrLabel = string.IsNullOrWhiteSpace(_deviceName) ? "Local import" : _deviceName;
                 var camLabel = Path.GetFileName(inputPath) ?? "CCF/CBF";
-                var jpegOverlayChain = BuildJpegOverlayChain(referenceForCbf, nvrLabel, camLabel,
+                var jpegOverlayChain = BuildJpegOverlayChain(timecodeStart, nvrLabel, camLabel,
                     out var jpegFilterComplexGraph, out var jpegMapLabel, out var jpegOverlayImagePath,
                     out var jpegOverlayImageLoop);
 

@@ -145,9 +145,7 @@ public partial class DateTimePickerDialog : Window
             btn.FontWeight = FontWeights.Normal;
         }
 
-        // Each button's click handler closes over its own copy of the cell date.
-        var captured = cellDate;
-        btn.Click += (s, e) => this.DayCell_Click(captured);
+        btn.Click += (s, e) => this.DayCell_Click(cellDate);
 
         // Today's cell gets a ring only when it isn't selected, since selection already marks it
         // with the fill colour.
@@ -329,8 +327,7 @@ public partial class DateTimePickerDialog : Window
 
         // Built from the date part alone, so any time in the parsed value is dropped and only the
         // spinner fields count.
-        var result = d.Date.AddHours(h).AddMinutes(m).AddSeconds(s);
-        this.SelectedDateTime = result;
+        this.SelectedDateTime = d.Date.AddHours(h).AddMinutes(m).AddSeconds(s);
         this.DialogResult = true;
     }
 

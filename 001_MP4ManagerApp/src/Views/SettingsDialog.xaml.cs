@@ -7,7 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using MP4Manager.App.Models;
 using MP4Manager.App.Services;
-using WinFormsOpenFile = Microsoft.Win32.OpenFileDialog;
+using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 
 namespace MP4Manager.App.Views
 {
@@ -315,7 +315,7 @@ namespace MP4Manager.App.Views
 
         private void WmImageBrowse_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new WinFormsOpenFile
+            var dlg = new OpenFileDialog
             {
                 Filter = "Image files (*.png;*.jpg;*.bmp)|*.png;*.jpg;*.jpeg;*.bmp|All files (*.*)|*.*",
                 Title  = "Select watermark image"
@@ -425,14 +425,14 @@ namespace MP4Manager.App.Views
                 }
                 // Each branch reloads stored settings and overwrites just the fields this dialog
                 // owns, so other stored fields survive the save.
-                var ns = PinCodeService.LoadSettings();
+                var settings = PinCodeService.LoadSettings();
                 // Disabling also blanks the stored PIN, so re-enabling later goes through the
                 // new-PIN path with no old PIN to verify.
-                ns.PinEnabled = false; ns.EncryptedPin = "";
-                ns.KeepExportArtifacts = keepArtifacts; ns.Overlay = overlay;
+                settings.PinEnabled = false; settings.EncryptedPin = "";
+                settings.KeepExportArtifacts = keepArtifacts; settings.Overlay = overlay;
                 // On a failed save the dialog stays open with DialogResult unset, so the user can
                 // retry or cancel.
-                if (!PinCodeService.SaveSettings(ns))
+                if (!PinCodeService.SaveSettings(settings))
                 { CustomDialog.Show("Could not save settings.", "TALDETEC MP4 Manager",
                     MessageBoxButton.OK, MessageBoxImage.Error); return; }
                 DialogResult = true;
@@ -447,10 +447,10 @@ namespace MP4Manager.App.Views
                 { CustomDialog.Show("PINs do not match.", "TALDETEC MP4 Manager",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                     ConfirmPinBox.Password = ""; ConfirmPinBox.Focus(); return; }
-                var ns2 = PinCodeService.LoadSettings();
-                ns2.PinEnabled = true; ns2.EncryptedPin = PinCodeService.EncryptPin(newPin);
-                ns2.KeepExportArtifacts = keepArtifacts; ns2.Overlay = overlay;
-                if (!PinCodeService.SaveSettings(ns2))
+                var settings = PinCodeService.LoadSettings();
+                settings.PinEnabled = true; settings.EncryptedPin = PinCodeService.EncryptPin(newPin);
+                settings.KeepExportArtifacts = keepArtifacts; settings.Overlay = overlay;
+                if (!PinCodeService.SaveSettings(settings))
                 { CustomDialog.Show("Could not save settings.", "TALDETEC MP4 Manager",
                     MessageBoxButton.OK, MessageBoxImage.Error); return; }
                 DialogResult = true;
@@ -462,9 +462,9 @@ namespace MP4Manager.App.Views
                 // leaves PinEnabled and EncryptedPin as loaded, so no current PIN is asked for.
                 if (string.IsNullOrEmpty(newPin))
                 {
-                    var ns3 = PinCodeService.LoadSettings();
-                    ns3.KeepExportArtifacts = keepArtifacts; ns3.Overlay = overlay;
-                    if (!PinCodeService.SaveSettings(ns3))
+                    var keptPinSettings = PinCodeService.LoadSettings();
+                    keptPinSettings.KeepExportArtifacts = keepArtifacts; keptPinSettings.Overlay = overlay;
+                    if (!PinCodeService.SaveSettings(keptPinSettings))
                     { CustomDialog.Show("Could not save settings.", "TALDETEC MP4 Manager",
                         MessageBoxButton.OK, MessageBoxImage.Error); return; }
                     DialogResult = true;
@@ -480,10 +480,10 @@ namespace MP4Manager.App.Views
                 { CustomDialog.Show("New PINs do not match.", "TALDETEC MP4 Manager",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                     ConfirmPinBox.Password = ""; ConfirmPinBox.Focus(); return; }
-                var ns4 = PinCodeService.LoadSettings();
-                ns4.PinEnabled = true; ns4.EncryptedPin = PinCodeService.EncryptPin(newPin);
-                ns4.KeepExportArtifacts = keepArtifacts; ns4.Overlay = overlay;
-                if (!PinCodeService.SaveSettings(ns4))
+                var settings = PinCodeService.LoadSettings();
+                settings.PinEnabled = true; settings.EncryptedPin = PinCodeService.EncryptPin(newPin);
+                settings.KeepExportArtifacts = keepArtifacts; settings.Overlay = overlay;
+                if (!PinCodeService.SaveSettings(settings))
                 { CustomDialog.Show("Could not save settings.", "TALDETEC MP4 Manager",
                     MessageBoxButton.OK, MessageBoxImage.Error); return; }
                 DialogResult = true;
