@@ -143,8 +143,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// MaxDevices is the device limit enforced in DoSaveDevice. Devices is always replaced as a whole
-    /// collection, so this count refreshes through the Devices setter.
+    /// MaxDevices is the device limit enforced in DoSaveDevice. Devices is always replaced as a
+    /// whole collection, so this count refreshes through the Devices setter.
     /// </summary>
     public string DeviceCountText => (_devices?.Count ?? 0) + "/" + DeviceStorageService.MaxDevices;
 

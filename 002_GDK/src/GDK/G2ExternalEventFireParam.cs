@@ -30,8 +30,8 @@ namespace GDK
 
         /// <summary>
         /// Non-empty strings become BSTRs and empty ones become IntPtr.Zero. gch pins the UTF-8
-        /// bytes of _additionalData, ended by a zero byte. Pass both the result and gch to releaseParam after the native
-        /// call.
+        /// bytes of _additionalData, ended by a zero byte. Pass both the result and gch to
+        /// releaseParam after the native call.
         /// </summary>
         public G2EXTERNAL_EVENT_FIRE_PARAM toParam(out GCHandle gch)
         {

@@ -762,7 +762,8 @@ namespace GDK
 
             public override Int32 GetHashCode()
             {
-                // The corners' coordinates, as operator == compares them; the base tags take no part.
+                // The corners' coordinates, as operator == compares them; the base tags take no
+                // part.
                 return (_left_top._x, _left_top._y, _bottom_right._x, _bottom_right._y).GetHashCode();
             }
             #endregion
